@@ -1,0 +1,4 @@
+namespace Belvavio.Core.Combat
+{
+    public enum Faction { Player, Wild }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Belvavio.Core.Eggs
+{
+    public interface ITimeProvider
+    {
+        DateTime UtcNow { get; }
+    }
+}

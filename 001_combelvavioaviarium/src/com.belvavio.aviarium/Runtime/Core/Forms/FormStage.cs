@@ -1,0 +1,4 @@
+namespace Belvavio.Core.Forms
+{
+    public enum FormStage { Sprout, Bloom, Apex, Resonance, Ascended }
+}

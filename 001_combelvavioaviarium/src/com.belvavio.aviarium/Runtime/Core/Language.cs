@@ -1,0 +1,4 @@
+namespace Belvavio
+{
+    public enum Language { Thai, English }
+}

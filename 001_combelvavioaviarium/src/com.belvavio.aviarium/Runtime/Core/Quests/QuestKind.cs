@@ -1,0 +1,4 @@
+namespace Belvavio.Core.Quests
+{
+    public enum QuestKind { Story, Daily, Npc, Achievement }
+}

@@ -1,0 +1,11 @@
+namespace Belvavio.Gameplay.Party
+{
+    /// <summary>
+    /// Which avatar directional/click input currently drives.
+    /// </summary>
+    public enum ControlTarget
+    {
+        Tamer,
+        Partner,
+    }
+}
