@@ -84,7 +84,7 @@ namespace Belvavio.Gameplay.Party
 
         private void OnAnyDied(Combatant who)
         {
-            if (who == null || who.Faction != Faction.Enemy || Save == null) return;
+            if (who == null || who.Faction != Faction.Wild || Save == null) return;
             var reward = who.GetComponent<WildReward>();
             int exp = reward != null ? reward.Exp : 10;
             int level = reward != null ? reward.Level : 1;

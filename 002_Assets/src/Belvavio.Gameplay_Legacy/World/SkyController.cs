@@ -156,9 +156,9 @@ namespace Belvavio.Gameplay.World
 
             float overcast = weather != null ? weather.Overcast : 0f;
             float wet = weather != null ? weather.Wetness : 0f;
-            float snow = weather != null ? weather.Weight(Weather.Snow) : 0f;
+            float snow = 0f; // no weather schedule makes snow
             float storm = weather != null ? weather.Weight(Weather.Storm) : 0f;
-            float petalWeight = weather != null ? weather.Weight(Weather.Petals) : 0f;
+            float petalWeight = weather != null ? weather.Weight(Weather.PetalBreeze) : 0f;
             float clearWeather = weather != null ? weather.Weight(Weather.Clear) : 1f;
 
             NightFactor = Mathf.Clamp01(night + overcast * 0.25f * day);

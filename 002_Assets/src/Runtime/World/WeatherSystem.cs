@@ -40,13 +40,13 @@ namespace Belvavio.Gameplay.World
         /// <summary>How much of the sky is covered right now. Lighting reads this to
         /// dim the sun: storms at full force, rain, cloud and fog less.</summary>
         public float Overcast => Mathf.Clamp01(weights[(int)Weather.Cloudy] * 0.6f
-                                               + weights[(int)Weather.Rainy] * 0.85f
-                                               + weights[(int)Weather.Stormy] * 1f
-                                               + weights[(int)Weather.Foggy] * 0.5f);
+                                               + weights[(int)Weather.Rain] * 0.85f
+                                               + weights[(int)Weather.Storm] * 1f
+                                               + weights[(int)Weather.Fog] * 0.5f);
 
         /// <summary>What is actually hitting the ground right now: rain and storm
         /// count, fog and cloud do not.</summary>
-        public float Wetness => Mathf.Clamp01(weights[(int)Weather.Rainy] + weights[(int)Weather.Stormy]);
+        public float Wetness => Mathf.Clamp01(weights[(int)Weather.Rain] + weights[(int)Weather.Storm]);
 
         private void Awake()
         {

@@ -123,12 +123,12 @@ namespace Belvavio.UI.HUD
         // icon authored for their item id.
         Sprite IconFor(ShopKeeper.Offer o)
         {
-            if (o.kind == ShopKeeper.OfferKind.Species && party != null)
+            if (o.kind == ShopKeeper.OfferKind.Partner && party != null)
             {
                 int  slot = party.SlotOfSpecies(o.id);
                 var  body = slot >= 0 ? party.GetBody(slot) : null;
                 var  c    = body != null ? body.GetComponent<Belvavio.Gameplay.Combat.Combatant>() : null;
-                return orbs.For(c != null ? c.Element : Belvavio.Core.Combat.Element.Neutral);
+                return orbs.For(c != null ? c.Element : Belvavio.Core.Combat.Element.None);
             }
 
             foreach (var it in itemIcons)

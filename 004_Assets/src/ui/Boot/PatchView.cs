@@ -43,7 +43,7 @@ namespace Belvavio.UI.Boot
                         Show(Loc.T("ปิดปรับปรุงชั่วคราว", "Under maintenance"), Or(svc.Manifest.maintenanceMessage, Loc.T("เซิร์ฟเวอร์กำลังปรับปรุง กรุณาลองใหม่อีกครั้งภายหลัง", "The server is under maintenance. Please try again later.")));
                         yield return Choose(Loc.T("ลองใหม่", "Retry"));
                         continue;
-                    case PatchService.Stage.ForceUpdate:
+                    case PatchService.Stage.AppUpdateRequired:
                         Show(Loc.T("ต้องอัพเดทเกม", "Update required"), Loc.T($"เวอร์ชันของคุณ ({Application.version}) เก่าเกินไป\nกรุณาอัพเดทเป็นเวอร์ชัน {svc.Manifest.latestVersion} จากสโตร์", $"Your version ({Application.version}) is too old.\nPlease update to version {svc.Manifest.latestVersion} from the store."), svc.Manifest.notes);
                         for (; ; )
                         {
@@ -56,7 +56,7 @@ namespace Belvavio.UI.Boot
                         yield return Choose(Loc.T("ลองใหม่", "Retry"), Loc.T("เล่นแบบออฟไลน์", "Play offline"));
                         if (primaryPressed) continue;
                         break;
-                    case PatchService.Stage.UpdateAvailable:
+                    case PatchService.Stage.AskDownload:
                         var size = ByteFormat.Size(svc.DownloadBytes);
                         var wifi = svc.ShouldAskBeforeDownload ? Loc.T("\nคุณกำลังใช้อินเทอร์เน็ตมือถือ แนะนำให้เชื่อมต่อ Wi-Fi", "\nYou're on mobile data. Wi-Fi is recommended.") : "";
                         Show(Loc.T("มีอัพเดทใหม่", "New update"), Loc.T("ต้องดาวน์โหลดข้อมูลเพิ่ม " + size + wifi, "Additional download: " + size + wifi), svc.Manifest?.notes);

@@ -255,7 +255,7 @@ namespace Belvavio.Gameplay.Vfx
                 if (Time.time < deadline) return;
                 quiet.Remove(source);
             }
-            int e = source != null ? (int)source.Element : (int)Element.Neutral;
+            int e = source != null ? (int)source.Element : (int)Element.None;
             Spawn(HitKeys[e], victim.transform.position + Vector3.up * 0.8f,
                 Quaternion.identity, 1f, lowPriority: true);
         }
@@ -278,8 +278,8 @@ namespace Belvavio.Gameplay.Vfx
         private void OnStatus(Combatant who, StatusKind kind)
         {
             if (who == null || !Ready) return;
-            string key = kind == StatusKind.Defending ? "guard"
-                       : kind == StatusKind.Cursed ? "hex" : "cheer";
+            string key = kind == StatusKind.Guard ? "guard"
+                       : kind == StatusKind.Hex ? "hex" : "cheer";
             Spawn(key, who.transform.position);
         }
 
@@ -293,7 +293,7 @@ namespace Belvavio.Gameplay.Vfx
         {
             if (forms == null || !Ready) return;
             Combatant c = forms.GetComponent<Combatant>();
-            Spawn(EvolveKeys[c != null ? (int)c.Element : (int)Element.Neutral], forms.transform.position);
+            Spawn(EvolveKeys[c != null ? (int)c.Element : (int)Element.None], forms.transform.position);
         }
 
         // ---- Capture --------------------------------------------------------

@@ -92,7 +92,7 @@ namespace Belvavio.Gameplay.Appearance
         void OnEvolved()
         {
             // เกิด = ไม่มีต้นแบบ (Stage.None)
-            if (watchedForms != null && watchedForms.Stage != FormStage.None) Show(FaceExpression.Surprised, 1.4f);
+            if (watchedForms != null && watchedForms.Stage != FormStage.Sprout) Show(FaceExpression.Surprised, 1.4f);
         }
 
         void WatchForms(MonsterForms f)

@@ -461,7 +461,7 @@ namespace Belvavio.Gameplay.Boss
 
             var combatant = go.AddComponent<Combatant>();
             SetField(combatant, "displayName", displayName);
-            SetField(combatant, "faction", Faction.Enemy);
+            SetField(combatant, "faction", Faction.Wild);
             SetField(combatant, "element", default(Element));
             float mult = LevelRules.StatMultiplier(level);
             SetField(combatant, "maxHp", Mathf.Max(1, Mathf.RoundToInt(maxHp / mult)));

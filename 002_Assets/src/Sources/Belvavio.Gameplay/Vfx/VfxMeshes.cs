@@ -201,10 +201,9 @@ namespace Belvavio.Gameplay.Vfx
             Core.Combat.Element.Earth => new(new(1f, .90f, .6f), new(.86f, .60f, .28f), new(.42f, .28f, .14f)),
             Core.Combat.Element.Lightning => new(new(1f, 1f, 1f), new(.64f, .9f, 1f), new(.28f, .58f, .95f)),
             Core.Combat.Element.Light => new(new(1f, 1f, .82f), new(1f, .9f, .2f), new(.58f, .38f, 1f)),
-            Core.Combat.Element.Nature => new(new(.92f, 1f, .72f), new(.45f, .9f, .34f), new(.14f, .52f, .2f)),
-            Core.Combat.Element.Holy => new(new(1f, 1f, .92f), new(1f, .88f, .45f), new(1f, .68f, .18f)),
+            Core.Combat.Element.Flora => new(new(.92f, 1f, .72f), new(.45f, .9f, .34f), new(.14f, .52f, .2f)),
             Core.Combat.Element.Shadow => new(new(.86f, .62f, 1f), new(.56f, .22f, .86f), new(.20f, .05f, .36f)),
-            Core.Combat.Element.Arcane => new(new(1f, .82f, 1f), new(.9f, .42f, 1f), new(.3f, .7f, 1f)),
+            Core.Combat.Element.Aether => new(new(1f, .82f, 1f), new(.9f, .42f, 1f), new(.3f, .7f, 1f)),
             _ => new(Color.white, new(.92f, .92f, .98f), new(.62f, .62f, .72f)), // Physical
         };
     }

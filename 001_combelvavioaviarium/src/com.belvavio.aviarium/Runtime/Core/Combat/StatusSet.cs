@@ -7,7 +7,7 @@ namespace Belvavio.Core.Combat
     /// <b>ปราการ</b> (รับดาเมจน้อย), <b>อ่อนแรง</b> (โจมตีน้อย รับมาก ช้า) — หมดเวลาเอง
     /// กลไก + ตัวคูณเป็น pure logic ที่เทสได้
     /// </summary>
-    public enum StatusKind { Cheer, Guard, Hex }
+    public enum StatusKind { Cheer, Guard, Hex, Daze }
 
     public sealed class StatusSet
     {

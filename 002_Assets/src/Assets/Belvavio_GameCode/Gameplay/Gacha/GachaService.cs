@@ -3,7 +3,6 @@ using Belvavio.Core.Gacha;
 using Belvavio.Core.Save;
 using Belvavio.Gameplay.Account;
 using Belvavio.Gameplay.Save;
-using Belvavio.Gameplay.UI;
 using UnityEngine;
 
 namespace Belvavio.Gameplay.Gacha
@@ -126,7 +125,7 @@ namespace Belvavio.Gameplay.Gacha
         {
             SaveData data = session.Data;
             data.purse.TryPayGems(GachaRules.Cost(b, count));
-            for (int i = 0; i < r.results.Count; i++)
+            for (int i = 0; i < r.results.Length; i++)
             {
                 GachaReward g = r.results[i];
                 if (g.kind == "costume")

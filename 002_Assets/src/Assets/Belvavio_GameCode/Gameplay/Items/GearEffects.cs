@@ -156,9 +156,9 @@ namespace Belvavio.Gameplay.Items
                 if (tamerCombatant != null)
                 {
                     tamerCombatant.SetGear(
-                        (float)GearRules.MaxHpMultiplier(tamerTotals[GearStat.Hp]),
+                        (float)GearRules.MaxHpMultiplier(tamerTotals[GearStat.MaxHp]),
                         (float)GearRules.DamageTaken(tamerTotals),
-                        (float)GearRules.EvadeChance(tamerTotals[GearStat.Evade]),
+                        (float)GearRules.EvadeChance(tamerTotals[GearStat.Evasion]),
                         1f, 1f, 0f, 1f);
                 }
 
@@ -171,12 +171,12 @@ namespace Belvavio.Gameplay.Items
 
                 if (tamer.SpPool != null)
                 {
-                    tamer.SpPool.SetBonus(Mathf.RoundToInt((float)folded[GearStat.Sp]), (float)folded[GearStat.SpRegen]);
+                    tamer.SpPool.SetBonus(Mathf.RoundToInt((float)folded[GearStat.MaxSp]), (float)folded[GearStat.SpRegen]);
                 }
 
                 if (tamerCombatant != null)
                 {
-                    Regen(tamerCombatant, tamerTotals[GearStat.Regen] * dt, ref tamerRegenCarry);
+                    Regen(tamerCombatant, tamerTotals[GearStat.HpRegen] * dt, ref tamerRegenCarry);
                 }
             }
 
@@ -185,7 +185,7 @@ namespace Belvavio.Gameplay.Items
             for (int i = 0; i < all.Count; i++)
             {
                 Combatant c = all[i];
-                if (c == null || c == tamerCombatant || c.Faction != Core.Combat.Faction.Tamer)
+                if (c == null || c == tamerCombatant || c.Faction != Core.Combat.Faction.Player)
                 {
                     continue;
                 }
@@ -193,14 +193,14 @@ namespace Belvavio.Gameplay.Items
                 if (active != null && c.gameObject == active)
                 {
                     c.SetGear(
-                        (float)GearRules.MaxHpMultiplier(partnerTotals[GearStat.Hp]),
+                        (float)GearRules.MaxHpMultiplier(partnerTotals[GearStat.MaxHp]),
                         (float)GearRules.DamageTaken(partnerTotals),
-                        (float)GearRules.EvadeChance(partnerTotals[GearStat.Evade]),
+                        (float)GearRules.EvadeChance(partnerTotals[GearStat.Evasion]),
                         (float)GearRules.MoveSpeed(partnerTotals[GearStat.MoveSpeed]),
                         (float)GearRules.AttackMultiplier(folded[GearStat.Attack]),
                         (float)GearRules.CritChance(folded[GearStat.Crit], folded[GearStat.Luck]),
                         (float)GearRules.AttackRate(folded[GearStat.AttackSpeed]));
-                    Regen(c, partnerTotals[GearStat.Regen] * dt, ref partnerRegenCarry);
+                    Regen(c, partnerTotals[GearStat.HpRegen] * dt, ref partnerRegenCarry);
                 }
                 else
                 {
@@ -261,7 +261,7 @@ namespace Belvavio.Gameplay.Items
             Pct(lines, partnerWho, Loc.T("ความเร็วโจมตี", "Attack speed"), GearRules.AttackRate(both[GearStat.AttackSpeed]) - 1d, true);
             Body(lines, partnerWho, p);
             Body(lines, tamerWho, t);
-            if (both[GearStat.Sp] > 0d) lines.Add(Line(tamerWho, Loc.T("SP สูงสุด", "Max SP"), "+" + Num(both[GearStat.Sp])));
+            if (both[GearStat.MaxSp] > 0d) lines.Add(Line(tamerWho, Loc.T("SP สูงสุด", "Max SP"), "+" + Num(both[GearStat.MaxSp])));
             if (both[GearStat.SpRegen] > 0d) lines.Add(Line(tamerWho, Loc.T("ฟื้นฟู SP", "SP regen"), "+" + Num(both[GearStat.SpRegen]) + Loc.T("/วิ", "/s")));
 
             // A piece above its Tamer level says why it gives nothing yet.
@@ -279,13 +279,13 @@ namespace Belvavio.Gameplay.Items
 
         private static void Body(List<string> lines, string who, GearTotals g)
         {
-            Pct(lines, who, Loc.T("HP สูงสุด", "Max HP"), GearRules.MaxHpMultiplier(g[GearStat.Hp]) - 1d, true);
+            Pct(lines, who, Loc.T("HP สูงสุด", "Max HP"), GearRules.MaxHpMultiplier(g[GearStat.MaxHp]) - 1d, true);
             Pct(lines, who, Loc.T("รับความเสียหาย", "Damage taken"), GearRules.DamageTaken(g) - 1d, false);
-            Pct(lines, who, Loc.T("โอกาสหลบ", "Dodge chance"), GearRules.EvadeChance(g[GearStat.Evade]), true);
+            Pct(lines, who, Loc.T("โอกาสหลบ", "Dodge chance"), GearRules.EvadeChance(g[GearStat.Evasion]), true);
             Pct(lines, who, Loc.T("ความเร็วเคลื่อนที่", "Move speed"), GearRules.MoveSpeed(g[GearStat.MoveSpeed]) - 1d, true);
-            if (g[GearStat.Regen] > 0)
+            if (g[GearStat.HpRegen] > 0)
             {
-                lines.Add(Line(who, Loc.T("ฟื้นฟู HP", "HP regen"), "+" + Num(g[GearStat.Regen]) + Loc.T("/วิ", "/s")));
+                lines.Add(Line(who, Loc.T("ฟื้นฟู HP", "HP regen"), "+" + Num(g[GearStat.HpRegen]) + Loc.T("/วิ", "/s")));
             }
         }
 

@@ -150,11 +150,10 @@ namespace Belvavio.Gameplay.Appearance
             if (target != self) return;
             switch (kind)
             {
-                case StatusKind.Regen:
-                case StatusKind.Haste:
+                case StatusKind.Cheer:
                     Play(Mood.Happy, 1.5f, 1f);
                     break;
-                case StatusKind.Poison:
+                case StatusKind.Hex:
                     Play(Mood.Sad, 1.5f, 1f);
                     break;
             }

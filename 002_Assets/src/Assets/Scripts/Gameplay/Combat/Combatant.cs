@@ -9,7 +9,7 @@ namespace Belvavio.Gameplay.Combat
     public class Combatant : MonoBehaviour
     {
         [SerializeField] string displayName = "Combatant";
-        [SerializeField] Faction faction = Faction.Enemy;
+        [SerializeField] Faction faction = Faction.Wild;
         [SerializeField] Belvavio.Core.Combat.Element element;
         [SerializeField, Min(1)] int maxHp = 100;
         [SerializeField, Min(0)] int attack = 20;

@@ -80,7 +80,7 @@ namespace Belvavio.Gameplay.Combat
             // high enough and fires any ready skill.
             if (BattleSettings.Mode == AutoMode.FullAuto)
             {
-                if (forms != null && forms.Stage == Belvavio.Core.Forms.FormStage.Child &&
+                if (forms != null && forms.Stage == Belvavio.Core.Forms.FormStage.Sprout &&
                     forms.Energy.Value >= fullAutoEvolveAt)
                     forms.TryEvolve();
                 if (skills != null) skills.UseAnyReady();

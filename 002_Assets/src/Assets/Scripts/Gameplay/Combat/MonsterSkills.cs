@@ -59,7 +59,7 @@ namespace Belvavio.Gameplay.Combat
             if (burstFx != null) burstFx.gameObject.SetActive(false);
         }
 
-        private FormStage CurrentStage => forms != null ? forms.Stage : FormStage.Egg;
+        private FormStage CurrentStage => forms != null ? forms.Stage : FormStage.Sprout;
 
         private int[] slots = new int[0];
         private int slotsStage = -1;
@@ -93,7 +93,7 @@ namespace Belvavio.Gameplay.Combat
         /// <summary>Hint shown on a locked slot — the form that unlocks it.</summary>
         public string LockedHint(int slot)
         {
-            for (int s = (int)CurrentStage + 1; s <= (int)FormStage.Ultimate; s++)
+            for (int s = (int)CurrentStage + 1; s <= (int)FormStage.Ascended; s++)
             {
                 int seen = 0;
                 for (int i = 0; i < skills.Length; i++)

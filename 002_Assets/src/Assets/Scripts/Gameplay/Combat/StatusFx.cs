@@ -103,7 +103,7 @@ namespace Belvavio.Gameplay.Combat
                 float scale = (1.25f + 0.22f * (int)a.kind) * pulse * Mathf.Lerp(0.3f, 1f, 1f - (1f - grow) * (1f - grow));
                 float life = Mathf.Clamp01(a.who.StatusRemaining(a.kind) / 1.5f);
                 a.ring.position = a.who.transform.position + Vector3.up * (0.05f + 0.012f * (int)a.kind);
-                a.ring.rotation = Quaternion.Euler(0f, (a.kind == StatusKind.Hexed ? -70f : 70f) * now, 0f);
+                a.ring.rotation = Quaternion.Euler(0f, (a.kind == StatusKind.Hex ? -70f : 70f) * now, 0f);
                 a.ring.localScale = new Vector3(scale, 1f, scale);
                 Color c = ColorOf(a.kind);
                 c *= (0.75f + 0.25f * Mathf.Sin(now * 6f)) * life * (1f + (1f - grow) * 1.5f);
@@ -113,7 +113,7 @@ namespace Belvavio.Gameplay.Combat
             }
         }
 
-        private Color ColorOf(StatusKind k) => k == StatusKind.Hexed ? hexColor : k == StatusKind.Guarded ? guardColor : cheerColor;
+        private Color ColorOf(StatusKind k) => k == StatusKind.Hex ? hexColor : k == StatusKind.Guard ? guardColor : cheerColor;
 
         // Three concentric, vertex-faded rings (transparent at the inner and outer edge, opaque in
         // the middle) — a soft glow band, not a hard circle outline.

@@ -52,7 +52,7 @@ namespace Belvavio.Gameplay.Quests
         public static bool PrereqMet(QuestDef q) => string.IsNullOrEmpty(q.prereq) || IsClaimed(q.prereq);
 
         /// <summary>Unlocked to the player, yet to be accepted.</summary>
-        public static bool IsAvailable(QuestDef q) => q.kind == QuestKind.Side && Entry(q.id) == null && PrereqMet(q);
+        public static bool IsAvailable(QuestDef q) => q.kind == QuestKind.Npc && Entry(q.id) == null && PrereqMet(q);
 
         public static int ClaimableCount(QuestKind? kind = null)
         {
@@ -87,7 +87,7 @@ namespace Belvavio.Gameplay.Quests
             int marker = 0;
             foreach (QuestDef q in QuestCatalog.All)
             {
-                if (q.giver == npcId && q.kind == QuestKind.Side)
+                if (q.giver == npcId && q.kind == QuestKind.Npc)
                 {
                     if (CanClaim(q)) return 2;                       // nothing outranks a reward in hand
                     if (IsAvailable(q)) marker = 1;

@@ -138,7 +138,7 @@ namespace Belvavio.Gameplay.Vfx
 
         static GameObject LevelUp()
         {
-            var p = VfxPalette.Of(Element.Radiance);
+            var p = VfxPalette.Of(Element.Light);
             var go = Root("LevelUp"); var t = go.transform;
             Column(t, L.beam, Al(p.mid, 0.9f), 0.45f, 1.05f, 5.5f, 1.3f, 0, 0, 0.45f);
             // A slow-spinning rune disc under the beam, two gold rings, and a shower of rising motes.
@@ -154,7 +154,7 @@ namespace Belvavio.Gameplay.Vfx
         static GameObject Evolve(Element e)
         {
             // The element's colour, blended with the radiant gold.
-            var p = VfxPalette.Of(e); var arc = VfxPalette.Of(Element.Radiance);
+            var p = VfxPalette.Of(e); var arc = VfxPalette.Of(Element.Light);
             var go = Root("Evolve"); var t = go.transform;
             Flash(t, "flash", Al(Color.Lerp(p.core, arc.core, 0.5f), 0.85f), 5f, 0.55f, 0, 1f);
             Column(t, L.beam, Al(p.mid, 0.9f), 0.7f, 1.4f, 7f, 1.5f, 0, 90, 0.45f);
@@ -206,7 +206,7 @@ namespace Belvavio.Gameplay.Vfx
         static GameObject Hex()
         {
             // PURPLE: smoke, swirl motes and a downward hex-arrow tell (no upward reaching).
-            var purple = VfxPalette.Of(Element.Void);
+            var purple = VfxPalette.Of(Element.Shadow);
             var go = Root("Hex"); var t = go.transform;
             // A slow-spinning violet "curse" circle on the ground, smoke rising slowly through it,
             // descending hex-arrows as the verb signature, and swirl motes around the core.
@@ -250,7 +250,7 @@ namespace Belvavio.Gameplay.Vfx
         static GameObject CaptureFail()
         {
             // Quick, soft and warm (no stutter): a small dark puff + orange sparks + one faint ring.
-            var p = VfxPalette.Of(Element.Neutral);
+            var p = VfxPalette.Of(Element.None);
             var go = Root("CaptureFail"); var t = go.transform;
             new Ps(t, "puff", L.smoke).Burst(0, 6).Life(0.5f, 0.8f).Speed(0.8f, 1.8f).Size(0.6f, 1f)
                 .Tint(Al(p.dark, 0.55f)).Sphere(0.25f, false).SizeOver(0.6f, 1.4f).Spin(0, 360).FadeOut(0.1f, 0.3f);
@@ -275,7 +275,7 @@ namespace Belvavio.Gameplay.Vfx
             {
                 case "ember":
                 {
-                    var p = VfxPalette.Of(Element.Cinder);
+                    var p = VfxPalette.Of(Element.Fire);
                     new Ps(t, "core", L.glow).Duration(1f).Looping().Rate(40).Life(0.07f).Size(1.35f)
                         .Tint(Al(p.mid, 0.9f)).LocalSpace().Max(10);
                     new Ps(t, "core2", L.glow).Duration(1f).Looping().Rate(40).Life(0.07f).Size(0.7f)
@@ -289,7 +289,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "tide":
                 {
-                    var p = VfxPalette.Of(Element.Tide);
+                    var p = VfxPalette.Of(Element.Water);
                     new Ps(t, "core", L.glow).Duration(1f).Looping().Rate(40).Life(0.07f).Size(1.25f)
                         .Tint(Al(p.mid, 0.9f)).LocalSpace().Max(10);
                     new Ps(t, "core2", L.glow).Duration(1f).Looping().Rate(30).Life(0.07f).Size(0.6f)
@@ -302,7 +302,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "gust":
                 {
-                    var p = VfxPalette.Of(Element.Gust);
+                    var p = VfxPalette.Of(Element.Wind);
                     // Slash crescent: a flat mesh tilted toward the travel.
                     var s1 = FxMesh.Create(t, "slash", VfxMeshes.QuadFlat, L.slash);
                     s1.scaleFrom = s1.scaleTo = new Vector3(1.7f, 1f, 1.5f);
@@ -317,7 +317,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "rock":
                 {
-                    var p = VfxPalette.Of(Element.Terra);
+                    var p = VfxPalette.Of(Element.Earth);
                     var rock = FxMesh.Create(t, "rock", VfxMeshes.Rock, L.rock);
                     rock.scaleFrom = rock.scaleTo = Vector3.one * 0.55f;
                     rock.spin = new Vector3(520, 330, 120); rock.color = Al(Color.Lerp(p.mid, p.dark, 0.25f), 1f);
@@ -361,7 +361,7 @@ namespace Belvavio.Gameplay.Vfx
             {
                 case "ember":
                 {
-                    var p = VfxPalette.Of(Element.Cinder);
+                    var p = VfxPalette.Of(Element.Fire);
                     Flash(t, "flash", Al(p.core, 0.9f), 3.2f, 0.28f, 0, 0f);
                     // flame licks fan up and out through the hit
                     new Ps(t, "flames", L.glow).Burst(0, 14).Life(0.4f, 0.75f).Speed(0.8f, 2.2f).Size(0.55f, 0.95f)
@@ -375,7 +375,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "cinder":
                 {
-                    var p = VfxPalette.Of(Element.Cinder);
+                    var p = VfxPalette.Of(Element.Fire);
                     // Each tick of the ray re-plays this: a searing shaft with embers fanning along
                     // the beam. Colour = the cinder hue.
                     Column(t, L.beam, Al(p.mid, 0.9f), 0.5f, 1f, 3.6f, 0.6f, 0, 0, 0.35f);
@@ -393,7 +393,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "tide":
                 {
-                    var p = VfxPalette.Of(Element.Tide);
+                    var p = VfxPalette.Of(Element.Water);
                     Flash(t, "flash", Al(p.core, 0.8f), 3.2f, 0.28f, 0, 0.3f);
                     // a splash: drops arc up and fall, with foam and a lingering mist
                     new Ps(t, "crown", L.drop).Burst(0, 24).Life(0.55f, 0.85f).Speed(2.5f, 5.2f).Size(0.14f, 0.24f)
@@ -408,7 +408,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "gust":
                 {
-                    var p = VfxPalette.Of(Element.Gust);
+                    var p = VfxPalette.Of(Element.Wind);
                     // a fast swirl of wind with flat streaks and orbiting leaves
                     Disc(t, "swirl", L.swirl, Al(p.mid, 0.9f), 0.5f, 2.5f, 0.6f, 0, 0.12f, new Vector3(0, 380, 0), 0.35f, 1f);
                     Ring(t, Al(p.core, 0.8f), 0.3f, 2.5f, 0.4f, 0, 0.07f, 0.3f);
@@ -421,7 +421,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "gale":
                 {
-                    var p = VfxPalette.Of(Element.Gust);
+                    var p = VfxPalette.Of(Element.Wind);
                     // Each tick: a spinning wind column and a swirl (Gust's own motif), with streaks and leaves.
                     Column(t, L.beam, Al(p.mid, 0.75f), 0.7f, 1.5f, 2.9f, 0.5f, 0, 520, 0.40f);
                     Disc(t, "swirl", L.swirl, Al(p.core, 0.9f), 0.4f, 1.8f, 0.5f, 0, 0.12f, new Vector3(0, 520, 0), 0.35f, 1f);
@@ -435,7 +435,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "rock":
                 {
-                    var p = VfxPalette.Of(Element.Terra);
+                    var p = VfxPalette.Of(Element.Earth);
                     Flash(t, "flash", Al(p.core, 0.8f), 2.6f, 0.24f, 0, 0.3f);
                     new Ps(t, "debris", L.rock).Burst(0, 9).Life(0.8f, 1.2f).Speed(2.2f, 4.6f).Size(0.12f, 0.26f)
                         .Tint(p.mid, p.dark).UseMesh(VfxMeshes.Rock).Tumble().TumbleRate(520).Up(50, 0.35f).Gravity(1.7f).FadeOut(0.01f, 0.75f);
@@ -448,7 +448,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "quake":
                 {
-                    var p = VfxPalette.Of(Element.Terra);
+                    var p = VfxPalette.Of(Element.Earth);
                     Disc(t, "cracks", L.crack, Al(p.mid, 0.95f), 0.6f, 3.5f, 0.95f, 0, 0.06f, Vector3.zero, 0.4f, 1f);
                     Disc(t, "dustring1", L.dustRing, Al(Color.Lerp(p.mid, Color.white, 0.3f), 0.65f), 0.3f, 3.6f, 0.6f, 0f, 0.08f, Vector3.zero, 0.3f, 0.82f);
                     Disc(t, "dustring2", L.dustRing, Al(Color.Lerp(p.mid, Color.white, 0.3f), 0.5f), 0.2f, 2.6f, 0.55f, 0.12f, 0.08f, Vector3.zero, 0.3f, 0.82f);
@@ -463,7 +463,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "vine":
                 {
-                    var p = VfxPalette.Of(Element.Verdant);
+                    var p = VfxPalette.Of(Element.Flora);
                     Flash(t, "flash", Al(p.core, 0.8f), 3f, 0.26f, 0, 0.3f);
                     new Ps(t, "leaves", L.leaf).Burst(0, 16).Life(0.6f, 1.0f).Speed(2f, 5).Size(0.18f, 0.3f)
                         .Tint(p.mid, p.core).Sphere(0.2f, false).Gravity(0.5f).Drag(1.2f).Spin(0, 360).SpinRate(-400, 400).FadeOut(0.03f, 0.55f).Max(24);
@@ -505,7 +505,7 @@ namespace Belvavio.Gameplay.Vfx
             {
                 case "ember":
                 {
-                    var p = VfxPalette.Of(Element.Cinder);
+                    var p = VfxPalette.Of(Element.Fire);
                     new Ps(t, "line_embers", L.glow).Burst(0, 32).Life(0.4f, 0.7f).Speed(0.1f, 0.8f).Size(0.1f, 0.2f)
                         .Tint(p.core, p.mid).Box(0.5f, 0.4f, 1f).Gravity(-0.3f).FadeOut(0.03f, 0.4f).Max(40);
                     new Ps(t, "line_flames", L.glow).Burst(0, 16).Life(0.3f, 0.55f).Speed(0, 0.5f).Size(0.5f, 0.8f)
@@ -516,7 +516,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "gale":
                 {
-                    var p = VfxPalette.Of(Element.Gust);
+                    var p = VfxPalette.Of(Element.Wind);
                     new Ps(t, "line_streaks", L.glow).Burst(0, 30).Life(0.22f, 0.32f).Speed(9f, 13f).Size(0.08f, 0.14f)
                         .Tint(p.core, p.mid).Box(0.7f, 0.5f, 1f).Stretch(3f, 0.1f).FadeOut(0.02f, 0.3f).Max(36);
                     new Ps(t, "line_leaves", L.leaf).Burst(0, 10).Life(0.5f, 0.8f).Speed(1f, 3f).Size(0.15f, 0.24f)
@@ -527,7 +527,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "vine":
                 {
-                    var p = VfxPalette.Of(Element.Verdant);
+                    var p = VfxPalette.Of(Element.Flora);
                     new Ps(t, "line_leaves", L.leaf).Burst(0, 18).Life(0.5f, 0.8f).Speed(0.3f, 1.2f).Size(0.18f, 0.28f)
                         .Tint(p.mid, p.core).Box(0.3f, 0.3f, 1f).Gravity(0.2f).Spin(0, 360).SpinRate(-300, 300).FadeOut(0.05f, 0.5f).Max(24);
                     new Ps(t, "line_sparks", L.glow).Burst(0, 26).Life(0.25f, 0.45f).Speed(0.2f, 1.2f).Size(0.07f, 0.13f)
@@ -556,7 +556,7 @@ namespace Belvavio.Gameplay.Vfx
             {
                 case "undertow":
                 {
-                    var p = VfxPalette.Of(Element.Tide);
+                    var p = VfxPalette.Of(Element.Water);
                     Disc(t, "swirl", L.swirl, Al(p.mid, 0.85f), 0.6f, 2.5f, 1.3f, 0, 0.1f, new Vector3(0, -240, 0), 0.55f, 1f);
                     // rings pulling inward
                     Ring(t, Al(p.core, 0.85f), 2.5f, 0.4f, 0.5f, 0, 0.07f, 0.3f);
@@ -573,7 +573,7 @@ namespace Belvavio.Gameplay.Vfx
                 }
                 case "petal":
                 {
-                    var p = VfxPalette.Of(Element.Verdant);
+                    var p = VfxPalette.Of(Element.Flora);
                     var pink = VfxPalette.Pink;
                     Disc(t, "swirl", L.swirl, Al(Color.Lerp(p.mid, pink, 0.5f), 0.75f), 0.6f, 2.5f, 1.6f, 0, 0.1f, new Vector3(0, 200, 0), 0.55f, 1f);
                     Ring(t, Al(pink, 0.8f), 0.3f, 2.5f, 0.6f, 0, 0.07f, 0.3f);

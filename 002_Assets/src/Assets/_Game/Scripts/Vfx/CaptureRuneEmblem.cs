@@ -28,7 +28,7 @@ namespace Belvavio.Gameplay.Vfx
                 Element.Water => "rune_water",
                 Element.Wind => "rune_wind",
                 Element.Earth => "rune_earth",
-                Element.Plant => "rune_plant",
+                Element.Flora => "rune_plant",
                 _ => null,
             };
             s = file == null

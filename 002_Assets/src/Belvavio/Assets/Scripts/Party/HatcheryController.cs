@@ -33,7 +33,7 @@ namespace Belvavio.Gameplay.Party
             public string memberId;
             public int level = 15;
             public int bondLevel = 5;
-            public FormStage highestUnlocked = FormStage.Child;
+            public FormStage highestUnlocked = FormStage.Sprout;
         }
 
         public static HatcheryController Instance { get; private set; }
@@ -99,8 +99,8 @@ namespace Belvavio.Gameplay.Party
             if (forms != null && forms.Energy.UnlockedStage > progress.highestUnlocked)
                 progress.highestUnlocked = forms.Energy.UnlockedStage;
 
-            var egg = hatchery.LayEgg(memberId, progress.highestUnlocked, captured: false,
-                                      bondLevel: progress.bondLevel, now: Now);
+            var egg = hatchery.LayEgg(memberId, progress.highestUnlocked, isGod: false,
+                                      bondLevelAtFaint: progress.bondLevel, now: Now);
             ScaleHatchTime(egg);
             progress.ApplySoftDeath();
             Commit();

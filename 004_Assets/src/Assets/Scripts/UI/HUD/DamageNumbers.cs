@@ -85,11 +85,11 @@ namespace Belvavio.UI.HUD
             p.text.text = TamerSupportRules.Label(kind);
             switch (kind)
             {
-                case StatusKind.Heartbroken:
+                case StatusKind.Hex:
                     p.text.color = HudTheme.Hex(0xD9A8FF);
                     p.outline.effectColor = HudTheme.Hex(0x3C1460);
                     break;
-                case StatusKind.Thrive:
+                case StatusKind.Cheer:
                     p.text.color = HudTheme.Hex(0xA8E4FF);
                     p.outline.effectColor = HudTheme.Hex(0x14406A);
                     break;
@@ -112,7 +112,7 @@ namespace Belvavio.UI.HUD
             Popup p = pool.Count > 0 ? pool.Pop() : Create();
             p.text.gameObject.SetActive(true);
 
-            bool ally = victim.Faction == Faction.Tamer;
+            bool ally = victim.Faction == Faction.Player;
             bool crit = Combatant.LastHitCritical;
 
             p.text.fontSize = crit ? fontSize + 16 : fontSize;

@@ -105,14 +105,14 @@ namespace Belvavio.UI.HUD
                 var hatch = HatcheryController.Instance;
                 string memberId = roster.GetMemberId(slotIndex);
                 double progress = 0;
-                EggState eggState = EggState.NoNest;
+                EggState eggState = EggState.WaitingForNest;
                 if (hatch != null)
                 {
                     eggState = hatch.StateOf(memberId);
                     var rec = hatch.Hatchery.Find(memberId);
                     if (rec != null) progress = hatch.Hatchery.Progress(rec, hatch.Now);
                     chip = eggState == EggState.Ready ? Loc.T("พร้อม!", "Ready!")
-                        : eggState == EggState.NoNest ? Loc.T("รอรัง", "No nest")
+                        : eggState == EggState.WaitingForNest ? Loc.T("รอรัง", "No nest")
                         : HatcheryController.Format(hatch.RemainingOf(memberId));
                 }
                 SetRing((float)progress, HudTheme.Energy);          // blue ring = energy

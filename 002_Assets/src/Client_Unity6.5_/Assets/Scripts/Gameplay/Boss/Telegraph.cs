@@ -94,6 +94,8 @@ namespace Belvavio.Gameplay.Boss
             return m;
         }
 
+        public static GameObject Flat(string name, Mesh mesh, Color color, Vector3 pos) => Flat(name, mesh, color, pos, Quaternion.identity);
+
         /// Flat, per-instance-color decal on the ground (rot = rotation about Y, or +Z for walls).
         public static GameObject Flat(string name, Mesh mesh, Color color, Vector3 pos, Quaternion rot)
         {

@@ -70,7 +70,7 @@ namespace Belvavio.Network
         /// ServerResponse. A failing call throws, which is why CallAsync wraps its
         /// own try/catch.
         /// </summary>
-        public static async Task<ServerReply> CallAsync(string action, string payloadJson, long batchId)
+        public static async Task<ServerReply> CallAsync(string action, string payloadJson, long batchId = 0)
         {
             if (!await CloudSync.InitAsync())
                 return new ServerReply { Ok = false, Error = CloudSync.LastError ?? "sign-in failed" };

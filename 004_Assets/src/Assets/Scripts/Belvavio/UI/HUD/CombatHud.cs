@@ -156,7 +156,7 @@ namespace Belvavio.UI.HUD
             var skills = ActiveSkills;
             var forms = ActiveForms;
             var combatant = ActiveCombatant;
-            var activeElement = combatant != null ? combatant.Element : Element.Neutral;
+            var activeElement = combatant != null ? combatant.Element : Element.None;
 
             // Column 1: monster skills (tinted/iconned by the active body's element).
             MonsterSkillState(skill1, skills, 0, elementIcons.For(activeElement), Color.white);
@@ -177,11 +177,11 @@ namespace Belvavio.UI.HUD
         private void UpdateForm(MonsterForms forms)
         {
             bool hasForms = forms != null;
-            bool hasBloom = hasForms && forms.IsUnlocked(FormStage.ClosedBloom);
+            bool hasBloom = hasForms && forms.IsUnlocked(FormStage.Bloom);
             float energy = hasForms ? (float)forms.Energy.Normalized : 0f;
-            bool ready = hasForms && hasBloom && forms.Stage == FormStage.Young && forms.CanEvolve;
-            bool upkeep = hasForms && forms.Stage != FormStage.Young;
-            bool needsSp = hasForms && hasBloom && forms.Stage == FormStage.Young
+            bool ready = hasForms && hasBloom && forms.Stage == FormStage.Sprout && forms.CanEvolve;
+            bool upkeep = hasForms && forms.Stage != FormStage.Sprout;
+            bool needsSp = hasForms && hasBloom && forms.Stage == FormStage.Sprout
                            && forms.EnergyReady && !forms.TamerHasSpForEvolve;
 
             if (energyRing != null)
@@ -219,7 +219,7 @@ namespace Belvavio.UI.HUD
                 float cd = hasForms ? forms.CooldownRemaining : 0f;
                 formLabel.text = !hasForms ? "-"
                     : !forms.HasBloom ? Loc.T("ยังไม่มีร่าง", "No form yet")
-                    : !hasBloom ? "Lv " + Belvavio.Core.Progression.LevelRules.UnlockLevel(FormStage.ClosedBloom)
+                    : !hasBloom ? "Lv " + Belvavio.Core.Progression.LevelRules.UnlockLevel(FormStage.Bloom)
                     : upkeep ? Loc.T("คืนร่าง", "Revert")
                     : needsSp ? Loc.T("SP ไม่พอ", "No SP")
                     : cd > 0f ? $"{cd:0.0}"
@@ -250,7 +250,7 @@ namespace Belvavio.UI.HUD
 
         private static string AutoName(AutoMode m)
             => m == AutoMode.Manual ? Loc.T("มือ", "Manual")
-               : m == AutoMode.Full ? Loc.T("เต็ม", "Full")
+               : m == AutoMode.FullAuto ? Loc.T("เต็ม", "Full")
                : Loc.T("กึ่ง", "Semi");
 
         /// <summary>Fills one monster-skill <see cref="SkillView"/>: icon (element-tinted), cooldown ring +

@@ -57,7 +57,7 @@ namespace Belvavio.UI.HUD
 
             if (orb != null && combatant != null) orb.sprite = orbs.For(combatant.Element);
             string label = party.GetDisplayName(slot);
-            if (forms != null && forms.Stage != Belvavio.Core.Forms.FormStage.Young) label = forms.CurrentFormName;
+            if (forms != null && forms.Stage != Belvavio.Core.Forms.FormStage.Sprout) label = forms.CurrentFormName;
             if (nameText != null) nameText.text = label;
 
             // HP bar — red when low
@@ -80,7 +80,7 @@ namespace Belvavio.UI.HUD
             // Evolve Energy bar (0 until the body has data-bloomed)
             if (forms != null)
             {
-                bool unlocked = forms.IsUnlocked(Belvavio.Core.Forms.FormStage.ClosedBloom);
+                bool unlocked = forms.IsUnlocked(Belvavio.Core.Forms.FormStage.Bloom);
                 float ee = (float)forms.Energy.Normalized;
                 Set(eeFill, unlocked ? ee : 0f, switched);
                 if (eeText != null)
@@ -88,8 +88,8 @@ namespace Belvavio.UI.HUD
                         ? $"{forms.Energy.Value:0}"
                         : forms.HasBloom
                             ? Loc.T(
-                                $"ปลด Lv {Belvavio.Core.Progression.LevelRules.UnlockLevel(Belvavio.Core.Forms.FormStage.ClosedBloom)}",
-                                $"Unlock Lv {Belvavio.Core.Progression.LevelRules.UnlockLevel(Belvavio.Core.Forms.FormStage.ClosedBloom)}")
+                                $"ปลด Lv {Belvavio.Core.Progression.LevelRules.UnlockLevel(Belvavio.Core.Forms.FormStage.Bloom)}",
+                                $"Unlock Lv {Belvavio.Core.Progression.LevelRules.UnlockLevel(Belvavio.Core.Forms.FormStage.Bloom)}")
                             : Loc.T("ยังไม่มีร่างวิวัฒน์", "No evolution yet");
             }
 

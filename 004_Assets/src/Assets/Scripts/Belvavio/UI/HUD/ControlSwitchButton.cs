@@ -48,7 +48,7 @@ namespace Belvavio.UI.HUD
             // Icon: your companion's element when you drive it, the Tamer's mark to take control back
             if (icon != null)
             {
-                var sprite = onPartner ? tamerIcon : partnerIcons.For(companion != null ? companion.Element : Belvavio.Core.Combat.Element.Neutral);
+                var sprite = onPartner ? tamerIcon : partnerIcons.For(companion != null ? companion.Element : Belvavio.Core.Combat.Element.None);
                 if (sprite != null) icon.sprite = sprite;
                 icon.color = onPartner || switcher.CanControlPartner ? Color.white : new Color(1, 1, 1, 0.4f);
             }

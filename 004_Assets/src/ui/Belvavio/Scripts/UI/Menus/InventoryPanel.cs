@@ -544,8 +544,8 @@ namespace Belvavio.UI.Menus
                 def = ScriptableObject.CreateInstance<ItemDefinition>();
                 def.hideFlags = HideFlags.HideAndDontSave;
                 def.id = id;
-                def.category = ItemCategory.Egg;
-                def.rarity = ItemRarity.N;
+                def.category = ItemCategory.Monster;
+                def.rarity = ItemRarity.Common;
                 def.typeLabel = Loc.T("ไข่คู่หู", "Partner egg");
                 eggDefs[id] = def;
             }

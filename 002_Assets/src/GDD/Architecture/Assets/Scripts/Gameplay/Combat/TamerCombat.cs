@@ -323,7 +323,7 @@ namespace Belvavio.Gameplay.Combat
         // Outside Commanded mode, being hit by a monster locks the Tamer onto it.
         private void OnDamaged(Combatant source, int damage)
         {
-            if (BattleSettings.Mode == AutoMode.Commanded) return;
+            if (BattleSettings.Mode == AutoMode.Manual) return;
             if (target == null && source != null && source.IsTargetable)
             {
                 target = source;

@@ -63,7 +63,7 @@ namespace Belvavio.Gameplay.Party
         {
             if (energy != null && energy.Stage != FormStage.Sprout)
             {
-                energy.Revert(Time.timeAsDouble, free: true);
+                energy.Revert(Time.timeAsDouble, voluntary: true);
                 ApplyForm(false);
             }
         }
@@ -127,7 +127,7 @@ namespace Belvavio.Gameplay.Party
         public void Revert()
         {
             if (energy.Stage == FormStage.Sprout) return;
-            energy.Revert(Time.timeAsDouble, free: true);
+            energy.Revert(Time.timeAsDouble, voluntary: true);
             ApplyForm(true);
         }
 

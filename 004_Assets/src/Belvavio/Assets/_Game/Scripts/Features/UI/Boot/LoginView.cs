@@ -196,7 +196,7 @@ namespace Belvavio.UI.Boot
                             var connect = CloudSync.ConnectAsync(provider, ask.Result.Token);
                             while (!connect.IsCompleted) yield return null;
                             if (connect.IsFaulted || connect.Result == null
-                                || connect.Result.Outcome == CloudSync.ConnectOutcome.VerifyFailed)
+                                || connect.Result.Outcome == CloudSync.ConnectOutcome.Failed)
                             {
                                 if (loginError != null)
                                     loginError.text = Loc.T("เชื่อมบัญชีไม่สำเร็จ: ", "Couldn't link account: ") +
@@ -206,7 +206,7 @@ namespace Belvavio.UI.Boot
                             {
                                 // Passed to LoginLinked once the display name is chosen.
                                 chosenProvider = provider == IdentityProvider.Google ? "google" : "apple";
-                                if (connect.Result.Outcome == CloudSync.ConnectOutcome.Existing)
+                                if (connect.Result.Outcome == CloudSync.ConnectOutcome.Switched)
                                     Info(Loc.T("พบบัญชีเดิม", "Existing account found"), Loc.T("บัญชีนี้มีตัวละครอยู่แล้ว เกมจะใช้เซฟของบัญชีนั้น (เซฟเดิมในเครื่องสำรองไว้ให้)", "This account already has a character. The game will use that account's save (your old save on this device is backed up)."));
                                 if (loginError != null) loginError.text = "";
                                 break;

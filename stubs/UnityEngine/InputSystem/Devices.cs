@@ -1,0 +1,105 @@
+// Stand-in for the Input System's devices and controls (Unity is not available here): the keyboard, mouse and touchscreen exist, nothing is ever pressed and every control reads its resting value.
+namespace UnityEngine.InputSystem
+{
+    public enum TouchPhase { None = 0, Began = 1, Moved = 2, Ended = 3, Canceled = 4, Stationary = 5 }
+
+    public abstract class InputControl
+    {
+        protected InputControl(string name) { this.name = name; }
+        public string name { get; }
+    }
+
+    public abstract class InputControl<TValue> : InputControl where TValue : struct
+    {
+        protected InputControl(string name) : base(name) { }
+        public virtual TValue ReadValue() => default;
+    }
+
+    public class ButtonControl : InputControl<float>
+    {
+        public ButtonControl(string name) : base(name) { }
+        public bool isPressed => false;
+        public bool wasPressedThisFrame => false;
+        public bool wasReleasedThisFrame => false;
+    }
+
+    public class KeyControl : ButtonControl
+    {
+        public KeyControl(string name) : base(name) { }
+    }
+
+    public class AnyKeyControl : ButtonControl
+    {
+        public AnyKeyControl() : base("anyKey") { }
+    }
+
+    public class Vector2Control : InputControl<Vector2>
+    {
+        public Vector2Control(string name) : base(name) { }
+    }
+
+    public class TouchPhaseControl : InputControl<TouchPhase>
+    {
+        public TouchPhaseControl(string name) : base(name) { }
+    }
+
+    public struct TouchState
+    {
+        public int touchId;
+        public Vector2 position;
+        public Vector2 delta;
+        public TouchPhase phase;
+    }
+
+    public class TouchControl : InputControl<TouchState>
+    {
+        public TouchControl(string name) : base(name) { }
+        public ButtonControl press { get; } = new ButtonControl("press");
+        public Vector2Control position { get; } = new Vector2Control("position");
+        public Vector2Control delta { get; } = new Vector2Control("delta");
+        public TouchPhaseControl phase { get; } = new TouchPhaseControl("phase");
+    }
+
+    public abstract class InputDevice
+    {
+    }
+
+    public class Keyboard : InputDevice
+    {
+        public static Keyboard current { get; } = new Keyboard();
+
+        public AnyKeyControl anyKey { get; } = new AnyKeyControl();
+        public KeyControl enterKey { get; } = new KeyControl("enter");
+        public KeyControl escapeKey { get; } = new KeyControl("escape");
+        public KeyControl leftCtrlKey { get; } = new KeyControl("leftCtrl");
+        public KeyControl leftShiftKey { get; } = new KeyControl("leftShift");
+        public KeyControl spaceKey { get; } = new KeyControl("space");
+        public KeyControl rKey { get; } = new KeyControl("r");
+        public KeyControl yKey { get; } = new KeyControl("y");
+    }
+
+    public class Pointer : InputDevice
+    {
+        public static Pointer current => Mouse.current;
+
+        public Vector2Control position { get; } = new Vector2Control("position");
+        public Vector2Control delta { get; } = new Vector2Control("delta");
+        public ButtonControl press { get; } = new ButtonControl("press");
+    }
+
+    public class Mouse : Pointer
+    {
+        public static new Mouse current { get; } = new Mouse();
+
+        public ButtonControl leftButton { get; } = new ButtonControl("leftButton");
+        public ButtonControl rightButton { get; } = new ButtonControl("rightButton");
+        public Vector2Control scroll { get; } = new Vector2Control("scroll");
+    }
+
+    public class Touchscreen : Pointer
+    {
+        public static new Touchscreen current { get; } = new Touchscreen();
+
+        public TouchControl primaryTouch { get; } = new TouchControl("primaryTouch");
+    }
+}

@@ -1,0 +1,474 @@
+// Stand-in for UnityEngine's ParticleSystem and its modules (Unity is not available here): plain state, nothing is simulated or drawn.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
+    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
+
+    public sealed class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
+        public ParticleSystemSortMode sortMode { get; set; }
+        public float lengthScale { get; set; } = 2f;
+        public float velocityScale { get; set; }
+        public float cameraVelocityScale { get; set; }
+        public float minParticleSize { get; set; }
+        public float maxParticleSize { get; set; } = 0.5f;
+        public Vector3 pivot { get; set; }
+        public Mesh mesh { get; set; }
+        public Material trailMaterial { get; set; }
+    }
+
+    [RequireComponent(typeof(ParticleSystemRenderer))]
+    public sealed class ParticleSystem : Component
+    {
+        // Every module's settings; modules are views onto this.
+        [Serializable]
+        internal class Settings
+        {
+            public float duration = 5f;
+            public bool loop = true, prewarm, playOnAwake = true, useUnscaledTime;
+            public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, gravityModifier = 0f;
+            public MinMaxCurve startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
+            public MinMaxCurve startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
+            public bool startSize3D, startRotation3D;
+            public MinMaxGradient startColor = Color.white;
+            public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
+            public float simulationSpeed = 1f, flipRotation;
+            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
+            public int maxParticles = 1000;
+            public ParticleSystemStopAction stopAction = ParticleSystemStopAction.None;
+
+            public bool emissionEnabled = true;
+            public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
+            public Burst[] bursts = new Burst[0];
+
+            public bool shapeEnabled = true;
+            public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
+            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f, donutRadius = 0.2f;
+            public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one, boxThickness;
+            public bool alignToDirection;
+
+            public bool colorEnabled; public MinMaxGradient colorOverLifetime = Color.white;
+            public bool sizeEnabled, sizeSeparate; public MinMaxCurve sizeX = 1f, sizeY = 1f, sizeZ = 1f;
+            public bool velocityEnabled; public ParticleSystemSimulationSpace velocitySpace = ParticleSystemSimulationSpace.Local;
+            public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f, speedModifier = 1f;
+            public bool forceEnabled, forceRandomized; public ParticleSystemSimulationSpace forceSpace = ParticleSystemSimulationSpace.Local;
+            public MinMaxCurve forceX = 0f, forceY = 0f, forceZ = 0f;
+            public bool limitEnabled, limitSeparate, dragBySize = true, dragByVelocity = true;
+            public MinMaxCurve limit = 1f, drag = 0f; public float dampen;
+            public bool rotationEnabled, rotationSeparate; public MinMaxCurve rotX = 0f, rotY = 0f, rotZ = 0.7853982f;
+            public bool noiseEnabled, noiseSeparate; public MinMaxCurve noiseStrength = 1f, noiseScroll = 0f; public float noiseFrequency = 0.5f, noiseDamping; public int noiseOctaves = 1;
+        }
+
+        internal Settings s = new Settings();
+        [NonSerialized] bool controlled, playing, paused;
+        [NonSerialized] float playedAt;
+        [NonSerialized] readonly List<float> particleDeaths = new List<float>();
+        [NonSerialized] readonly float createdAt = Time.time;
+
+        float Now => s.useUnscaledTime ? Time.unscaledTime : Time.time;
+        // Until Play/Stop is called, a play-on-awake system plays from its creation.
+        bool Running => controlled ? playing : s.playOnAwake && gameObject != null && gameObject.activeInHierarchy;
+        float StartedAt => controlled ? playedAt : createdAt;
+        bool Emitting => Running && !paused && (s.loop || Now - StartedAt < s.startDelay.constantMax + s.duration);
+
+        public bool isPlaying => Emitting;
+        public bool isEmitting => Emitting;
+        public bool isPaused => paused;
+        public bool isStopped => !Emitting && !paused && particleCount == 0;
+        public float time => Running ? (s.loop ? (Now - StartedAt) % Math.Max(s.duration, 1e-4f) : Math.Min(Now - StartedAt, s.duration)) : 0f;
+        public int particleCount
+        {
+            get
+            {
+                float now = Now;
+                particleDeaths.RemoveAll(t => t <= now);
+                return particleDeaths.Count;
+            }
+        }
+        public bool IsAlive() => IsAlive(true);
+        public bool IsAlive(bool withChildren)
+        {
+            foreach (var ps in Systems(withChildren)) if (ps.Emitting || ps.particleCount > 0) return true;
+            return false;
+        }
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
+        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
+        public NoiseModule noise => new NoiseModule(this);
+
+        IEnumerable<ParticleSystem> Systems(bool withChildren)
+            => withChildren && gameObject != null ? gameObject.GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+
+        public void Play() => Play(true);
+        public void Play(bool withChildren)
+        {
+            foreach (var ps in Systems(withChildren))
+            {
+                if (ps.paused) { ps.paused = false; ps.controlled = true; ps.playing = true; continue; }
+                if (ps.controlled && ps.Emitting) continue;
+                ps.controlled = true;
+                ps.playing = true;
+                ps.playedAt = ps.Now;
+                ps.EmitBursts();
+            }
+        }
+        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            foreach (var ps in Systems(withChildren))
+            {
+                ps.controlled = true;
+                ps.playing = false;
+                ps.paused = false;
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.particleDeaths.Clear();
+            }
+        }
+        public void Pause() => Pause(true);
+        public void Pause(bool withChildren) { foreach (var ps in Systems(withChildren)) if (ps.Emitting) ps.paused = true; }
+        public void Clear() => Clear(true);
+        public void Clear(bool withChildren) { foreach (var ps in Systems(withChildren)) ps.particleDeaths.Clear(); }
+
+        public void Emit(int count)
+        {
+            for (int i = 0; i < count; i++) AddParticle(s.startLifetime.Evaluate(0f, Random.value));
+        }
+        public void Emit(EmitParams emitParams, int count)
+        {
+            for (int i = 0; i < count; i++)
+                AddParticle(emitParams.startLifetimeSet ? emitParams.startLifetime : s.startLifetime.Evaluate(0f, Random.value));
+        }
+
+        void EmitBursts()
+        {
+            if (!s.emissionEnabled) return;
+            foreach (var b in s.bursts)
+            {
+                int n = (int)b.count.Evaluate(0f, Random.value);
+                for (int i = 0; i < n; i++) AddParticle(b.time + s.startLifetime.Evaluate(0f, Random.value));
+            }
+        }
+
+        void AddParticle(float life)
+        {
+            if (particleCount >= s.maxParticles) return;
+            particleDeaths.Add(Now + Math.Max(0f, life));
+        }
+
+        public struct MinMaxCurve
+        {
+            ParticleSystemCurveMode modeValue;
+            float min, max, multiplier;
+            AnimationCurve curveMinValue, curveMaxValue;
+
+            public MinMaxCurve(float constant) : this() { modeValue = ParticleSystemCurveMode.Constant; max = constant; multiplier = 1f; }
+            public MinMaxCurve(float min, float max) : this() { modeValue = ParticleSystemCurveMode.TwoConstants; this.min = min; this.max = max; multiplier = 1f; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { modeValue = ParticleSystemCurveMode.Curve; this.multiplier = multiplier; curveMaxValue = curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { modeValue = ParticleSystemCurveMode.TwoCurves; this.multiplier = multiplier; curveMinValue = min; curveMaxValue = max; }
+
+            public ParticleSystemCurveMode mode { get => modeValue; set => modeValue = value; }
+            public float constant { get => max; set => max = value; }
+            public float constantMin { get => min; set => min = value; }
+            public float constantMax { get => max; set => max = value; }
+            public float curveMultiplier { get => multiplier; set => multiplier = value; }
+            public AnimationCurve curve { get => curveMaxValue; set => curveMaxValue = value; }
+            public AnimationCurve curveMin { get => curveMinValue; set => curveMinValue = value; }
+            public AnimationCurve curveMax { get => curveMaxValue; set => curveMaxValue = value; }
+
+            public float Evaluate(float time) => Evaluate(time, 1f);
+            public float Evaluate(float time, float lerpFactor)
+            {
+                switch (modeValue)
+                {
+                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(min, max, lerpFactor);
+                    case ParticleSystemCurveMode.Curve: return (curveMaxValue?.Evaluate(time) ?? 0f) * multiplier;
+                    case ParticleSystemCurveMode.TwoCurves: return Mathf.Lerp(curveMinValue?.Evaluate(time) ?? 0f, curveMaxValue?.Evaluate(time) ?? 0f, lerpFactor) * multiplier;
+                    default: return max;
+                }
+            }
+
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        public struct MinMaxGradient
+        {
+            ParticleSystemGradientMode modeValue;
+            Color min, max;
+            Gradient gradientMinValue, gradientMaxValue;
+
+            public MinMaxGradient(Color color) : this() { modeValue = ParticleSystemGradientMode.Color; max = color; }
+            public MinMaxGradient(Color min, Color max) : this() { modeValue = ParticleSystemGradientMode.TwoColors; this.min = min; this.max = max; }
+            public MinMaxGradient(Gradient gradient) : this() { modeValue = ParticleSystemGradientMode.Gradient; gradientMaxValue = gradient; }
+            public MinMaxGradient(Gradient min, Gradient max) : this() { modeValue = ParticleSystemGradientMode.TwoGradients; gradientMinValue = min; gradientMaxValue = max; }
+
+            public ParticleSystemGradientMode mode { get => modeValue; set => modeValue = value; }
+            public Color color { get => max; set => max = value; }
+            public Color colorMin { get => min; set => min = value; }
+            public Color colorMax { get => max; set => max = value; }
+            public Gradient gradient { get => gradientMaxValue; set => gradientMaxValue = value; }
+            public Gradient gradientMin { get => gradientMinValue; set => gradientMinValue = value; }
+            public Gradient gradientMax { get => gradientMaxValue; set => gradientMaxValue = value; }
+
+            public Color Evaluate(float time) => Evaluate(time, 1f);
+            public Color Evaluate(float time, float lerpFactor)
+            {
+                switch (modeValue)
+                {
+                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(min, max, lerpFactor);
+                    case ParticleSystemGradientMode.Gradient:
+                    case ParticleSystemGradientMode.RandomColor: return gradientMaxValue?.Evaluate(time) ?? Color.white;
+                    case ParticleSystemGradientMode.TwoGradients: return Color.Lerp(gradientMinValue?.Evaluate(time) ?? Color.white, gradientMaxValue?.Evaluate(time) ?? Color.white, lerpFactor);
+                    default: return max;
+                }
+            }
+
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        public struct Burst
+        {
+            public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count)) { }
+            public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount)) { }
+            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval)
+                : this(_time, new MinMaxCurve(_minCount, _maxCount)) { cycleCount = _cycleCount; repeatInterval = _repeatInterval; }
+            public Burst(float _time, MinMaxCurve _count) : this() { time = _time; count = _count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
+
+            public float time { get; set; }
+            public MinMaxCurve count { get; set; }
+            public short minCount { get => (short)count.constantMin; set { var c = count; c.constantMin = value; count = c; } }
+            public short maxCount { get => (short)count.constantMax; set { var c = count; c.constantMax = value; count = c; } }
+            public int cycleCount { get; set; }
+            public float repeatInterval { get; set; }
+            public float probability { get; set; }
+        }
+
+        public struct EmitParams
+        {
+            Vector3 pos, vel, rot3, angVel3;
+            Color col;
+            float size, life, rot, angVel;
+            internal bool positionSet, velocitySet, startColorSet, startSizeSet, startLifetimeSet, rotationSet, angularVelocitySet;
+
+            public Vector3 position { get => pos; set { pos = value; positionSet = true; } }
+            public Vector3 velocity { get => vel; set { vel = value; velocitySet = true; } }
+            public Color startColor { get => col; set { col = value; startColorSet = true; } }
+            public float startSize { get => size; set { size = value; startSizeSet = true; } }
+            public float startLifetime { get => life; set { life = value; startLifetimeSet = true; } }
+            public float rotation { get => rot; set { rot = value; rotationSet = true; } }
+            public Vector3 rotation3D { get => rot3; set { rot3 = value; rotationSet = true; } }
+            public float angularVelocity { get => angVel; set { angVel = value; angularVelocitySet = true; } }
+            public Vector3 angularVelocity3D { get => angVel3; set { angVel3 = value; angularVelocitySet = true; } }
+            public bool applyShapeToPosition { get; set; }
+            public uint randomSeed { get; set; }
+
+            public void ResetPosition() => positionSet = false;
+            public void ResetVelocity() => velocitySet = false;
+            public void ResetStartColor() => startColorSet = false;
+            public void ResetStartSize() => startSizeSet = false;
+            public void ResetStartLifetime() => startLifetimeSet = false;
+        }
+
+        public struct MainModule
+        {
+            readonly ParticleSystem ps;
+            internal MainModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+
+            public float duration { get => S.duration; set => S.duration = value; }
+            public bool loop { get => S.loop; set => S.loop = value; }
+            public bool prewarm { get => S.prewarm; set => S.prewarm = value; }
+            public bool playOnAwake { get => S.playOnAwake; set => S.playOnAwake = value; }
+            public bool useUnscaledTime { get => S.useUnscaledTime; set => S.useUnscaledTime = value; }
+            public MinMaxCurve startDelay { get => S.startDelay; set => S.startDelay = value; }
+            public float startDelayMultiplier { get => S.startDelay.constantMax; set => S.startDelay.constantMax = value; }
+            public MinMaxCurve startLifetime { get => S.startLifetime; set => S.startLifetime = value; }
+            public float startLifetimeMultiplier { get => S.startLifetime.constantMax; set => S.startLifetime.constantMax = value; }
+            public MinMaxCurve startSpeed { get => S.startSpeed; set => S.startSpeed = value; }
+            public float startSpeedMultiplier { get => S.startSpeed.constantMax; set => S.startSpeed.constantMax = value; }
+            public bool startSize3D { get => S.startSize3D; set => S.startSize3D = value; }
+            public MinMaxCurve startSize { get => S.startSizeX; set => S.startSizeX = value; }
+            public MinMaxCurve startSizeX { get => S.startSizeX; set => S.startSizeX = value; }
+            public MinMaxCurve startSizeY { get => S.startSizeY; set => S.startSizeY = value; }
+            public MinMaxCurve startSizeZ { get => S.startSizeZ; set => S.startSizeZ = value; }
+            public float startSizeMultiplier { get => S.startSizeX.constantMax; set => S.startSizeX.constantMax = value; }
+            public bool startRotation3D { get => S.startRotation3D; set => S.startRotation3D = value; }
+            public MinMaxCurve startRotation { get => S.startRotationZ; set => S.startRotationZ = value; }
+            public MinMaxCurve startRotationX { get => S.startRotationX; set => S.startRotationX = value; }
+            public MinMaxCurve startRotationY { get => S.startRotationY; set => S.startRotationY = value; }
+            public MinMaxCurve startRotationZ { get => S.startRotationZ; set => S.startRotationZ = value; }
+            public float flipRotation { get => S.flipRotation; set => S.flipRotation = value; }
+            public MinMaxGradient startColor { get => S.startColor; set => S.startColor = value; }
+            public MinMaxCurve gravityModifier { get => S.gravityModifier; set => S.gravityModifier = value; }
+            public float gravityModifierMultiplier { get => S.gravityModifier.constantMax; set => S.gravityModifier.constantMax = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => S.simulationSpace; set => S.simulationSpace = value; }
+            public float simulationSpeed { get => S.simulationSpeed; set => S.simulationSpeed = value; }
+            public ParticleSystemScalingMode scalingMode { get => S.scalingMode; set => S.scalingMode = value; }
+            public int maxParticles { get => S.maxParticles; set => S.maxParticles = value; }
+            public ParticleSystemStopAction stopAction { get => S.stopAction; set => S.stopAction = value; }
+        }
+
+        public struct EmissionModule
+        {
+            readonly ParticleSystem ps;
+            internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+
+            public bool enabled { get => S.emissionEnabled; set => S.emissionEnabled = value; }
+            public MinMaxCurve rateOverTime { get => S.rateOverTime; set => S.rateOverTime = value; }
+            public float rateOverTimeMultiplier { get => S.rateOverTime.constantMax; set => S.rateOverTime.constantMax = value; }
+            public MinMaxCurve rateOverDistance { get => S.rateOverDistance; set => S.rateOverDistance = value; }
+            public float rateOverDistanceMultiplier { get => S.rateOverDistance.constantMax; set => S.rateOverDistance.constantMax = value; }
+            public int burstCount { get => S.bursts.Length; set => Array.Resize(ref S.bursts, Math.Max(0, value)); }
+            public void SetBursts(Burst[] bursts) => S.bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
+            public void SetBursts(Burst[] bursts, int size)
+            {
+                S.bursts = new Burst[Math.Min(size, bursts.Length)];
+                Array.Copy(bursts, S.bursts, S.bursts.Length);
+            }
+            public int GetBursts(Burst[] bursts)
+            {
+                int n = Math.Min(bursts.Length, S.bursts.Length);
+                Array.Copy(S.bursts, bursts, n);
+                return n;
+            }
+            public void SetBurst(int index, Burst burst) => S.bursts[index] = burst;
+            public Burst GetBurst(int index) => S.bursts[index];
+        }
+
+        public struct ShapeModule
+        {
+            readonly ParticleSystem ps;
+            internal ShapeModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+
+            public bool enabled { get => S.shapeEnabled; set => S.shapeEnabled = value; }
+            public ParticleSystemShapeType shapeType { get => S.shapeType; set => S.shapeType = value; }
+            public float angle { get => S.angle; set => S.angle = value; }
+            public float radius { get => S.radius; set => S.radius = value; }
+            public float radiusThickness { get => S.radiusThickness; set => S.radiusThickness = value; }
+            public float arc { get => S.arc; set => S.arc = value; }
+            public float length { get => S.length; set => S.length = value; }
+            public float donutRadius { get => S.donutRadius; set => S.donutRadius = value; }
+            public Vector3 position { get => S.shapePosition; set => S.shapePosition = value; }
+            public Vector3 rotation { get => S.shapeRotation; set => S.shapeRotation = value; }
+            public Vector3 scale { get => S.shapeScale; set => S.shapeScale = value; }
+            public Vector3 boxThickness { get => S.boxThickness; set => S.boxThickness = value; }
+            public bool alignToDirection { get => S.alignToDirection; set => S.alignToDirection = value; }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal ColorOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.s.colorEnabled; set => ps.s.colorEnabled = value; }
+            public MinMaxGradient color { get => ps.s.colorOverLifetime; set => ps.s.colorOverLifetime = value; }
+        }
+
+        public struct SizeOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal SizeOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+            public bool enabled { get => S.sizeEnabled; set => S.sizeEnabled = value; }
+            public bool separateAxes { get => S.sizeSeparate; set => S.sizeSeparate = value; }
+            public MinMaxCurve size { get => S.sizeX; set => S.sizeX = value; }
+            public float sizeMultiplier { get => S.sizeX.curveMultiplier; set => S.sizeX.curveMultiplier = value; }
+            public MinMaxCurve x { get => S.sizeX; set => S.sizeX = value; }
+            public MinMaxCurve y { get => S.sizeY; set => S.sizeY = value; }
+            public MinMaxCurve z { get => S.sizeZ; set => S.sizeZ = value; }
+        }
+
+        public struct VelocityOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal VelocityOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+            public bool enabled { get => S.velocityEnabled; set => S.velocityEnabled = value; }
+            public ParticleSystemSimulationSpace space { get => S.velocitySpace; set => S.velocitySpace = value; }
+            public MinMaxCurve x { get => S.velX; set => S.velX = value; }
+            public MinMaxCurve y { get => S.velY; set => S.velY = value; }
+            public MinMaxCurve z { get => S.velZ; set => S.velZ = value; }
+            public MinMaxCurve orbitalX { get => S.orbitalX; set => S.orbitalX = value; }
+            public MinMaxCurve orbitalY { get => S.orbitalY; set => S.orbitalY = value; }
+            public MinMaxCurve orbitalZ { get => S.orbitalZ; set => S.orbitalZ = value; }
+            public MinMaxCurve radial { get => S.radial; set => S.radial = value; }
+            public MinMaxCurve speedModifier { get => S.speedModifier; set => S.speedModifier = value; }
+        }
+
+        public struct ForceOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal ForceOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+            public bool enabled { get => S.forceEnabled; set => S.forceEnabled = value; }
+            public bool randomized { get => S.forceRandomized; set => S.forceRandomized = value; }
+            public ParticleSystemSimulationSpace space { get => S.forceSpace; set => S.forceSpace = value; }
+            public MinMaxCurve x { get => S.forceX; set => S.forceX = value; }
+            public MinMaxCurve y { get => S.forceY; set => S.forceY = value; }
+            public MinMaxCurve z { get => S.forceZ; set => S.forceZ = value; }
+        }
+
+        public struct LimitVelocityOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal LimitVelocityOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+            public bool enabled { get => S.limitEnabled; set => S.limitEnabled = value; }
+            public bool separateAxes { get => S.limitSeparate; set => S.limitSeparate = value; }
+            public MinMaxCurve limit { get => S.limit; set => S.limit = value; }
+            public float limitMultiplier { get => S.limit.constantMax; set => S.limit.constantMax = value; }
+            public float dampen { get => S.dampen; set => S.dampen = value; }
+            public MinMaxCurve drag { get => S.drag; set => S.drag = value; }
+            public float dragMultiplier { get => S.drag.constantMax; set => S.drag.constantMax = value; }
+            public bool multiplyDragByParticleSize { get => S.dragBySize; set => S.dragBySize = value; }
+            public bool multiplyDragByParticleVelocity { get => S.dragByVelocity; set => S.dragByVelocity = value; }
+        }
+
+        public struct RotationOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal RotationOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+            public bool enabled { get => S.rotationEnabled; set => S.rotationEnabled = value; }
+            public bool separateAxes { get => S.rotationSeparate; set => S.rotationSeparate = value; }
+            public MinMaxCurve x { get => S.rotX; set => S.rotX = value; }
+            public MinMaxCurve y { get => S.rotY; set => S.rotY = value; }
+            public MinMaxCurve z { get => S.rotZ; set => S.rotZ = value; }
+        }
+
+        public struct NoiseModule
+        {
+            readonly ParticleSystem ps;
+            internal NoiseModule(ParticleSystem ps) { this.ps = ps; }
+            Settings S => ps.s;
+            public bool enabled { get => S.noiseEnabled; set => S.noiseEnabled = value; }
+            public bool separateAxes { get => S.noiseSeparate; set => S.noiseSeparate = value; }
+            public MinMaxCurve strength { get => S.noiseStrength; set => S.noiseStrength = value; }
+            public float strengthMultiplier { get => S.noiseStrength.constantMax; set => S.noiseStrength.constantMax = value; }
+            public float frequency { get => S.noiseFrequency; set => S.noiseFrequency = value; }
+            public MinMaxCurve scrollSpeed { get => S.noiseScroll; set => S.noiseScroll = value; }
+            public float scrollSpeedMultiplier { get => S.noiseScroll.constantMax; set => S.noiseScroll.constantMax = value; }
+            public float damping { get => S.noiseDamping; set => S.noiseDamping = value; }
+            public int octaveCount { get => S.noiseOctaves; set => S.noiseOctaves = value; }
+        }
+    }
+}
