@@ -21,7 +21,7 @@ namespace Belvavio.Core.Combat
 
         public static StatusPreset For(StatusKind kind) { return kind==StatusKind.Guard?Guard:(kind==StatusKind.Hex?Hex:Cheer); }
         /// <summary>ป้าย UI ของสถานะ (แปลผ่าน Loc.T)</summary>
-        public static string Label(StatusKind kind) { return kind==StatusKind.Guard?Loc.T("ปราการ!","Guard!"):(kind==StatusKind.Hex?Loc.T("อ่อนแรง!","Weakened!"):Loc.T("ฮึกเหิม!","Fired up!")); }
+        public static string Label(StatusKind kind) { return kind==StatusKind.Guard?Loc.T("ปราการ!","Guard!"):(kind==StatusKind.Hex?Loc.T("อ่อนแรง!","Weakened!"):kind==StatusKind.Daze?Loc.T("มึนงง!","Dazed!"):Loc.T("ฮึกเหิม!","Fired up!")); }
         /// <summary>สัดส่วน HP ที่เชียร์ฮีล</summary>
         public const double CheerHealFraction=0.12;
         public static bool IsDebuff(StatusKind kind) { return kind==StatusKind.Hex; }
