@@ -14,11 +14,11 @@ namespace Belvavio.Tests.World
     {
         static string Scene => SceneManager.GetActiveScene().name;
 
-        static void Gate(string target, string arrival, Vector3 at)
+        static void Gate(string target, string arrival, Vector3 at, string title = null)
         {
             var gate = new GameObject("Gate").AddComponent<WarpGate>();
             gate.transform.position = at + Vector3.right;
-            gate.Set("warpEnabled", true).Set("targetScene", target).Set("arrivalId", arrival).Set("destinationTitle", "ป่าแห่งความลับ");
+            gate.Set("warpEnabled", true).Set("targetScene", target).Set("arrivalId", arrival).Set("destinationTitle", title);
         }
 
         // What a map scene holds for an arrival: its Tamer and the named point.
@@ -48,7 +48,7 @@ namespace Belvavio.Tests.World
             {
                 new GameObject("Save").AddComponent<SaveSession>();
                 new GameObject("Tamer", typeof(NavMeshAgent)).AddComponent<TamerMotor>();
-                Gate("Belvavio_SecretForest", "fromCity", Vector3.zero);
+                Gate("Belvavio_SecretForest", "fromCity", Vector3.zero, "ป่าแห่งความลับ");
                 LoadingPrefab();
             });
             Assert.True(Play.Until(() => SceneTravel.Busy, 1f));
