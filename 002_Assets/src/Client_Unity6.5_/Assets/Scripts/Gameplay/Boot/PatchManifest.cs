@@ -32,7 +32,7 @@ namespace Belvavio.Gameplay.Boot
         public string privacyUrl = "";
 
         /// The store URL the app-update button points to.
-        public string StoreUrl => androidStoreUrl;
+        public string StoreUrl => Application.platform == RuntimePlatform.IPhonePlayer ? iosStoreUrl : androidStoreUrl;
     }
 
     public class PatchService
