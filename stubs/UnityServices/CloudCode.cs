@@ -1,4 +1,4 @@
-// Stand-in for Unity.Services.CloudCode (Unity Services are not available here): calls go to local stand-ins of the game's scripts, never to a server.
+// Stand-in for Unity.Services.CloudCode (Unity Services are not available here): calls go to local stand-ins of the game's scripts, never to a server; they fail while the device has no network.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -23,6 +23,8 @@ namespace Unity.Services.CloudCode
             {
                 try
                 {
+                    if (UnityEngine.Application.internetReachability == UnityEngine.NetworkReachability.NotReachable)
+                        throw new RequestFailedException(0, "Cloud Code: no internet connection");
                     if (!AuthenticationService.Instance.IsSignedIn)
                         throw new RequestFailedException(401, "Cloud Code: the player is not signed in");
                     if (function != BelvavioScript.Name)

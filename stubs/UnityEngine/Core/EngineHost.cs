@@ -19,6 +19,8 @@ namespace UnityEngine
         public static string Version = "1.0.0";
         public static RuntimePlatform Platform = RuntimePlatform.LinuxPlayer;
         public static bool IsDebugBuild;
+        /// The device's network (Application.internetReachability): Cloud Code calls fail without one.
+        public static NetworkReachability Reachability = NetworkReachability.ReachableViaLocalAreaNetwork;
         public static bool QuitRequested { get; internal set; }
 
         static List<MethodInfo> hooks;

@@ -28,7 +28,7 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool isFocused => true;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
+        public static NetworkReachability internetReachability => EngineHost.Reachability;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
         public static string productName => "Belvavio";
