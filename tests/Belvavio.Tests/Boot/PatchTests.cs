@@ -51,13 +51,16 @@ namespace Belvavio.Tests.Boot
         bool Shows(string title) => Play.Until(() => patch.Text("title") == title, 10f);
 
         [Fact]
-        public void NewContentIsRecordedAndTheGameGoesOnUpToDate()
+        public void NewContentIsRecordedANewerAppSuggestedAndTheGameGoesOnUpToDate()
         {
-            manifest = "{\"latestVersion\":\"1.0.0\",\"minVersion\":\"1.0.0\",\"contentVersion\":3}";
+            manifest = "{\"latestVersion\":\"1.1.0\",\"minVersion\":\"1.0.0\",\"contentVersion\":3}";
             Boot(url);
             EngineHost.Step(1);
             Assert.Equal("v1.0.0  ·  Game data #0", patch.Text("versionText"));
-            Assert.True(Play.Until(() => patch.Text("status") == "The game is up to date"));
+            Assert.True(Shows("New version")); // a newer app is only suggested
+            Assert.Equal(("Update", "Later"), (patch.Text("primaryLabel"), patch.Text("secondaryLabel")));
+            patch.Click("secondary");
+            Assert.Equal("The game is up to date", patch.Text("status"));
             Assert.Equal(3, PlayerPrefs.GetInt("belvavio.patch.content"));
             Assert.True(BootScene.Entered());
             Assert.Empty(Play.Errors);
