@@ -161,7 +161,7 @@ namespace UnityEngine
                 if (t.IsArray) return Serializable(t.GetElementType());
                 if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
                 if (t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal)) return true;
-                if (typeof(Object).IsAssignableFrom(t)) return assets && typeof(ScriptableObject).IsAssignableFrom(t);
+                if (typeof(Object).IsAssignableFrom(t)) return assets;
                 return t.IsSerializable || t.Namespace == "UnityEngine";
             }
 
@@ -180,15 +180,17 @@ namespace UnityEngine
             NullValueHandling = NullValueHandling.Include,
         };
 
-        // A data asset's file holds the ScriptableObjects it references inline, as nested objects.
+        // A data asset's file holds the ScriptableObjects it references inline, as nested objects, and names the
+        // art it references by its Resources path (art that does not ship loads as a blank placeholder).
         sealed class NestedAsset : JsonConverter
         {
-            public override bool CanConvert(Type t) => typeof(ScriptableObject).IsAssignableFrom(t);
+            public override bool CanConvert(Type t) => typeof(Object).IsAssignableFrom(t);
             public override bool CanWrite => false;
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();
             public override object ReadJson(JsonReader reader, Type t, object existing, JsonSerializer serializer)
             {
                 if (reader.TokenType == JsonToken.Null) return null;
+                if (reader.TokenType == JsonToken.String) return Resources.Load((string)reader.Value, t);
                 var so = ScriptableObject.CreateInstance(t);
                 serializer.Populate(reader, so);
                 return so;

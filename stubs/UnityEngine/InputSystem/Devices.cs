@@ -1,4 +1,4 @@
-// Stand-in for the Input System's devices and controls (Unity is not available here): the keyboard, mouse and touchscreen exist, nothing is ever pressed and every control reads its resting value.
+// Stand-in for the Input System's devices and controls (Unity is not available here): the keyboard, mouse and touchscreen exist; nothing is pressed unless a test presses it through InputTestFixture, and every other control reads its resting value.
 namespace UnityEngine.InputSystem
 {
     public enum TouchPhase { None = 0, Began = 1, Moved = 2, Ended = 3, Canceled = 4, Stationary = 5 }
@@ -17,10 +17,26 @@ namespace UnityEngine.InputSystem
 
     public class ButtonControl : InputControl<float>
     {
-        public ButtonControl(string name) : base(name) { }
-        public bool isPressed => false;
-        public bool wasPressedThisFrame => false;
-        public bool wasReleasedThisFrame => false;
+        internal bool pressed;
+        internal int pressedFrame = -1, releasedFrame = -1;
+        static readonly System.Collections.Generic.List<ButtonControl> all = new System.Collections.Generic.List<ButtonControl>();
+        public ButtonControl(string name) : base(name) { all.Add(this); }
+
+        // A new play session starts with nothing pressed.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void NewSession() { foreach (var b in all) { b.pressed = false; b.pressedFrame = b.releasedFrame = -1; } }
+
+        public bool isPressed => pressed;
+        public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
+        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
+        public override float ReadValue() => pressed ? 1f : 0f;
+    }
+
+    // The Input System's test fixture: a test presses and releases a control; the press shows from the next frame.
+    public class InputTestFixture
+    {
+        public void Press(ButtonControl button) { button.pressed = true; button.pressedFrame = Time.frameCount + 1; }
+        public void Release(ButtonControl button) { button.pressed = false; button.releasedFrame = Time.frameCount + 1; }
     }
 
     public class KeyControl : ButtonControl
