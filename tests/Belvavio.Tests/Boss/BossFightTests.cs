@@ -60,7 +60,7 @@ namespace Belvavio.Tests.Boss
                 numbers.AddComponent<DamageNumbers>();
                 popups = numbers.transform;
                 foreach (var go in new[] { tamer, partner, partyGo, hud, numbers }) go.SetActive(true);
-            }, dir => SaveStore.Save(data));
+            }, dir => { Loc.Set(Language.English); SaveStore.Save(data); });
             SaveSession.Instance.StartCoroutine(ServerSync.Login(null));
             Assert.True(Play.Until(() => ServerSync.Active, 10f));
             Assert.NotNull(GameObject.Find("~BossArena"));
@@ -94,7 +94,6 @@ namespace Belvavio.Tests.Boss
             var toasts = new List<string>();
             System.Action<string> toast = toasts.Add;
             GameMessages.Posted += toast;
-            Loc.Set(Language.English);
             try
             {
                 var seen = new List<string>();
