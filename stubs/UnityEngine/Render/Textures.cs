@@ -145,6 +145,7 @@ namespace UnityEngine
         public string[] fontNames { get; set; } = new string[0];
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";

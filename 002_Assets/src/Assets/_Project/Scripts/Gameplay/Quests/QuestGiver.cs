@@ -47,6 +47,8 @@ namespace Belvavio.Gameplay.Quests
             marker.fontSize = 120;
             marker.characterSize = 0.06f;
             marker.fontStyle = FontStyle.Bold;
+            marker.font = QuestFont.Get();
+            m.GetComponent<MeshRenderer>().sharedMaterial = marker.font.material;
             m.GetComponent<MeshRenderer>().sharedMaterial.color = Color.white;
             m.SetActive(false);
         }
