@@ -32,7 +32,7 @@ namespace Belvavio.Tests.Story
             Transform marker = null;
             Assert.True(Play.Until(() => (marker = ren.transform.Find("QuestMarker")) != null && marker.gameObject.activeSelf, 2f));
             Assert.Equal("!", marker.GetComponent<TextMesh>().text);
-            Assert.Contains("อาจารย์เรน  (มีภารกิจ)", Play.Screen("~QuestPrompt"));
+            Assert.True(Play.Until(() => Play.Screen("~QuestPrompt").Contains("อาจารย์เรน  (มีภารกิจ)"), 2f));
 
             GameObject.Find("~QuestPrompt").GetComponentInChildren<Button>().onClick.Invoke();
             Assert.True(QuestPanel.IsOpen && QuestGiver.PanelOpen);

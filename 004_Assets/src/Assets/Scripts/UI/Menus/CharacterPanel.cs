@@ -38,7 +38,8 @@ namespace Belvavio.UI.Menus
             var session = SaveSession.Instance;
             if (session == null) return;
             TamerProgress tamer = session.Data.tamer;
-            Line(1, AccountService.PlayerName, true);
+            string name = AccountService.PlayerName;
+            Line(1, string.IsNullOrEmpty(name) ? Loc.T("เทมเมอร์", "Tamer") : name, true);
             Line(1, Loc.T("เลเวล ", "Level ") + tamer.level + "   EXP " + tamer.exp + " / " + LevelRules.TamerExpToNext(tamer.level));
             Line(1, session.Data.purse.gold.ToString("N0") + " " + Purse.CurrencyName);
             Line(1, Loc.T("อาชีพ", "Careers"), true);
