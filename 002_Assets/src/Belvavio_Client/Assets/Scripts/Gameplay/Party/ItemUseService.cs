@@ -35,7 +35,7 @@ namespace Belvavio.Gameplay.Party
                 : null;
 
         /// <summary>Whether a use is currently possible — for enabling buttons.</summary>
-        public bool CanUse(string itemId)
+        public bool CanUse(string itemId, bool say = false)
         {
             if (Count(itemId) <= 0) return false;
             switch (itemId)
@@ -53,7 +53,7 @@ namespace Belvavio.Gameplay.Party
                     if (hatchery != null && hatchery.BestEggForItems() != null &&
                         !hatchery.CanUseCatalyst())
                     {
-                        GameMessages.Post(Loc.T("เหรียญไม่พอสำหรับค่าฟักไข่", "Not enough coins for the hatching fee"));
+                        if (say) GameMessages.Post(Loc.T("เหรียญไม่พอสำหรับค่าฟักไข่", "Not enough coins for the hatching fee"));
                         return false;
                     }
                     return hatchery != null && hatchery.BestEggForItems() != null;
@@ -67,7 +67,7 @@ namespace Belvavio.Gameplay.Party
         /// <summary>Uses one item, applying its effect. False if it can't be used.</summary>
         public bool Use(string itemId)
         {
-            if (!CanUse(itemId)) return false;
+            if (!CanUse(itemId, true)) return false;
             switch (itemId)
             {
                 case "bond_tonic":
