@@ -300,7 +300,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         bool enabledValue = true;
-        internal bool awoken, enabledCalled, started;
+        [NonSerialized] internal bool awoken, enabledCalled, started;   // a clone wakes on its own
 
         public bool enabled
         {

@@ -50,6 +50,7 @@ namespace Belvavio.Tests.Items
                 Session = Make<SaveSession>("Save");
                 var tamer = Make<Combatant>("Tamer", "faction", Faction.Player);
                 tamer.gameObject.AddComponent<TamerMotor>();
+                tamer.gameObject.AddComponent<TamerCombat>();
                 Tamer = tamer.transform;
                 Center = new GameObject("HatcheryCenter").transform;
                 Center.position = new Vector3(40f, 0f, 0f);
