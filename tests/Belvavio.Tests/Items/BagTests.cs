@@ -12,7 +12,7 @@ using static Belvavio.Tests.Items.ItemScene;
 
 namespace Belvavio.Tests.Items
 {
-    public class BagTests
+    public class BagTests : InEnglish
     {
         static InventoryPanel bag;
         static GridLayoutGroup grid;

@@ -13,7 +13,7 @@ using static Belvavio.Tests.Items.ItemScene;
 
 namespace Belvavio.Tests.Items
 {
-    public class EggTests
+    public class EggTests : InEnglish
     {
         static GameObject Nest(int index)
         {
@@ -56,7 +56,7 @@ namespace Belvavio.Tests.Items
             Assert.Empty(Session.Data.items);
             Assert.Empty(Play.Errors);
         }
-    
+
         [Fact]
         public void TheIncubatorNearTheHatcheryHatchesAReadyCapturedEggForItsFeeOnce()
         {

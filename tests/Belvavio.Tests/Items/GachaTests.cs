@@ -12,7 +12,7 @@ using static Belvavio.Tests.Items.ItemScene;
 
 namespace Belvavio.Tests.Items
 {
-    public class GachaTests
+    public class GachaTests : InEnglish
     {
         static CostumeDef Costume(string id, bool owned = false)
         {

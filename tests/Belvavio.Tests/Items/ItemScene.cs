@@ -70,4 +70,10 @@ namespace Belvavio.Tests.Items
             Said.Clear();
         }
     }
+
+    /// The item tests read the game in English (ItemScene.Open) and put its Thai back when they end.
+    public abstract class InEnglish : IDisposable
+    {
+        public void Dispose() => Loc.Set(Language.Thai);
+    }
 }

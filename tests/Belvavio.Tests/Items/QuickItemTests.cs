@@ -11,7 +11,7 @@ using static Belvavio.Tests.Items.ItemScene;
 
 namespace Belvavio.Tests.Items
 {
-    public class QuickItemTests
+    public class QuickItemTests : InEnglish
     {
         static QuickItemBar.Slot[] slots;
         static Transform canvas;

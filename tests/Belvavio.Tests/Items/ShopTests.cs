@@ -8,7 +8,7 @@ using static Belvavio.Tests.Items.ItemScene;
 
 namespace Belvavio.Tests.Items
 {
-    public class ShopTests
+    public class ShopTests : InEnglish
     {
         static ShopPanel.Row Row(int i) => new ShopPanel.Row
         {
