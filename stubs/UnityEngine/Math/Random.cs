@@ -1,11 +1,13 @@
-// Stand-in for UnityEngine's Random (Unity is not available here): a real pseudo-random source, only the members the project calls.
+// Stand-in for UnityEngine's Random (Unity is not available here): a real pseudo-random source, only the members the project calls, and InitState for a repeatable run.
 using System;
 
 namespace UnityEngine
 {
     public static class Random
     {
-        static readonly System.Random rng = new System.Random();
+        static System.Random rng = new System.Random();
+
+        public static void InitState(int seed) => rng = new System.Random(seed);
 
         /// 0..1, both ends included.
         public static float value => rng.Next(0, 0x1000001) / (float)0x1000000;

@@ -63,8 +63,10 @@ namespace Belvavio.Tests.Combat
             Assert.True(Play.Until(() => Party.ActiveBody != null && !Party.IsSwapping && Wild != null, 5f));
         }
 
+        // The session quits into its own data folder, before the next test's boot points the player at another.
         public void Dispose()
         {
+            EngineHost.Shutdown();
             GameMessages.Posted -= Messages.Add;
             Loc.Set(Language.Thai);
             BattleSettings.Mode = AutoMode.SemiAuto;
@@ -102,11 +104,6 @@ namespace Belvavio.Tests.Combat
             tamer.GetComponent<TamerAnimator>().Set("appearance", tamer.GetComponent<TamerAppearance>());
             Tamer = tamer.GetComponent<TamerCombat>();
 
-            var partyGo = Root("Party", typeof(PartyFieldController));
-            Party = partyGo.GetComponent<PartyFieldController>();
-            Tamer.Set("motor", tamer.GetComponent<TamerMotor>()).Set("party", Party);
-            tamer.GetComponent<TamerFace>().Set("party", Party);
-
             string[] names = { "Embit", "Aquapup", "Mossling" };
             Element[] elements = { Element.Fire, Element.Water, Element.Flora };
             var members = new PartyFieldController.FieldMember[12];
@@ -123,7 +120,10 @@ namespace Belvavio.Tests.Combat
                 body.GetComponent<CompanionCombatAI>().Tamer = Tamer;
                 members[i] = new PartyFieldController.FieldMember { id = Species[i], displayName = names[i], body = body };
             }
-            Party.Set("tamer", tamer.transform).Set("members", members);
+            Party = Root("Party", typeof(PartyFieldController)).GetComponent<PartyFieldController>()
+                .Set("tamer", tamer.transform).Set("members", members);
+            Tamer.Set("motor", tamer.GetComponent<TamerMotor>()).Set("party", Party);
+            tamer.GetComponent<TamerFace>().Set("party", Party);
 
             var template = Root("Mossling", typeof(WildMonsterAI), typeof(WildReward), typeof(Capturable));
             template.transform.position = new Vector3(0f, 0f, wildAt);
