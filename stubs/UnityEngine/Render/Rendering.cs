@@ -375,6 +375,10 @@ namespace UnityEngine
         public void GetTriangles(List<int> output, int submesh) { output.Clear(); output.AddRange(tris); }
 
         public int GetBlendShapeIndex(string blendShapeName) => blendShapes.IndexOf(blendShapeName);
+        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
+        {
+            if (!blendShapes.Contains(shapeName)) blendShapes.Add(shapeName);
+        }
 
         public void RecalculateBounds()
         {

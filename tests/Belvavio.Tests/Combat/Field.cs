@@ -43,10 +43,10 @@ namespace Belvavio.Tests.Combat
         /// Boots the field with the save given (embit owned, as a new save), the wild Mosslings <paramref name="wildAt"/>
         /// metres ahead of the Tamer, and plays until the first partner has come out.
         public Field(Action<SaveData> save = null, float wildAt = 6f, int wildHp = 100, int wilds = 1, int wildExp = 20,
-                     Action<Field> dress = null)
+                     Action<Field> dress = null, AutoMode mode = AutoMode.SemiAuto)
         {
             Loc.Set(Language.English);
-            BattleSettings.Mode = AutoMode.SemiAuto;
+            BattleSettings.Mode = mode;
             Play.Boot("Belvavio_SecretForest", () =>
             {
                 GameMessages.Posted += Messages.Add;

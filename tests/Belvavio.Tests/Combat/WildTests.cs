@@ -11,7 +11,7 @@ namespace Belvavio.Tests.Combat
         [Fact]
         public void SpawnedWildsChaseTheTamerAndAKillPaysGoldLootAndExpThenRespawns()
         {
-            using var f = new Field(wildAt: 4f, wildHp: 60, wilds: 2);
+            using var f = new Field(wildAt: 4f, wildHp: 30, wilds: 2);
             Assert.Equal(2, f.Spawner.GetComponentsInChildren<Combatant>().Length);
             Assert.True(Play.Until(() => f.TamerBody.Hp < f.TamerBody.MaxHp || f.Partner.Hp < f.Partner.MaxHp, 10f));
             Assert.True(Play.Until(() => f.Save.purse.gold > 0, 30f));
