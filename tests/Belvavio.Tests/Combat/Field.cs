@@ -72,7 +72,7 @@ namespace Belvavio.Tests.Combat
             BattleSettings.Mode = AutoMode.SemiAuto;
         }
 
-        public GameObject Root(string name, params Type[] components)
+        GameObject Root(string name, params Type[] components)
         {
             var go = new GameObject(name);
             go.SetActive(false);
@@ -92,6 +92,8 @@ namespace Belvavio.Tests.Combat
         void Build(float wildAt, int wildHp, int wilds, int wildExp)
         {
             Root("Save", typeof(SaveSession));
+            var services = Root("Services", typeof(HatcheryController), typeof(ProgressionService), typeof(ItemUseService),
+                                typeof(BondGrief), typeof(ControlSwitcher), typeof(StatusFx));
             var cam = Root("Main Camera", typeof(Camera));
             cam.tag = "MainCamera";
             cam.transform.position = new Vector3(0f, 12f, -12f);
@@ -139,15 +141,11 @@ namespace Belvavio.Tests.Combat
             Spawner.transform.position = template.transform.position;
             scene.Remove(template);
 
-            var services = Root("Services", typeof(HatcheryController), typeof(ProgressionService), typeof(ItemUseService),
-                                typeof(BondGrief), typeof(ControlSwitcher), typeof(StatusFx));
             services.GetComponent<HatcheryController>().Set("party", Party).Set("tamer", TamerBody);
             services.GetComponent<ProgressionService>().Set("party", Party).Set("tamer", TamerBody);
             services.GetComponent<ItemUseService>().Set("party", Party).Set("hatchery", services.GetComponent<HatcheryController>());
             services.GetComponent<BondGrief>().Set("party", Party).Set("tamer", TamerBody);
             Switcher = services.GetComponent<ControlSwitcher>().Set("tamerMotor", tamer.GetComponent<TamerMotor>()).Set("party", Party);
-            scene.Remove(services);
-            scene.Insert(1, services);
 
             var canvas = Root("HUD", typeof(Canvas)).transform;
             Child("Damage", canvas, typeof(RectTransform), typeof(DamageNumbers));
