@@ -45,7 +45,6 @@ namespace Belvavio.Tests.Combat
         public Field(Action<SaveData> save = null, float wildAt = 6f, int wildHp = 100, int wilds = 1, int wildExp = 20,
                      Action<Field> dress = null, AutoMode mode = AutoMode.SemiAuto)
         {
-            Loc.Set(Language.English);
             BattleSettings.Mode = mode;
             Play.Boot("Belvavio_SecretForest", () =>
             {
@@ -55,6 +54,7 @@ namespace Belvavio.Tests.Combat
                 foreach (var go in scene) go.SetActive(true);
             }, dir =>
             {
+                Loc.Set(Language.English);
                 var data = new SaveData();
                 data.items.Add(new ItemStack { id = "bond_tonic", count = 1 });
                 save?.Invoke(data);
