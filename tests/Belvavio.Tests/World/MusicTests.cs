@@ -1,35 +1,45 @@
 using Belvavio.Gameplay.Audio;
+using Belvavio.Gameplay.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Belvavio.Tests.World.Build;
 
 namespace Belvavio.Tests.World
 {
     public class MusicTests
     {
-        static bool Has(string name) => GameObject.Find(name) != null;
+        static string Theme => GameAudio.CurrentMusic?.name;
 
-        // No MusicLibrary asset ships (Resources holds no data file for it), so the map scores stay silent.
         [Fact]
-        public void EachMapGetsItsOwnScoreAndStaysSilentWithoutTheMusicLibrary()
+        public void EachMapPicksItsThemeByNightAndByTheTamersPlace()
         {
-            Play.Boot("Belvavio_Capital");
-            EngineHost.Step(40);
-            Assert.True(Has("~CityMusic") && !Has("~ForestMusic"));
-            foreach (var map in new[] { "Belvavio_SecretForest", "Belvavio_Volcano" })
+            WorldClock clock = null;
+            GameObject tamer = null;
+            Play.Boot("Belvavio_Capital", () =>
             {
-                SceneManager.LoadScene(map);
-                EngineHost.Step(40);
-                Assert.True(Has("~ForestMusic") && !Has("~CityMusic"));
-            }
-            Assert.Null(GameAudio.CurrentMusic);
+                clock = Add<WorldClock>("Clock", "startHour", 12f);
+                Add<SkyController>("Sky");
+                tamer = new GameObject("Tamer");
+            });
+            Assert.True(Play.Until(() => Theme == "capital_day", 2f));
+            clock.SetHour(0f);
+            Assert.True(Play.Until(() => Theme == "capital_night", 2f));
+            tamer.transform.position = new Vector3(130f, 0f, 0f);
+            Assert.True(Play.Until(() => Theme == "wild_fields", 2f));
+            SceneManager.LoadScene("Belvavio_SecretForest");
+            Assert.True(Play.Until(() => Theme == "secret_forest", 2f));
+            Add<WorldClock>("Clock", "startHour", 0f);
+            Add<SkyController>("Sky");
+            Assert.True(Play.Until(() => Theme == "secret_forest_night", 2f));
+            Assert.True(GameObject.Find("~ForestMusic") && !GameObject.Find("~CityMusic"));
             Assert.Empty(Play.Errors);
         }
 
         [Fact]
         public void GameAudioCrossfadesAndKeepsTheVolumesAcrossARestart()
         {
-            string dir = Play.Boot("Belvavio_Capital");
+            string dir = Play.Boot("Belvavio_Boot");
             AudioClip day = AudioClip.Create("day", 44100, 1, 44100, false), night = AudioClip.Create("night", 44100, 1, 44100, false);
             GameAudio.PlayMusic(day, 1f);
             EngineHost.Run(1.1f);
@@ -46,7 +56,7 @@ namespace Belvavio.Tests.World
             GameAudio.SfxVolume = 0.3f;
             Assert.Equal(0.5f, music[0].volume);
             Application.Quit();
-            Play.Boot("Belvavio_Capital", null, _ => EngineHost.PersistentDataPath = dir);
+            Play.Boot("Belvavio_Boot", null, _ => EngineHost.PersistentDataPath = dir);
             Assert.Equal((0.5f, 0.3f), (GameAudio.MusicVolume, GameAudio.SfxVolume));
             Assert.Empty(Play.Errors);
         }
