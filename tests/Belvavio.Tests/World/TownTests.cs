@@ -50,19 +50,30 @@ namespace Belvavio.Tests.World
             Assert.Empty(Play.Errors);
         }
 
-        // No VfxLibrary data file ships and the library is only ever loaded through Resources.Load, so no test can
-        // hand one in: this is the "not there" case.
         [Fact]
-        public void WithoutTheVfxLibraryTheHubStaysOffAndTheCampfireIsNotBuilt()
+        public void TheVfxHubSetsUpWithItsLibraryAndStaysOffWithoutIt()
         {
             GameObject fire = null;
             Play.Boot("Belvavio_SecretForest", () => fire = new GameObject("Campfire", typeof(CampfireFx)));
             EngineHost.Step(5);
-            Assert.Null(GameObject.Find("BelvavioVfx"));
-            Assert.False(SkillVfx.Play(null, "Ember Spit", Vector3.zero, Vector3.forward * 4f, 1.5f, false));
+            Assert.True(SkillVfx.Play(null, "Ember Spit", Vector3.zero, Vector3.forward * 4f, 1.5f, false));
             VfxHub.CaptureThrow(Vector3.zero);
-            Assert.Equal((0, 1), (fire.transform.childCount, Play.Log.FindAll(l => l == "CampfireFx: VfxLibrary missing").Count));
+            Assert.True(GameObject.Find("BelvavioVfx").transform.Find("Pool").childCount >= 2);
+            Assert.True(fire.transform.Find("Fx/flames") && fire.transform.Find("Fx/Logs/Coals") && fire.transform.Find("~FireLight"));
             Assert.Empty(Play.Errors);
+
+            string lib = Path.Combine(System.AppContext.BaseDirectory, "Resources", "VfxLibrary.json");
+            File.Move(lib, lib + ".off");
+            try
+            {
+                Play.Boot("Belvavio_SecretForest", () => fire = new GameObject("Campfire", typeof(CampfireFx)));
+                EngineHost.Step(5);
+                Assert.Null(GameObject.Find("BelvavioVfx"));
+                Assert.False(SkillVfx.Play(null, "Ember Spit", Vector3.zero, Vector3.forward * 4f, 1.5f, false));
+                Assert.Equal((0, 1), (fire.transform.childCount, Play.Log.FindAll(l => l == "CampfireFx: VfxLibrary missing").Count));
+                Assert.Empty(Play.Errors);
+            }
+            finally { File.Move(lib + ".off", lib); }
         }
 
         [Fact]
