@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using Belvavio.UI.Boot;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Belvavio.Player
 {
@@ -17,9 +18,13 @@ namespace Belvavio.Player
             EngineHost.PersistentDataPath = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "belvavio-player");
             Console.WriteLine("Belvavio — data in " + EngineHost.PersistentDataPath);
 
-            EngineHost.Boot("Belvavio_Boot", () => new GameObject("BootFlow").AddComponent<BootFlow>());
+            EngineHost.Boot("Belvavio_Boot", () =>
+            {
+                SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine("Scene loaded: " + scene.name);
+                new GameObject("BootFlow").AddComponent<BootFlow>();
+            });
             EngineHost.Run(seconds);
-            Console.WriteLine("Scene: " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Console.WriteLine("Scene: " + SceneManager.GetActiveScene().name);
             EngineHost.Shutdown();
             return 0;
         }
