@@ -98,17 +98,6 @@ namespace UnityEngine.Video
         void Start() { if (playOnAwake && HasSource) Play(); }
         void OnDisable() { playing = false; paused = false; }
 
-        // The clock runs on; past the end the loop point is reached and the player stops or starts over.
-        void Update()
-        {
-            if (!playing || paused) return;
-            position += Time.deltaTime * playbackSpeed;
-            double len = length;
-            if (position < len) return;
-            position = len;
-            loopPointReached?.Invoke(this);
-            if (isLooping) position = 0.0;
-            else playing = false;
-        }
+        // Nothing decodes: the playback position never moves, so a video never reaches its loop point by itself.
     }
 }

@@ -43,14 +43,17 @@ namespace Belvavio.Tests.Boot
     public class BootScreensTests
     {
         [Fact]
-        public void IntroPlaysTheMovieToItsEndThenTheBootGoesOn()
+        public void IntroPlaysUntilATapSkipsItThenTheBootGoesOn()
         {
             IntroVideoView intro = null;
             BootScene.Flow(f => (intro = f.View<IntroVideoView>("intro")).Ui<UnityEngine.Video.VideoPlayer>("player").url = "intro.mp4");
             EngineHost.Step(2);
             Assert.True(intro.gameObject.activeSelf);
             Assert.NotNull(intro.Ui<RawImage>("screen").texture);
-            Assert.True(BootScene.Entered());
+            EngineHost.Run(1.2f); // past the skip delay, before the stalled-video watchdog
+            new UnityEngine.InputSystem.InputTestFixture().Press(UnityEngine.InputSystem.Keyboard.current.anyKey);
+            Assert.True(BootScene.Entered(seconds: 0.8f)); // the tap skips it
+            Assert.DoesNotContain("Intro video did not advance; skipped.", Play.Log);
             Assert.Empty(Play.Errors);
 
             BootScene.Flow(f => f.View<IntroVideoView>("intro")); // no clip or URL: over at once
