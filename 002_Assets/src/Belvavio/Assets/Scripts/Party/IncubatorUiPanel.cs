@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Belvavio.Gameplay.Movement;
+using Belvavio.Gameplay.Quests;
 using Belvavio.UI.HUD;
 using UnityEngine;
 using UnityEngine.UI;
@@ -28,7 +29,7 @@ namespace Belvavio.Gameplay.Party
         private void Awake()
         {
             instance = this;
-            font = FindFont();
+            font = QuestFont.Get();
             Build();
             root.SetActive(false);
         }
@@ -57,13 +58,6 @@ namespace Belvavio.Gameplay.Party
         {
             var d = tamer.position - centre; d.y = 0f;
             return d.sqrMagnitude <= NearDistance * NearDistance;
-        }
-
-        private static Font FindFont()
-        {
-            foreach (var t in FindObjectsByType<Text>(FindObjectsInactive.Include))
-                if (t.font != null && t.font.name != "LegacyRuntime" && t.font.name != "Arial") return t.font;
-            return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         }
 
         private static RectTransform Node(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size)

@@ -1,3 +1,4 @@
+using Belvavio.Gameplay.Quests;
 using Belvavio.UI.HUD;
 using UnityEngine;
 using UnityEngine.Events;
@@ -37,7 +38,7 @@ namespace Belvavio.UI.Menus
 
         protected virtual void Awake()
         {
-            font = FindFont();
+            font = QuestFont.Get();
             Build();
             root.SetActive(false);
             Loc.Changed += Refresh;
@@ -61,15 +62,6 @@ namespace Belvavio.UI.Menus
         {
             var key = Keyboard.current;
             if (root.activeSelf && key != null && key.escapeKey.wasPressedThisFrame) SetOpen(false);
-        }
-
-        // The game's own font, borrowed from a live label, as GachaPanel does.
-        static Font FindFont()
-        {
-            foreach (var candidate in Object.FindObjectsByType<Text>(FindObjectsInactive.Include))
-                if (candidate.font != null && candidate.font.name != "LegacyRuntime"
-                    && candidate.font.name != "Arial") return candidate.font;
-            return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         }
 
         protected RectTransform Node(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size)
