@@ -36,14 +36,13 @@ namespace UnityEngine
         internal class Settings
         {
             public float duration = 5f;
-            public bool loop = true, prewarm, playOnAwake = true, useUnscaledTime;
+            public bool loop = true, playOnAwake = true, useUnscaledTime;
             public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, gravityModifier = 0f;
             public MinMaxCurve startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
             public MinMaxCurve startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
             public bool startSize3D, startRotation3D;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-            public float simulationSpeed = 1f, flipRotation;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public int maxParticles = 1000;
             public ParticleSystemStopAction stopAction = ParticleSystemStopAction.None;
@@ -54,20 +53,19 @@ namespace UnityEngine
 
             public bool shapeEnabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f, donutRadius = 0.2f;
-            public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one, boxThickness;
-            public bool alignToDirection;
+            public float angle = 25f, radius = 1f, radiusThickness = 1f, length = 5f;
+            public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one;
 
             public bool colorEnabled; public MinMaxGradient colorOverLifetime = Color.white;
             public bool sizeEnabled, sizeSeparate; public MinMaxCurve sizeX = 1f, sizeY = 1f, sizeZ = 1f;
             public bool velocityEnabled; public ParticleSystemSimulationSpace velocitySpace = ParticleSystemSimulationSpace.Local;
-            public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f, speedModifier = 1f;
-            public bool forceEnabled, forceRandomized; public ParticleSystemSimulationSpace forceSpace = ParticleSystemSimulationSpace.Local;
+            public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f;
+            public bool forceEnabled; public ParticleSystemSimulationSpace forceSpace = ParticleSystemSimulationSpace.Local;
             public MinMaxCurve forceX = 0f, forceY = 0f, forceZ = 0f;
-            public bool limitEnabled, limitSeparate, dragBySize = true, dragByVelocity = true;
+            public bool limitEnabled, limitSeparate;
             public MinMaxCurve limit = 1f, drag = 0f; public float dampen;
             public bool rotationEnabled, rotationSeparate; public MinMaxCurve rotX = 0f, rotY = 0f, rotZ = 0.7853982f;
-            public bool noiseEnabled, noiseSeparate; public MinMaxCurve noiseStrength = 1f, noiseScroll = 0f; public float noiseFrequency = 0.5f, noiseDamping; public int noiseOctaves = 1;
+            public bool noiseEnabled, noiseSeparate; public MinMaxCurve noiseStrength = 1f, noiseScroll = 0f; public float noiseFrequency = 0.5f;
         }
 
         internal Settings s = new Settings();
@@ -184,14 +182,7 @@ namespace UnityEngine
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { modeValue = ParticleSystemCurveMode.Curve; this.multiplier = multiplier; curveMaxValue = curve; }
             public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { modeValue = ParticleSystemCurveMode.TwoCurves; this.multiplier = multiplier; curveMinValue = min; curveMaxValue = max; }
 
-            public ParticleSystemCurveMode mode { get => modeValue; set => modeValue = value; }
-            public float constant { get => max; set => max = value; }
-            public float constantMin { get => min; set => min = value; }
             public float constantMax { get => max; set => max = value; }
-            public float curveMultiplier { get => multiplier; set => multiplier = value; }
-            public AnimationCurve curve { get => curveMaxValue; set => curveMaxValue = value; }
-            public AnimationCurve curveMin { get => curveMinValue; set => curveMinValue = value; }
-            public AnimationCurve curveMax { get => curveMaxValue; set => curveMaxValue = value; }
 
             public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
@@ -219,13 +210,7 @@ namespace UnityEngine
             public MinMaxGradient(Gradient gradient) : this() { modeValue = ParticleSystemGradientMode.Gradient; gradientMaxValue = gradient; }
             public MinMaxGradient(Gradient min, Gradient max) : this() { modeValue = ParticleSystemGradientMode.TwoGradients; gradientMinValue = min; gradientMaxValue = max; }
 
-            public ParticleSystemGradientMode mode { get => modeValue; set => modeValue = value; }
             public Color color { get => max; set => max = value; }
-            public Color colorMin { get => min; set => min = value; }
-            public Color colorMax { get => max; set => max = value; }
-            public Gradient gradient { get => gradientMaxValue; set => gradientMaxValue = value; }
-            public Gradient gradientMin { get => gradientMinValue; set => gradientMinValue = value; }
-            public Gradient gradientMax { get => gradientMaxValue; set => gradientMaxValue = value; }
 
             public Color Evaluate(float time) => Evaluate(time, 1f);
             public Color Evaluate(float time, float lerpFactor)
@@ -254,8 +239,6 @@ namespace UnityEngine
 
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public short minCount { get => (short)count.constantMin; set { var c = count; c.constantMin = value; count = c; } }
-            public short maxCount { get => (short)count.constantMax; set { var c = count; c.constantMax = value; count = c; } }
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
             public float probability { get; set; }
@@ -274,9 +257,6 @@ namespace UnityEngine
             public float startSize { get => size; set { size = value; startSizeSet = true; } }
             public float startLifetime { get => life; set { life = value; startLifetimeSet = true; } }
             public float rotation { get => rot; set { rot = value; rotationSet = true; } }
-            public Vector3 rotation3D { get => rot3; set { rot3 = value; rotationSet = true; } }
-            public float angularVelocity { get => angVel; set { angVel = value; angularVelocitySet = true; } }
-            public Vector3 angularVelocity3D { get => angVel3; set { angVel3 = value; angularVelocitySet = true; } }
             public bool applyShapeToPosition { get; set; }
             public uint randomSeed { get; set; }
 
@@ -295,32 +275,23 @@ namespace UnityEngine
 
             public float duration { get => S.duration; set => S.duration = value; }
             public bool loop { get => S.loop; set => S.loop = value; }
-            public bool prewarm { get => S.prewarm; set => S.prewarm = value; }
             public bool playOnAwake { get => S.playOnAwake; set => S.playOnAwake = value; }
-            public bool useUnscaledTime { get => S.useUnscaledTime; set => S.useUnscaledTime = value; }
             public MinMaxCurve startDelay { get => S.startDelay; set => S.startDelay = value; }
-            public float startDelayMultiplier { get => S.startDelay.constantMax; set => S.startDelay.constantMax = value; }
             public MinMaxCurve startLifetime { get => S.startLifetime; set => S.startLifetime = value; }
-            public float startLifetimeMultiplier { get => S.startLifetime.constantMax; set => S.startLifetime.constantMax = value; }
             public MinMaxCurve startSpeed { get => S.startSpeed; set => S.startSpeed = value; }
-            public float startSpeedMultiplier { get => S.startSpeed.constantMax; set => S.startSpeed.constantMax = value; }
             public bool startSize3D { get => S.startSize3D; set => S.startSize3D = value; }
             public MinMaxCurve startSize { get => S.startSizeX; set => S.startSizeX = value; }
             public MinMaxCurve startSizeX { get => S.startSizeX; set => S.startSizeX = value; }
             public MinMaxCurve startSizeY { get => S.startSizeY; set => S.startSizeY = value; }
             public MinMaxCurve startSizeZ { get => S.startSizeZ; set => S.startSizeZ = value; }
-            public float startSizeMultiplier { get => S.startSizeX.constantMax; set => S.startSizeX.constantMax = value; }
             public bool startRotation3D { get => S.startRotation3D; set => S.startRotation3D = value; }
             public MinMaxCurve startRotation { get => S.startRotationZ; set => S.startRotationZ = value; }
             public MinMaxCurve startRotationX { get => S.startRotationX; set => S.startRotationX = value; }
             public MinMaxCurve startRotationY { get => S.startRotationY; set => S.startRotationY = value; }
             public MinMaxCurve startRotationZ { get => S.startRotationZ; set => S.startRotationZ = value; }
-            public float flipRotation { get => S.flipRotation; set => S.flipRotation = value; }
             public MinMaxGradient startColor { get => S.startColor; set => S.startColor = value; }
             public MinMaxCurve gravityModifier { get => S.gravityModifier; set => S.gravityModifier = value; }
-            public float gravityModifierMultiplier { get => S.gravityModifier.constantMax; set => S.gravityModifier.constantMax = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => S.simulationSpace; set => S.simulationSpace = value; }
-            public float simulationSpeed { get => S.simulationSpeed; set => S.simulationSpeed = value; }
             public ParticleSystemScalingMode scalingMode { get => S.scalingMode; set => S.scalingMode = value; }
             public int maxParticles { get => S.maxParticles; set => S.maxParticles = value; }
             public ParticleSystemStopAction stopAction { get => S.stopAction; set => S.stopAction = value; }
@@ -334,10 +305,7 @@ namespace UnityEngine
 
             public bool enabled { get => S.emissionEnabled; set => S.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => S.rateOverTime; set => S.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => S.rateOverTime.constantMax; set => S.rateOverTime.constantMax = value; }
             public MinMaxCurve rateOverDistance { get => S.rateOverDistance; set => S.rateOverDistance = value; }
-            public float rateOverDistanceMultiplier { get => S.rateOverDistance.constantMax; set => S.rateOverDistance.constantMax = value; }
-            public int burstCount { get => S.bursts.Length; set => Array.Resize(ref S.bursts, Math.Max(0, value)); }
             public void SetBursts(Burst[] bursts) => S.bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
             public void SetBursts(Burst[] bursts, int size)
             {
@@ -365,14 +333,10 @@ namespace UnityEngine
             public float angle { get => S.angle; set => S.angle = value; }
             public float radius { get => S.radius; set => S.radius = value; }
             public float radiusThickness { get => S.radiusThickness; set => S.radiusThickness = value; }
-            public float arc { get => S.arc; set => S.arc = value; }
             public float length { get => S.length; set => S.length = value; }
-            public float donutRadius { get => S.donutRadius; set => S.donutRadius = value; }
             public Vector3 position { get => S.shapePosition; set => S.shapePosition = value; }
             public Vector3 rotation { get => S.shapeRotation; set => S.shapeRotation = value; }
             public Vector3 scale { get => S.shapeScale; set => S.shapeScale = value; }
-            public Vector3 boxThickness { get => S.boxThickness; set => S.boxThickness = value; }
-            public bool alignToDirection { get => S.alignToDirection; set => S.alignToDirection = value; }
         }
 
         public struct ColorOverLifetimeModule
@@ -391,7 +355,6 @@ namespace UnityEngine
             public bool enabled { get => S.sizeEnabled; set => S.sizeEnabled = value; }
             public bool separateAxes { get => S.sizeSeparate; set => S.sizeSeparate = value; }
             public MinMaxCurve size { get => S.sizeX; set => S.sizeX = value; }
-            public float sizeMultiplier { get => S.sizeX.curveMultiplier; set => S.sizeX.curveMultiplier = value; }
             public MinMaxCurve x { get => S.sizeX; set => S.sizeX = value; }
             public MinMaxCurve y { get => S.sizeY; set => S.sizeY = value; }
             public MinMaxCurve z { get => S.sizeZ; set => S.sizeZ = value; }
@@ -410,8 +373,6 @@ namespace UnityEngine
             public MinMaxCurve orbitalX { get => S.orbitalX; set => S.orbitalX = value; }
             public MinMaxCurve orbitalY { get => S.orbitalY; set => S.orbitalY = value; }
             public MinMaxCurve orbitalZ { get => S.orbitalZ; set => S.orbitalZ = value; }
-            public MinMaxCurve radial { get => S.radial; set => S.radial = value; }
-            public MinMaxCurve speedModifier { get => S.speedModifier; set => S.speedModifier = value; }
         }
 
         public struct ForceOverLifetimeModule
@@ -420,7 +381,6 @@ namespace UnityEngine
             internal ForceOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
             Settings S => ps.s;
             public bool enabled { get => S.forceEnabled; set => S.forceEnabled = value; }
-            public bool randomized { get => S.forceRandomized; set => S.forceRandomized = value; }
             public ParticleSystemSimulationSpace space { get => S.forceSpace; set => S.forceSpace = value; }
             public MinMaxCurve x { get => S.forceX; set => S.forceX = value; }
             public MinMaxCurve y { get => S.forceY; set => S.forceY = value; }
@@ -435,12 +395,8 @@ namespace UnityEngine
             public bool enabled { get => S.limitEnabled; set => S.limitEnabled = value; }
             public bool separateAxes { get => S.limitSeparate; set => S.limitSeparate = value; }
             public MinMaxCurve limit { get => S.limit; set => S.limit = value; }
-            public float limitMultiplier { get => S.limit.constantMax; set => S.limit.constantMax = value; }
             public float dampen { get => S.dampen; set => S.dampen = value; }
             public MinMaxCurve drag { get => S.drag; set => S.drag = value; }
-            public float dragMultiplier { get => S.drag.constantMax; set => S.drag.constantMax = value; }
-            public bool multiplyDragByParticleSize { get => S.dragBySize; set => S.dragBySize = value; }
-            public bool multiplyDragByParticleVelocity { get => S.dragByVelocity; set => S.dragByVelocity = value; }
         }
 
         public struct RotationOverLifetimeModule
@@ -463,12 +419,8 @@ namespace UnityEngine
             public bool enabled { get => S.noiseEnabled; set => S.noiseEnabled = value; }
             public bool separateAxes { get => S.noiseSeparate; set => S.noiseSeparate = value; }
             public MinMaxCurve strength { get => S.noiseStrength; set => S.noiseStrength = value; }
-            public float strengthMultiplier { get => S.noiseStrength.constantMax; set => S.noiseStrength.constantMax = value; }
             public float frequency { get => S.noiseFrequency; set => S.noiseFrequency = value; }
             public MinMaxCurve scrollSpeed { get => S.noiseScroll; set => S.noiseScroll = value; }
-            public float scrollSpeedMultiplier { get => S.noiseScroll.constantMax; set => S.noiseScroll.constantMax = value; }
-            public float damping { get => S.noiseDamping; set => S.noiseDamping = value; }
-            public int octaveCount { get => S.noiseOctaves; set => S.noiseOctaves = value; }
         }
     }
 }
