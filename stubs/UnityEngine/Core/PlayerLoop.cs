@@ -348,6 +348,7 @@ namespace UnityEngine
             Time.realtimeSinceStartupAsDouble += step;
 
             SceneManagement.SceneManager.ProcessPending();
+            InputSystem.InputAction.Update();
 
             var snapshot = behaviours.Where(b => !b.destroyed).OrderBy(b => OrderOf(b.GetType())).ToArray();
             foreach (var b in snapshot)

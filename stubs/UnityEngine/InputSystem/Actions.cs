@@ -1,7 +1,11 @@
-// Stand-in for the Input System's actions and EnhancedTouch (Unity is not available here): actions keep their bindings and enabled state but never fire, since nothing is pressed; there are no touches.
+// Stand-in for the Input System's actions and EnhancedTouch (Unity is not available here): an enabled action raises
+// performed once in the frame that a press of a keyboard control it is bound to shows (a test presses one through
+// InputTestFixture); a value action reads its 2DVector composites from the keys held. No gamepad control answers a
+// binding, and there are no touches.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.InputSystem
 {
@@ -9,45 +13,70 @@ namespace UnityEngine.InputSystem
 
     public sealed class InputAction : IDisposable
     {
+        static readonly List<InputAction> live = new List<InputAction>();
         readonly List<string> bindings = new List<string>();
+        readonly List<Dictionary<string, string>> composites = new List<Dictionary<string, string>>();
 
         public InputAction(string name = null, InputActionType type = default, string binding = null,
             string interactions = null, string processors = null, string expectedControlType = null)
         {
-            this.name = name;
-            this.type = type;
-            this.expectedControlType = expectedControlType;
             if (!string.IsNullOrEmpty(binding)) bindings.Add(binding);
         }
 
-        public string name { get; }
-        public InputActionType type { get; }
-        public string expectedControlType { get; set; }
         public bool enabled { get; private set; }
-        public bool triggered => false;
 
-        public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
-        public event Action<CallbackContext> canceled;
 
         internal void AddBindingPath(string path) => bindings.Add(path);
 
-        public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
-        public void Dispose() => enabled = false;
+        internal Dictionary<string, string> AddComposite()
+        {
+            var parts = new Dictionary<string, string>();
+            composites.Add(parts);
+            return parts;
+        }
 
-        public TValue ReadValue<TValue>() where TValue : struct => default;
+        public void Enable() { if (!enabled) live.Add(this); enabled = true; }
+        public void Disable() { live.Remove(this); enabled = false; }
+        public void Dispose() => Disable();
 
-        public override string ToString() => name + "[" + string.Join(",", bindings) + "]";
+        // A Vector2 is the strongest of the 2DVector composites: right − left, up − down of the keys held.
+        public TValue ReadValue<TValue>() where TValue : struct
+        {
+            var value = Vector2.zero;
+            foreach (var c in composites)
+            {
+                var v = new Vector2(Held(c, "Right") - Held(c, "Left"), Held(c, "Up") - Held(c, "Down"));
+                if (v.sqrMagnitude > value.sqrMagnitude) value = v;
+            }
+            return value is TValue read ? read : default;
+        }
+
+        static float Held(Dictionary<string, string> composite, string part)
+            => composite.TryGetValue(part, out var path) && Control(path) is ButtonControl key && key.isPressed ? 1f : 0f;
+
+        // The control a binding path names; only the keyboard's keys answer.
+        static ButtonControl Control(string path)
+            => path.StartsWith("<Keyboard>/") ? Keyboard.current.Key(path.Substring("<Keyboard>/".Length)) : null;
+
+        // The frame's input update, before the scripts' Update: each enabled action whose bound control shows a
+        // press in this frame performs once.
+        internal static void Update()
+        {
+            foreach (var action in live.ToArray())
+            {
+                var paths = action.bindings.Concat(action.composites.SelectMany(c => c.Values));
+                if (action.enabled && paths.Any(p => Control(p) is ButtonControl key && key.wasPressedThisFrame))
+                    action.performed?.Invoke(default);
+            }
+        }
+
+        // A new play session starts with no action enabled.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void NewSession() => live.Clear();
 
         public struct CallbackContext
         {
-            public InputAction action { get; internal set; }
-            public bool started => false;
-            public bool performed => false;
-            public bool canceled => false;
-            public TValue ReadValue<TValue>() where TValue : struct => default;
-            public bool ReadValueAsButton() => false;
         }
     }
 
@@ -60,10 +89,7 @@ namespace UnityEngine.InputSystem
         }
 
         public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite, string interactions = null, string processors = null)
-        {
-            action.AddBindingPath(composite);
-            return new CompositeSyntax(action, composite);
-        }
+            => new CompositeSyntax(action.AddComposite());
 
         public struct BindingSyntax
         {
@@ -72,13 +98,12 @@ namespace UnityEngine.InputSystem
 
         public struct CompositeSyntax
         {
-            readonly InputAction action;
-            readonly string composite;
-            internal CompositeSyntax(InputAction action, string composite) { this.action = action; this.composite = composite; }
+            readonly Dictionary<string, string> parts;
+            internal CompositeSyntax(Dictionary<string, string> parts) { this.parts = parts; }
 
             public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
             {
-                action.AddBindingPath(composite + "/" + name + "=" + binding);
+                parts[name] = binding;
                 return this;
             }
         }

@@ -1,4 +1,6 @@
-// Stand-in for the Input System's devices and controls (Unity is not available here): the keyboard, mouse and touchscreen exist; nothing is pressed unless a test presses it through InputTestFixture, and every other control reads its resting value.
+// Stand-in for the Input System's devices and controls (Unity is not available here): the keyboard, mouse and touchscreen exist; nothing is pressed unless a test presses it through InputTestFixture, and every other control reads its resting value. The keyboard holds the keys that the scripts read or bind, under Unity's names.
+using System.Linq;
+
 namespace UnityEngine.InputSystem
 {
     public enum TouchPhase { None = 0, Began = 1, Moved = 2, Ended = 3, Canceled = 4, Stationary = 5 }
@@ -92,6 +94,34 @@ namespace UnityEngine.InputSystem
         public KeyControl spaceKey { get; } = new KeyControl("space");
         public KeyControl rKey { get; } = new KeyControl("r");
         public KeyControl yKey { get; } = new KeyControl("y");
+        public KeyControl tabKey { get; } = new KeyControl("tab");
+        public KeyControl wKey { get; } = new KeyControl("w");
+        public KeyControl aKey { get; } = new KeyControl("a");
+        public KeyControl sKey { get; } = new KeyControl("s");
+        public KeyControl dKey { get; } = new KeyControl("d");
+        public KeyControl qKey { get; } = new KeyControl("q");
+        public KeyControl eKey { get; } = new KeyControl("e");
+        public KeyControl tKey { get; } = new KeyControl("t");
+        public KeyControl fKey { get; } = new KeyControl("f");
+        public KeyControl gKey { get; } = new KeyControl("g");
+        public KeyControl zKey { get; } = new KeyControl("z");
+        public KeyControl xKey { get; } = new KeyControl("x");
+        public KeyControl cKey { get; } = new KeyControl("c");
+        public KeyControl vKey { get; } = new KeyControl("v");
+        public KeyControl bKey { get; } = new KeyControl("b");
+        public KeyControl upArrowKey { get; } = new KeyControl("upArrow");
+        public KeyControl downArrowKey { get; } = new KeyControl("downArrow");
+        public KeyControl leftArrowKey { get; } = new KeyControl("leftArrow");
+        public KeyControl rightArrowKey { get; } = new KeyControl("rightArrow");
+        public KeyControl digit1Key { get; } = new KeyControl("1");
+        public KeyControl digit2Key { get; } = new KeyControl("2");
+        public KeyControl digit3Key { get; } = new KeyControl("3");
+        public KeyControl digit4Key { get; } = new KeyControl("4");
+        public KeyControl digit5Key { get; } = new KeyControl("5");
+
+        // The key a binding path names by its control name (<Keyboard>/w, <Keyboard>/1).
+        internal KeyControl Key(string name)
+            => GetType().GetProperties().Select(p => p.GetValue(this)).OfType<KeyControl>().FirstOrDefault(k => k.name == name);
     }
 
     public class Pointer : InputDevice

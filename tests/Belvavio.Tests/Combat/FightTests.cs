@@ -47,7 +47,9 @@ namespace Belvavio.Tests.Combat
             string Cycle() { f.Click("Auto"); EngineHost.Step(); return f.Text("AutoLabel"); }
             Assert.Equal("AUTO : Full", Cycle());
             Assert.Equal("AUTO : Manual", Cycle());
-            Assert.Equal("AUTO : Semi", Cycle());
+            new UnityEngine.InputSystem.InputTestFixture().Press(UnityEngine.InputSystem.Keyboard.current.tKey);
+            EngineHost.Step();
+            Assert.Equal("AUTO : Semi", f.Text("AutoLabel"));
             Assert.Equal("AUTO : Full", Cycle());
             Assert.True(Play.Until(() => f.Text("FormLabel") == "Revert" && f.Text("Skill1Cd") != "", 20f));
             Assert.Equal("Embit Bloom", f.Text("PartnerName"));

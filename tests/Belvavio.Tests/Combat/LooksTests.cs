@@ -105,6 +105,10 @@ namespace Belvavio.Tests.Combat
                 Assert.True(f.Tamer.GetComponent<Belvavio.Gameplay.Movement.TamerMotor>().MoveTo(new Vector3(5f, 0f, 0f), out _));
                 EngineHost.Run(0.5f);
                 Assert.True(look.CurrentAnimator.GetFloat("Speed") > 1f);
+                Assert.True(Play.Until(() => f.TamerBody.GetComponent<TamerAnimator>().Speed == 0f, 5f));
+                new UnityEngine.InputSystem.InputTestFixture().Press(UnityEngine.InputSystem.Keyboard.current.gKey);
+                EngineHost.Step();
+                Assert.Contains(Animator.StringToHash("Dance"), (System.Collections.Generic.HashSet<int>)look.CurrentAnimator.Get("triggers"));
                 Assert.True(Play.Errors.Count == 0, string.Join("\n", Play.Errors));
             }
             finally { outfits.SetValue(null, null); }

@@ -54,7 +54,7 @@ namespace Belvavio.Tests.Combat
             Assert.True(Play.Until(() => Vector3.Distance(partner.transform.position, new Vector3(10f, 0f, 0f)) < 0.5f
                 && Vector3.Distance(f.TamerBody.transform.position, partner.transform.position) < 3.5f, 6f));
 
-            f.Click("Control");
+            new UnityEngine.InputSystem.InputTestFixture().Press(UnityEngine.InputSystem.Keyboard.current.qKey);
             EngineHost.Step();
             Assert.Equal("Control partner", f.Text("ControlLabel"));
             Assert.True(f.Switcher.Mover.MoveTo(new Vector3(-10f, 0f, 0f), out _));

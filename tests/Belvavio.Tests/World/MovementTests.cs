@@ -6,6 +6,7 @@ using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 using static Belvavio.Tests.World.Build;
@@ -15,7 +16,7 @@ namespace Belvavio.Tests.World
     public class MovementTests
     {
         [Fact]
-        public void TamerWalksByStickAndByMapClickWhileCameraZoomsAndMinimapFollows()
+        public void TamerWalksByKeysAndByMapClickWhileCameraZoomsAndMinimapFollows()
         {
             TamerMotor motor = null;
             IsoCameraRig rig = null;
@@ -37,7 +38,10 @@ namespace Belvavio.Tests.World
                     "mapCamera", Add<Camera>("MapCam"), "tamer", motor.transform, "motor", motor);
             });
             EngineHost.Step();
-            for (int i = 0; i < 30; i++) { motor.MoveDirection(rig.PlanarForward); EngineHost.Step(); }
+            var keys = new InputTestFixture();
+            keys.Press(Keyboard.current.wKey);
+            EngineHost.Step(30);
+            keys.Release(Keyboard.current.wKey);
             Assert.True(Vector3.Distance(new Vector3(3.11f, 0f, 3.11f), motor.transform.position) < 0.01f); // 4.4 m/s for 1 s along the camera's 45° yaw
 
             rig.Zoom(10f);
