@@ -821,6 +821,7 @@ namespace Belvavio.Gameplay.Boss
             // an expanding violet ring that damages the player when it crosses them
             var ring = Telegraph.Flat("PhaseRing", Telegraph.RingMesh(0.6f, 1f, 48), new Color(0.8f, 0.55f, 1f, 0.5f), transform.position + Vector3.up * 0.08f);
             fx.Add(ring);
+            var hit = new HashSet<Combatant>();
             for (float t = 0f; t < 2.4f; t += Time.deltaTime)
             {
                 pose.Clear();
@@ -834,7 +835,7 @@ namespace Belvavio.Gameplay.Boss
                 ring.transform.localScale = new Vector3(diam, 1f, diam);
                 Telegraph.SetColor(ring.GetComponent<Renderer>(), new Color(0.8f, 0.55f, 1f, Mathf.Clamp01(0.7f - t * 0.25f)));
                 if (t > 1f && t < 1.15f)
-                    DamageCircle(transform.position, 5f + (t - 1f) * 20f, 0.1f);
+                    DamageNear(transform.position, 5f + (t - 1f) * 20f, 0.1f, hit);
                 yield return null;
             }
             fx.Remove(ring); if (ring != null) Destroy(ring);
