@@ -74,6 +74,7 @@ namespace Belvavio.UI.Guide
             if (Gameplay.Save.SaveSession.Instance != null) Gameplay.Save.SaveSession.Instance.Data.tutorialDone = false;
             if (instance == null) { OnSceneLoaded(); return; }
             instance.StopAllCoroutines();
+            if (instance.canvas != null) Destroy(instance.canvas.gameObject);
             instance.finished = false;
             instance.StartCoroutine(instance.Run(force: true));
         }
