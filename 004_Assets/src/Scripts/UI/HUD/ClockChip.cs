@@ -17,6 +17,23 @@ namespace Belvavio.UI.HUD
         string lastTime;
         Weather lastWeather = (Weather)(-1);
 
+        void Awake()
+        {
+            Loc.Changed += OnLanguageChanged;
+        }
+
+        void OnDestroy()
+        {
+            Loc.Changed -= OnLanguageChanged;
+        }
+
+        // the next Update writes both labels again in the new language
+        void OnLanguageChanged()
+        {
+            lastTime = null;
+            lastWeather = (Weather)(-1);
+        }
+
         void Update()
         {
             WorldClock c = WorldClock.Instance;
