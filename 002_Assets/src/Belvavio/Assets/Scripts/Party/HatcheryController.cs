@@ -384,7 +384,7 @@ namespace Belvavio.Gameplay.Party
         private string NameOf(EggRecord e)
         {
             int slot = party != null ? party.IndexOf(e.memberId) : -1;
-            return slot < 0 ? e.memberId : party.GetDisplayName(slot);
+            return slot < 0 ? SpeciesNameOf(e.memberId) : party.GetDisplayName(slot);
         }
 
         #endregion
