@@ -1,4 +1,3 @@
-using System.Reflection;
 using Belvavio.Gameplay.Appearance;
 using UnityEngine;
 using UnityEngine.UI;
@@ -65,49 +64,44 @@ namespace Belvavio.Tests.Combat
         [Fact]
         public void LooksWearTheSavedCostumeRefuseAnUnownedOneDressGearAndReactOnFaces()
         {
-            var outfits = typeof(OutfitCatalog).GetField("cached", BindingFlags.NonPublic | BindingFlags.Static);
-            var shop = ScriptableObject.CreateInstance<OutfitCatalog>();
-            shop.entries.Add(new OutfitCatalog.Entry { itemId = "leaf_hat", piece = Model("leaf_hat", "Hat") });
-            outfits.SetValue(null, shop);
-            try
+            using var f = new Field(save: d => { d.equippedCostume = "ranger"; d.ownedCostumes.Add("ranger"); }, wildAt: 30f, dress: g =>
             {
-                using var f = new Field(save: d => { d.equippedCostume = "ranger"; d.ownedCostumes.Add("ranger"); }, wildAt: 30f, dress: g =>
-                {
-                    Wardrobe(g);
-                    var head = new GameObject("Head").AddComponent<SkinnedMeshRenderer>();
-                    head.transform.SetParent(g.Partners[0].transform, false);
-                    head.sharedMesh = new Mesh();
-                    foreach (var k in new[] { "Blink", "Happy", "Angry", "Sad", "Wide" }) head.sharedMesh.AddBlendShapeFrame(k, 100f, null, null, null);
-                    head.gameObject.AddComponent<PartnerFace>();
-                });
-                var look = f.TamerBody.GetComponent<TamerAppearance>();
-                var model = look.transform.Find("Costume_ranger");
-                Assert.Equal("ranger", look.Current.id);
-                Assert.NotNull(model);
-                Assert.False(look.Equip("royal"));
-                Assert.Equal("ranger", look.Current.id);
+                Wardrobe(g);
+                var head = new GameObject("Head").AddComponent<SkinnedMeshRenderer>();
+                head.transform.SetParent(g.Partners[0].transform, false);
+                head.sharedMesh = new Mesh();
+                foreach (var k in new[] { "Blink", "Happy", "Angry", "Sad", "Wide" }) head.sharedMesh.AddBlendShapeFrame(k, 100f, null, null, null);
+                head.gameObject.AddComponent<PartnerFace>();
+            });
+            var look = f.TamerBody.GetComponent<TamerAppearance>();
+            var model = look.transform.Find("Costume_ranger");
+            Assert.Equal("ranger", look.Current.id);
+            Assert.NotNull(model);
+            Assert.False(look.Equip("royal"));
+            Assert.Equal("ranger", look.Current.id);
 
-                SaveSessionBag().Equip("leaf_hat", new string[0]);
-                Assert.NotNull(model.Find("Hat"));
-                SaveSessionBag().Unequip("leaf_hat");
-                EngineHost.Step();
-                Assert.Null(model.Find("Hat"));
+            // no art ships: the shipped catalog's helmet piece is a blank placeholder; give it a skinned mesh as its art has
+            var helm = OutfitCatalog.Instance.Find("helm_indigo_steel", f.Save.gender).piece;
+            new GameObject("Helm", typeof(SkinnedMeshRenderer)).transform.SetParent(helm.transform, false);
+            SaveSessionBag().Equip("helm_indigo_steel", new string[0]);
+            Assert.NotNull(model.Find("Helm"));
+            SaveSessionBag().Unequip("helm_indigo_steel");
+            EngineHost.Step();
+            Assert.Null(model.Find("Helm"));
 
-                f.TamerBody.ApplyDamage(f.Wild, 10);
-                EngineHost.Step();
-                Assert.Equal(FaceExpression.Hurt, f.TamerBody.GetComponent<TamerFace>().Current);
-                f.Click("Cheer");
-                EngineHost.Run(0.3f);
-                var face = f.Partners[0].GetComponentInChildren<PartnerFace>();
-                Assert.Equal(PartnerFace.Mood.Happy, face.Current);
-                Assert.True(face.GetComponent<SkinnedMeshRenderer>().GetBlendShapeWeight(1) > 30f);
+            f.TamerBody.ApplyDamage(f.Wild, 10);
+            EngineHost.Step();
+            Assert.Equal(FaceExpression.Hurt, f.TamerBody.GetComponent<TamerFace>().Current);
+            f.Click("Cheer");
+            EngineHost.Run(0.3f);
+            var face = f.Partners[0].GetComponentInChildren<PartnerFace>();
+            Assert.Equal(PartnerFace.Mood.Happy, face.Current);
+            Assert.True(face.GetComponent<SkinnedMeshRenderer>().GetBlendShapeWeight(1) > 30f);
 
-                Assert.True(f.Tamer.GetComponent<Belvavio.Gameplay.Movement.TamerMotor>().MoveTo(new Vector3(5f, 0f, 0f), out _));
-                EngineHost.Run(0.5f);
-                Assert.True(look.CurrentAnimator.GetFloat("Speed") > 1f);
-                Assert.True(Play.Errors.Count == 0, string.Join("\n", Play.Errors));
-            }
-            finally { outfits.SetValue(null, null); }
+            Assert.True(f.Tamer.GetComponent<Belvavio.Gameplay.Movement.TamerMotor>().MoveTo(new Vector3(5f, 0f, 0f), out _));
+            EngineHost.Run(0.5f);
+            Assert.True(look.CurrentAnimator.GetFloat("Speed") > 1f);
+            Assert.True(Play.Errors.Count == 0, string.Join("\n", Play.Errors));
         }
 
         static Belvavio.Core.Items.BagState SaveSessionBag() => Belvavio.Gameplay.Save.SaveSession.Instance.Bag;
