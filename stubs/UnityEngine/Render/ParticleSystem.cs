@@ -4,28 +4,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
+    public enum ParticleSystemStopAction { None = 0 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, Mesh = 4 }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
-        public ParticleSystemSortMode sortMode { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public Vector3 pivot { get; set; }
         public Mesh mesh { get; set; }
-        public Material trailMaterial { get; set; }
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -53,53 +44,33 @@ namespace UnityEngine
 
             public bool shapeEnabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f, radiusThickness = 1f, length = 5f;
+            public float angle = 25f, radius = 1f, radiusThickness = 1f;
             public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one;
 
             public bool colorEnabled; public MinMaxGradient colorOverLifetime = Color.white;
-            public bool sizeEnabled, sizeSeparate; public MinMaxCurve sizeX = 1f, sizeY = 1f, sizeZ = 1f;
+            public bool sizeEnabled; public MinMaxCurve sizeX = 1f;
             public bool velocityEnabled; public ParticleSystemSimulationSpace velocitySpace = ParticleSystemSimulationSpace.Local;
             public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f;
             public bool forceEnabled; public ParticleSystemSimulationSpace forceSpace = ParticleSystemSimulationSpace.Local;
             public MinMaxCurve forceX = 0f, forceY = 0f, forceZ = 0f;
-            public bool limitEnabled, limitSeparate;
+            public bool limitEnabled;
             public MinMaxCurve limit = 1f, drag = 0f; public float dampen;
             public bool rotationEnabled, rotationSeparate; public MinMaxCurve rotX = 0f, rotY = 0f, rotZ = 0.7853982f;
-            public bool noiseEnabled, noiseSeparate; public MinMaxCurve noiseStrength = 1f, noiseScroll = 0f; public float noiseFrequency = 0.5f;
+            public bool noiseEnabled; public MinMaxCurve noiseStrength = 1f, noiseScroll = 0f; public float noiseFrequency = 0.5f;
         }
 
         internal Settings s = new Settings();
-        [NonSerialized] bool controlled, playing, paused;
+        [NonSerialized] bool controlled, playing;
         [NonSerialized] float playedAt;
-        [NonSerialized] readonly List<float> particleDeaths = new List<float>();
         [NonSerialized] readonly float createdAt = Time.time;
 
         float Now => s.useUnscaledTime ? Time.unscaledTime : Time.time;
         // Until Play/Stop is called, a play-on-awake system plays from its creation.
         bool Running => controlled ? playing : s.playOnAwake && gameObject != null && gameObject.activeInHierarchy;
         float StartedAt => controlled ? playedAt : createdAt;
-        bool Emitting => Running && !paused && (s.loop || Now - StartedAt < s.startDelay.constantMax + s.duration);
+        bool Emitting => Running && (s.loop || Now - StartedAt < s.startDelay.constantMax + s.duration);
 
         public bool isPlaying => Emitting;
-        public bool isEmitting => Emitting;
-        public bool isPaused => paused;
-        public bool isStopped => !Emitting && !paused && particleCount == 0;
-        public float time => Running ? (s.loop ? (Now - StartedAt) % Math.Max(s.duration, 1e-4f) : Math.Min(Now - StartedAt, s.duration)) : 0f;
-        public int particleCount
-        {
-            get
-            {
-                float now = Now;
-                particleDeaths.RemoveAll(t => t <= now);
-                return particleDeaths.Count;
-            }
-        }
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (var ps in Systems(withChildren)) if (ps.Emitting || ps.particleCount > 0) return true;
-            return false;
-        }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -120,121 +91,49 @@ namespace UnityEngine
         {
             foreach (var ps in Systems(withChildren))
             {
-                if (ps.paused) { ps.paused = false; ps.controlled = true; ps.playing = true; continue; }
                 if (ps.controlled && ps.Emitting) continue;
                 ps.controlled = true;
                 ps.playing = true;
                 ps.playedAt = ps.Now;
-                ps.EmitBursts();
             }
         }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Systems(withChildren))
             {
                 ps.controlled = true;
                 ps.playing = false;
-                ps.paused = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.particleDeaths.Clear();
             }
         }
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var ps in Systems(withChildren)) if (ps.Emitting) ps.paused = true; }
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { foreach (var ps in Systems(withChildren)) ps.particleDeaths.Clear(); }
-
-        public void Emit(int count)
-        {
-            for (int i = 0; i < count; i++) AddParticle(s.startLifetime.Evaluate(0f, Random.value));
-        }
-        public void Emit(EmitParams emitParams, int count)
-        {
-            for (int i = 0; i < count; i++)
-                AddParticle(emitParams.startLifetimeSet ? emitParams.startLifetime : s.startLifetime.Evaluate(0f, Random.value));
-        }
-
-        void EmitBursts()
-        {
-            if (!s.emissionEnabled) return;
-            foreach (var b in s.bursts)
-            {
-                int n = (int)b.count.Evaluate(0f, Random.value);
-                for (int i = 0; i < n; i++) AddParticle(b.time + s.startLifetime.Evaluate(0f, Random.value));
-            }
-        }
-
-        void AddParticle(float life)
-        {
-            if (particleCount >= s.maxParticles) return;
-            particleDeaths.Add(Now + Math.Max(0f, life));
-        }
+        public void Clear(bool withChildren) { }
+        public void Emit(EmitParams emitParams, int count) { }
 
         public struct MinMaxCurve
         {
-            ParticleSystemCurveMode modeValue;
-            float min, max, multiplier;
-            AnimationCurve curveMinValue, curveMaxValue;
+            float max;
 
-            public MinMaxCurve(float constant) : this() { modeValue = ParticleSystemCurveMode.Constant; max = constant; multiplier = 1f; }
-            public MinMaxCurve(float min, float max) : this() { modeValue = ParticleSystemCurveMode.TwoConstants; this.min = min; this.max = max; multiplier = 1f; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { modeValue = ParticleSystemCurveMode.Curve; this.multiplier = multiplier; curveMaxValue = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { modeValue = ParticleSystemCurveMode.TwoCurves; this.multiplier = multiplier; curveMinValue = min; curveMaxValue = max; }
+            public MinMaxCurve(float constant) : this() { max = constant; }
+            public MinMaxCurve(float min, float max) : this() { this.max = max; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { }
 
             public float constantMax { get => max; set => max = value; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
-            public float Evaluate(float time, float lerpFactor)
-            {
-                switch (modeValue)
-                {
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(min, max, lerpFactor);
-                    case ParticleSystemCurveMode.Curve: return (curveMaxValue?.Evaluate(time) ?? 0f) * multiplier;
-                    case ParticleSystemCurveMode.TwoCurves: return Mathf.Lerp(curveMinValue?.Evaluate(time) ?? 0f, curveMaxValue?.Evaluate(time) ?? 0f, lerpFactor) * multiplier;
-                    default: return max;
-                }
-            }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            ParticleSystemGradientMode modeValue;
-            Color min, max;
-            Gradient gradientMinValue, gradientMaxValue;
-
-            public MinMaxGradient(Color color) : this() { modeValue = ParticleSystemGradientMode.Color; max = color; }
-            public MinMaxGradient(Color min, Color max) : this() { modeValue = ParticleSystemGradientMode.TwoColors; this.min = min; this.max = max; }
-            public MinMaxGradient(Gradient gradient) : this() { modeValue = ParticleSystemGradientMode.Gradient; gradientMaxValue = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { modeValue = ParticleSystemGradientMode.TwoGradients; gradientMinValue = min; gradientMaxValue = max; }
-
-            public Color color { get => max; set => max = value; }
-
-            public Color Evaluate(float time) => Evaluate(time, 1f);
-            public Color Evaluate(float time, float lerpFactor)
-            {
-                switch (modeValue)
-                {
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(min, max, lerpFactor);
-                    case ParticleSystemGradientMode.Gradient:
-                    case ParticleSystemGradientMode.RandomColor: return gradientMaxValue?.Evaluate(time) ?? Color.white;
-                    case ParticleSystemGradientMode.TwoGradients: return Color.Lerp(gradientMinValue?.Evaluate(time) ?? Color.white, gradientMaxValue?.Evaluate(time) ?? Color.white, lerpFactor);
-                    default: return max;
-                }
-            }
+            public MinMaxGradient(Color color) : this() { }
+            public MinMaxGradient(Color min, Color max) : this() { }
+            public MinMaxGradient(Gradient gradient) : this() { }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public struct Burst
         {
             public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count)) { }
-            public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount)) { }
-            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval)
-                : this(_time, new MinMaxCurve(_minCount, _maxCount)) { cycleCount = _cycleCount; repeatInterval = _repeatInterval; }
             public Burst(float _time, MinMaxCurve _count) : this() { time = _time; count = _count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
 
             public float time { get; set; }
@@ -246,25 +145,12 @@ namespace UnityEngine
 
         public struct EmitParams
         {
-            Vector3 pos, vel, rot3, angVel3;
-            Color col;
-            float size, life, rot, angVel;
-            internal bool positionSet, velocitySet, startColorSet, startSizeSet, startLifetimeSet, rotationSet, angularVelocitySet;
-
-            public Vector3 position { get => pos; set { pos = value; positionSet = true; } }
-            public Vector3 velocity { get => vel; set { vel = value; velocitySet = true; } }
-            public Color startColor { get => col; set { col = value; startColorSet = true; } }
-            public float startSize { get => size; set { size = value; startSizeSet = true; } }
-            public float startLifetime { get => life; set { life = value; startLifetimeSet = true; } }
-            public float rotation { get => rot; set { rot = value; rotationSet = true; } }
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public Color startColor { get; set; }
+            public float startSize { get; set; }
+            public float startLifetime { get; set; }
             public bool applyShapeToPosition { get; set; }
-            public uint randomSeed { get; set; }
-
-            public void ResetPosition() => positionSet = false;
-            public void ResetVelocity() => velocitySet = false;
-            public void ResetStartColor() => startColorSet = false;
-            public void ResetStartSize() => startSizeSet = false;
-            public void ResetStartLifetime() => startLifetimeSet = false;
         }
 
         public struct MainModule
@@ -307,19 +193,6 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => S.rateOverTime; set => S.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => S.rateOverDistance; set => S.rateOverDistance = value; }
             public void SetBursts(Burst[] bursts) => S.bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
-            public void SetBursts(Burst[] bursts, int size)
-            {
-                S.bursts = new Burst[Math.Min(size, bursts.Length)];
-                Array.Copy(bursts, S.bursts, S.bursts.Length);
-            }
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts.Length, S.bursts.Length);
-                Array.Copy(S.bursts, bursts, n);
-                return n;
-            }
-            public void SetBurst(int index, Burst burst) => S.bursts[index] = burst;
-            public Burst GetBurst(int index) => S.bursts[index];
         }
 
         public struct ShapeModule
@@ -333,7 +206,6 @@ namespace UnityEngine
             public float angle { get => S.angle; set => S.angle = value; }
             public float radius { get => S.radius; set => S.radius = value; }
             public float radiusThickness { get => S.radiusThickness; set => S.radiusThickness = value; }
-            public float length { get => S.length; set => S.length = value; }
             public Vector3 position { get => S.shapePosition; set => S.shapePosition = value; }
             public Vector3 rotation { get => S.shapeRotation; set => S.shapeRotation = value; }
             public Vector3 scale { get => S.shapeScale; set => S.shapeScale = value; }
@@ -353,11 +225,7 @@ namespace UnityEngine
             internal SizeOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
             Settings S => ps.s;
             public bool enabled { get => S.sizeEnabled; set => S.sizeEnabled = value; }
-            public bool separateAxes { get => S.sizeSeparate; set => S.sizeSeparate = value; }
             public MinMaxCurve size { get => S.sizeX; set => S.sizeX = value; }
-            public MinMaxCurve x { get => S.sizeX; set => S.sizeX = value; }
-            public MinMaxCurve y { get => S.sizeY; set => S.sizeY = value; }
-            public MinMaxCurve z { get => S.sizeZ; set => S.sizeZ = value; }
         }
 
         public struct VelocityOverLifetimeModule
@@ -393,7 +261,6 @@ namespace UnityEngine
             internal LimitVelocityOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
             Settings S => ps.s;
             public bool enabled { get => S.limitEnabled; set => S.limitEnabled = value; }
-            public bool separateAxes { get => S.limitSeparate; set => S.limitSeparate = value; }
             public MinMaxCurve limit { get => S.limit; set => S.limit = value; }
             public float dampen { get => S.dampen; set => S.dampen = value; }
             public MinMaxCurve drag { get => S.drag; set => S.drag = value; }
@@ -417,7 +284,6 @@ namespace UnityEngine
             internal NoiseModule(ParticleSystem ps) { this.ps = ps; }
             Settings S => ps.s;
             public bool enabled { get => S.noiseEnabled; set => S.noiseEnabled = value; }
-            public bool separateAxes { get => S.noiseSeparate; set => S.noiseSeparate = value; }
             public MinMaxCurve strength { get => S.noiseStrength; set => S.noiseStrength = value; }
             public float frequency { get => S.noiseFrequency; set => S.noiseFrequency = value; }
             public MinMaxCurve scrollSpeed { get => S.noiseScroll; set => S.noiseScroll = value; }
