@@ -3,9 +3,8 @@ using System;
 
 namespace UnityEngine.AI
 {
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2, GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4 }
+    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, HighQualityObstacleAvoidance = 4 }
     public enum NavMeshObstacleShape { Capsule = 0, Box = 1 }
-    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
 
     public struct NavMeshHit
     {
@@ -33,12 +32,6 @@ namespace UnityEngine.AI
             hit = new NavMeshHit { position = targetPosition, normal = Vector3.zero, distance = Vector3.Distance(sourcePosition, targetPosition), mask = 1, hit = false };
             return false;
         }
-
-        public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = new NavMeshHit { position = sourcePosition, distance = float.PositiveInfinity };
-            return false;
-        }
     }
 
     public class NavMeshAgent : Behaviour
@@ -52,42 +45,19 @@ namespace UnityEngine.AI
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
         public int avoidancePriority { get; set; } = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
-        public int areaMask { get; set; } = NavMesh.AllAreas;
-        public int agentTypeID { get; set; }
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
         public bool isStopped { get; set; }
 
         public bool isOnNavMesh => isActiveAndEnabled;
         public bool hasPath => pathSet;
         public bool pathPending => false;
-        public bool isPathStale => false;
-        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
-        public Vector3 destination
-        {
-            get => pathSet ? target : transform.position;
-            set => SetDestination(value);
-        }
-        public Vector3 steeringTarget => pathSet ? target : transform.position;
-        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
         public float remainingDistance => pathSet ? Vector3.Distance(transform.position, target) : 0f;
         public Vector3 velocity { get => currentVelocity; set => currentVelocity = value; }
-        public Vector3 desiredVelocity
-        {
-            get
-            {
-                if (!pathSet || isStopped) return Vector3.zero;
-                var to = target - transform.position;
-                return to.magnitude <= stoppingDistance ? Vector3.zero : to.normalized * speed;
-            }
-        }
 
         public bool SetDestination(Vector3 target)
         {
@@ -116,9 +86,6 @@ namespace UnityEngine.AI
         }
 
         public void Move(Vector3 offset) => transform.position += offset;
-
-        public void Stop() => isStopped = true;
-        public void Resume() => isStopped = false;
 
         void Update()
         {
@@ -152,14 +119,8 @@ namespace UnityEngine.AI
     public class NavMeshObstacle : Behaviour
     {
         public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Box;
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 1f;
         public bool carving { get; set; }
-        public bool carveOnlyStationary { get; set; } = true;
-        public float carvingMoveThreshold { get; set; } = 0.1f;
-        public float carvingTimeToStationary { get; set; } = 0.5f;
-        public Vector3 velocity { get; set; }
     }
 }

@@ -4,11 +4,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
+    public enum FogMode { Linear = 1, ExponentialSquared = 3 }
 
     public class Camera : Behaviour
     {
@@ -22,7 +22,6 @@ namespace UnityEngine
         public float depth { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.30f, 0.47f, 0f);
-        public int cullingMask { get; set; } = -1;
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
@@ -38,8 +37,6 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera[] allCameras => enabledCameras.FindAll(c => c != null && c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         void OnEnable() { if (!enabledCameras.Contains(this)) enabledCameras.Add(this); }
         void OnDisable() => enabledCameras.Remove(this);
@@ -61,7 +58,6 @@ namespace UnityEngine
             set => aspectOverride = value;
         }
         float? aspectOverride;
-        public void ResetAspect() => aspectOverride = null;
 
         // Nothing is drawn here.
         public void Render() { }
@@ -86,19 +82,11 @@ namespace UnityEngine
             var pr = pixelRect;
             return new Vector3(pr.x + v.x * pr.width, pr.y + v.y * pr.height, v.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            HalfExtents(out float hw, out float hh);
-            float d = orthographic ? 1f : position.z;
-            var local = new Vector3((position.x - 0.5f) * 2f * hw * d, (position.y - 0.5f) * 2f * hh * d, position.z);
-            return transform.position + transform.rotation * local;
-        }
         public Vector3 ScreenToViewportPoint(Vector3 position)
         {
             var pr = pixelRect;
             return new Vector3(pr.width > 0 ? (position.x - pr.x) / pr.width : 0f, pr.height > 0 ? (position.y - pr.y) / pr.height : 0f, position.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Ray ViewportPointToRay(Vector3 position)
         {
             HalfExtents(out float hw, out float hh);
@@ -118,13 +106,9 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
     }
 
     public static class RenderSettings
@@ -134,16 +118,13 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
         public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; } = 0f;
         public static float fogEndDistance { get; set; } = 300f;
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
     }
 
     // Gizmos are drawn only in the editor's scene view: here the calls keep their state and draw nothing.
@@ -152,10 +133,7 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
     }
 }
