@@ -3,8 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-
     public sealed class AudioClip : Object
     {
         float[] data = new float[0];
@@ -15,8 +13,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -34,64 +30,35 @@ namespace UnityEngine
             Array.Copy(values, 0, data, start, Math.Min(values.Length, data.Length - start));
             return true;
         }
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            if (start < 0 || start >= data.Length) return false;
-            Array.Copy(data, start, values, 0, Math.Min(values.Length, data.Length - start));
-            return true;
-        }
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
     }
 
     public class AudioSource : Behaviour
     {
-        [NonSerialized] bool playing, pausedState;
+        [NonSerialized] bool playing;
         [NonSerialized] float position;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
-        public float panStereo { get; set; }
-        public int priority { get; set; } = 128;
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
-        public bool ignoreListenerPause { get; set; }
-        public bool isPlaying => playing && !pausedState && isActiveAndEnabled;
-        public float time
-        {
-            get => position;
-            set => position = clip != null ? Mathf.Clamp(value, 0f, clip.length) : 0f;
-        }
+        public bool isPlaying => playing && isActiveAndEnabled;
 
         void OnEnable() { if (playOnAwake && clip != null && !playing) Play(); }
-        void OnDisable() { playing = false; pausedState = false; }
+        void OnDisable() { playing = false; }
 
         public void Play()
         {
             if (clip == null) return;
             position = 0f;
             playing = true;
-            pausedState = false;
         }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
-        public void Stop() { playing = false; pausedState = false; position = 0f; }
-        public void Pause() { if (playing) pausedState = true; }
-        public void UnPause() => pausedState = false;
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void Stop() { playing = false; position = 0f; }
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) Debug.LogWarning("PlayOneShot was called with a null AudioClip.");
         }
-
-        // A "One shot audio" object at the point that lives as long as the clip.
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;
@@ -107,7 +74,7 @@ namespace UnityEngine
 
         void Update()
         {
-            if (!playing || pausedState || clip == null) return;
+            if (!playing || clip == null) return;
             position += Time.unscaledDeltaTime * Mathf.Abs(pitch);
             float len = clip.length;
             if (position < len) return;

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }
 
@@ -41,7 +41,6 @@ namespace UnityEngine.Rendering
         public VolumeParameter(T value, bool overrideState = false) { m_Value = value; this.overrideState = overrideState; }
         public virtual T value { get => m_Value; set => m_Value = value; }
         public void Override(T x) { overrideState = true; value = x; }
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
     }
 
     public class FloatParameter : VolumeParameter<float>
@@ -62,17 +61,11 @@ namespace UnityEngine.Rendering
     }
     public class ColorParameter : VolumeParameter<Color>
     {
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
         public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { }
-    }
-    public class BoolParameter : VolumeParameter<bool>
-    {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
         public void SetAllOverridesTo(bool state)
         {
             foreach (var f in GetType().GetFields())
@@ -93,14 +86,7 @@ namespace UnityEngine.Rendering
             components.Add(c);
             return c;
         }
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
         public bool Has(Type type) => components.Exists(c => c.GetType() == type);
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = (T)components.Find(c => c.GetType() == typeof(T));
-            return component != null;
-        }
     }
 
     public class Volume : Behaviour
@@ -108,24 +94,7 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
-        VolumeProfile instanced;
-
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (instanced == null && sharedProfile != null)
-                {
-                    instanced = ScriptableObject.CreateInstance<VolumeProfile>();
-                    foreach (var c in sharedProfile.components) instanced.components.Add(Instantiate(c));
-                }
-                return instanced ?? sharedProfile;
-            }
-            set => instanced = value;
-        }
-        public bool HasInstantiatedProfile() => instanced != null;
     }
 }
 
@@ -133,18 +102,6 @@ namespace UnityEngine.Rendering.Universal
 {
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
-        public bool supportsHDR { get; set; } = true;
-        public int msaaSampleCount { get; set; } = 1;
-        public float renderScale { get; set; } = 1f;
-        public float shadowDistance { get; set; } = 50f;
-    }
-
-    public sealed class UniversalAdditionalCameraData : MonoBehaviour
-    {
-        public bool renderShadows { get; set; } = true;
-        public bool renderPostProcessing { get; set; }
-        public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
     }
 
     public sealed class Bloom : VolumeComponent
@@ -152,32 +109,21 @@ namespace UnityEngine.Rendering.Universal
         public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
-        public ColorParameter tint = new ColorParameter(Color.white, false, false, true);
     }
 
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
-        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
         public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
-        public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
     public sealed class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black, false, false, true);
-        public Vector2Parameter center = new Vector2Parameter(new Vector2(0.5f, 0.5f));
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
-        public BoolParameter rounded = new BoolParameter(false);
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public class Vector2Parameter : VolumeParameter<Vector2>
-    {
-        public Vector2Parameter(Vector2 value, bool overrideState = false) : base(value, overrideState) { }
-    }
 }

@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
 
     public class Shader : Object
     {
@@ -42,8 +42,6 @@ namespace UnityEngine
         internal Dictionary<int, Color> colors = new Dictionary<int, Color>();
         internal Dictionary<int, float> floats = new Dictionary<int, float>();
         internal Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
-        internal Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
-        internal HashSet<string> keywords = new HashSet<string>();
 
         // A placeholder material (an asset the project does not ship) is a plain pipeline Lit material.
         internal Material() : this(Shader.Find("Universal Render Pipeline/Lit")) { }
@@ -62,7 +60,11 @@ namespace UnityEngine
         {
             name = source.name;
             shaderValue = source.shaderValue;
-            CopyPropertiesFromMaterial(source);
+            colors = new Dictionary<int, Color>(source.colors);
+            floats = new Dictionary<int, float>(source.floats);
+            vectors = new Dictionary<int, Vector4>(source.vectors);
+            globalIlluminationFlags = source.globalIlluminationFlags;
+            renderQueue = source.renderQueue;
         }
 
         public Shader shader { get => shaderValue; set => shaderValue = value; }
@@ -73,7 +75,6 @@ namespace UnityEngine
         string MainTexture => shaderValue != null ? shaderValue.MainTextureName : "_BaseMap";
 
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
-        public Texture mainTexture { get => GetTexture(MainTexture); set => SetTexture(MainTexture, value); }
         public Vector2 mainTextureOffset
         {
             get { var st = GetVector(MainTexture + "_ST"); return new Vector2(st.z, st.w); }
@@ -86,19 +87,7 @@ namespace UnityEngine
         }
         Vector4 ScaleOffset() => vectors.TryGetValue(Shader.PropertyToID(MainTexture + "_ST"), out var v) ? v : new Vector4(1f, 1f, 0f, 0f);
 
-        public void CopyPropertiesFromMaterial(Material source)
-        {
-            colors = new Dictionary<int, Color>(source.colors);
-            floats = new Dictionary<int, float>(source.floats);
-            vectors = new Dictionary<int, Vector4>(source.vectors);
-            textures = new Dictionary<int, Texture>(source.textures);
-            keywords = new HashSet<string>(source.keywords);
-            globalIlluminationFlags = source.globalIlluminationFlags;
-            renderQueue = source.renderQueue;
-        }
-
-        public bool HasProperty(int id) => colors.ContainsKey(id) || floats.ContainsKey(id) || vectors.ContainsKey(id) || textures.ContainsKey(id);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public bool HasProperty(int id) => colors.ContainsKey(id) || floats.ContainsKey(id) || vectors.ContainsKey(id);
 
         public void SetColor(int id, Color value) => colors[id] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
@@ -107,53 +96,27 @@ namespace UnityEngine
 
         public void SetFloat(int id, float value) => floats[id] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int id) => floats.TryGetValue(id, out var f) ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int id, int value) => SetFloat(id, value);
-        public int GetInt(string name) => (int)GetFloat(name);
 
         public void SetVector(int id, Vector4 value) => vectors[id] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(int id) => vectors.TryGetValue(id, out var v) ? v : colors.TryGetValue(id, out var c) ? new Vector4(c.r, c.g, c.b, c.a) : Vector4.zero;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
 
-        public void SetTexture(int id, Texture value) => textures[id] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int id) => textures.TryGetValue(id, out var t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void EnableKeyword(string keyword) { }
     }
 
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
-
-        public bool isEmpty => colors.Count == 0 && floats.Count == 0 && vectors.Count == 0;
-        public void Clear() { colors.Clear(); floats.Clear(); vectors.Clear(); }
+        public void Clear() { colors.Clear(); vectors.Clear(); }
         public void SetColor(int id, Color value) => colors[id] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int id) => colors.TryGetValue(id, out var c) ? c : Color.clear;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetFloat(int id, float value) => floats[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int id) => floats.TryGetValue(id, out var f) ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetVector(int id, Vector4 value) => vectors[id] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int id) => vectors.TryGetValue(id, out var v) ? v : Vector4.zero;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
 
         internal void CopyTo(MaterialPropertyBlock other)
         {
             other.Clear();
             foreach (var p in colors) other.colors[p.Key] = p.Value;
-            foreach (var p in floats) other.floats[p.Key] = p.Value;
             foreach (var p in vectors) other.vectors[p.Key] = p.Value;
         }
     }
@@ -166,14 +129,11 @@ namespace UnityEngine
         [NonSerialized] MaterialPropertyBlock block;
 
         public bool enabled { get => enabledValue; set => enabledValue = value; }
-        public bool isVisible => enabledValue && gameObject != null && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         public Material sharedMaterial
         {
@@ -200,16 +160,6 @@ namespace UnityEngine
             }
             set => sharedMaterial = value;
         }
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < shared.Length; i++)
-                    if (shared[i] != null) shared[i] = Own(shared[i]);
-                return (Material[])shared.Clone();
-            }
-            set => sharedMaterials = value;
-        }
         Material Own(Material m)
         {
             if (ownCopies.Contains(m)) return m;
@@ -217,8 +167,6 @@ namespace UnityEngine
             ownCopies.Add(copy);
             return copy;
         }
-
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) throw new ArgumentNullException(nameof(properties));
@@ -260,7 +208,6 @@ namespace UnityEngine
     {
         Mesh meshValue;
         public Mesh sharedMesh { get => meshValue; set => meshValue = value; }
-        public Mesh mesh { get => meshValue; set => meshValue = value; }
     }
 
     public class MeshRenderer : Renderer
@@ -289,9 +236,6 @@ namespace UnityEngine
         public float GetBlendShapeWeight(int index) => blendWeights.TryGetValue(index, out var w) ? w : 0f;
 
         internal override Bounds LocalMeshBounds => meshValue != null ? meshValue.bounds : base.LocalMeshBounds;
-
-        // Nothing is skinned here: the baked mesh is the bind-pose mesh as it stands.
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
@@ -310,7 +254,6 @@ namespace UnityEngine
     {
         Vector3[] verts = new Vector3[0];
         Vector3[] norms = new Vector3[0];
-        Vector4[] tangs = new Vector4[0];
         Vector2[] uv0 = new Vector2[0];
         Color[] cols = new Color[0];
         int[] tris = new int[0];
@@ -322,14 +265,10 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public int vertexCount => verts.Length;
-        public int subMeshCount => 1;
-        public int blendShapeCount => blendShapes.Count;
-        public bool isReadable => true;
         public Bounds bounds { get => boundsValue; set => boundsValue = value; }
 
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = Copy(value); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Copy(value); }
-        public Vector4[] tangents { get => (Vector4[])tangs.Clone(); set => tangs = Copy(value); }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = Copy(value); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = Copy(value); }
         public int[] triangles { get => (int[])tris.Clone(); set => SetTriangles(value, 0); }
@@ -339,27 +278,21 @@ namespace UnityEngine
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
-            verts = new Vector3[0]; norms = new Vector3[0]; tangs = new Vector4[0];
+            verts = new Vector3[0]; norms = new Vector3[0];
             uv0 = new Vector2[0]; cols = new Color[0]; tris = new int[0];
             boundsValue = default;
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void GetVertices(List<Vector3> output) { output.Clear(); output.AddRange(verts); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> output) { output.Clear(); output.AddRange(norms); }
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
         public void SetUVs(int channel, List<Vector2> inUvs) => SetUVs(channel, inUvs?.ToArray());
         public void SetUVs(int channel, Vector2[] inUvs)
         {
             if (channel == 0) uv = inUvs;
         }
-        public void GetUVs(int channel, List<Vector2> output) { output.Clear(); if (channel == 0) output.AddRange(uv0); }
         public void SetTriangles(List<int> inTriangles, int submesh) => SetTriangles(inTriangles?.ToArray(), submesh);
-        public void SetTriangles(List<int> inTriangles, int submesh, bool calculateBounds) => SetTriangles(inTriangles?.ToArray(), submesh, calculateBounds);
         public void SetTriangles(int[] inTriangles, int submesh) => SetTriangles(inTriangles, submesh, true);
         public void SetTriangles(int[] inTriangles, int submesh, bool calculateBounds)
         {
@@ -371,8 +304,6 @@ namespace UnityEngine
             tris = t;
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => (int[])tris.Clone();
-        public void GetTriangles(List<int> output, int submesh) { output.Clear(); output.AddRange(tris); }
 
         public int GetBlendShapeIndex(string blendShapeName) => blendShapes.IndexOf(blendShapeName);
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
@@ -402,34 +333,7 @@ namespace UnityEngine
             norms = n;
         }
 
-        // Tangents along the mesh's u direction, from the first uv channel.
-        public void RecalculateTangents()
-        {
-            var t = new Vector3[verts.Length];
-            if (uv0.Length == verts.Length)
-            {
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    int a = tris[i], b = tris[i + 1], c = tris[i + 2];
-                    Vector3 e1 = verts[b] - verts[a], e2 = verts[c] - verts[a];
-                    Vector2 d1 = uv0[b] - uv0[a], d2 = uv0[c] - uv0[a];
-                    float det = d1.x * d2.y - d2.x * d1.y;
-                    if (Mathf.Abs(det) < 1e-8f) continue;
-                    var dir = (e1 * d2.y - e2 * d1.y) / det;
-                    t[a] += dir; t[b] += dir; t[c] += dir;
-                }
-            }
-            var result = new Vector4[verts.Length];
-            for (int i = 0; i < t.Length; i++)
-            {
-                var nrm = i < norms.Length ? norms[i] : Vector3.up;
-                var tan = (t[i] - nrm * Vector3.Dot(nrm, t[i])).normalized;
-                result[i] = new Vector4(tan.x, tan.y, tan.z, 1f);
-            }
-            tangs = result;
-        }
-
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
+        // Nothing reads tangents here, so none are kept.
+        public void RecalculateTangents() { }
     }
 }
