@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Quad }
 
     public sealed class GameObject : Object
     {
@@ -45,7 +45,6 @@ namespace UnityEngine
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => !destroyed && activeSelfValue && sceneData != null
             && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        internal bool IsAsset => sceneData == null && (transform.parent == null || transform.parent.gameObject.IsAsset);
 
         public void SetActive(bool value)
         {
@@ -108,7 +107,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -286,15 +284,12 @@ namespace UnityEngine
         public string tag { get => attachedTo.tag; set => attachedTo.tag = value; }
         public bool CompareTag(string t) => attachedTo.CompareTag(t);
         public T GetComponent<T>() => attachedTo.GetComponent<T>();
-        public Component GetComponent(Type type) => attachedTo.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => attachedTo.TryGetComponent(out component);
         public T[] GetComponents<T>() => attachedTo.GetComponents<T>();
         public T GetComponentInChildren<T>() => attachedTo.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => attachedTo.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => attachedTo.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => attachedTo.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => attachedTo.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => attachedTo.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -329,19 +324,11 @@ namespace UnityEngine
             }
             return PlayerLoop.StartCoroutine(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName)
-            => StartCoroutine((IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
-        public void StopCoroutine(IEnumerator routine) => PlayerLoop.StopCoroutines(this, routine);
         public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this, null);
 
         public void Invoke(string methodName, float time) => PlayerLoop.Invoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => PlayerLoop.Invoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => PlayerLoop.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => PlayerLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => PlayerLoop.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

@@ -14,32 +14,23 @@ using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
+    public enum RuntimePlatform { IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, WebGLPlayer = 17 }
     public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Application
     {
         public static string persistentDataPath => EngineHost.PersistentDataPath;
-        public static string dataPath => AppContext.BaseDirectory;
         public static string version => EngineHost.Version;
         public static RuntimePlatform platform => EngineHost.Platform;
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
         public static NetworkReachability internetReachability => EngineHost.Reachability;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
-        public static string productName => "Belvavio";
-        public static string companyName => "Belvavio";
-        public static string identifier => "com.belvavio.aviarium";
 
         public static event Action<string, string, LogType> logMessageReceived;
         public static event Action quitting;
 
         public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneManager.buildScenes.Contains(levelName);
-        public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < SceneManagement.SceneManager.buildScenes.Count;
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -62,16 +53,9 @@ namespace UnityEngine
     {
         public static bool isDebugBuild => EngineHost.IsDebugBuild;
         public static void Log(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Application.Log(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Application.Log("Assertion failed", "", LogType.Assert); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
     }
 
     public static class Screen
@@ -80,14 +64,11 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
         public static float dpi => 96f;
         public static int sleepTimeout { get; set; }
-        public static Rect safeArea => new Rect(0, 0, width, height);
-        public static bool fullScreen { get; set; }
     }
 
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
-        public const int SystemSetting = -2;
     }
 
     public static class SystemInfo
@@ -95,8 +76,6 @@ namespace UnityEngine
         public static string deviceModel => "Stand-in host (" + Environment.OSVersion.Platform + ")";
         public static string graphicsDeviceName => "Null Device";
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
     }
 
     public static class PlayerPrefs
@@ -129,9 +108,7 @@ namespace UnityEngine
         public static void SetInt(string key, int value) { DeleteKey(key); Data.ints[key] = value; }
         public static void SetFloat(string key, float value) { DeleteKey(key); Data.floats[key] = value; }
         public static void SetString(string key, string value) { DeleteKey(key); Data.strings[key] = value ?? ""; }
-        public static bool HasKey(string key) => Data.ints.ContainsKey(key) || Data.floats.ContainsKey(key) || Data.strings.ContainsKey(key);
         public static void DeleteKey(string key) { Data.ints.Remove(key); Data.floats.Remove(key); Data.strings.Remove(key); }
-        public static void DeleteAll() { Data.ints.Clear(); Data.floats.Clear(); Data.strings.Clear(); }
         public static void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
@@ -205,8 +182,6 @@ namespace UnityEngine
         };
 
         internal static void OverwriteAsset(string json, ScriptableObject asset) => JsonConvert.PopulateObject(json, asset, assetSettings);
-
-        public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint)
             => obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
@@ -216,11 +191,6 @@ namespace UnityEngine
             try { return JsonConvert.DeserializeObject(json, type, settings); }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            try { JsonConvert.PopulateObject(json, objectToOverwrite, settings); }
-            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
-        }
     }
 
     public static class Resources
@@ -228,7 +198,6 @@ namespace UnityEngine
         static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             if (loaded.TryGetValue((path, type), out var cached) && cached) return cached;
@@ -250,7 +219,6 @@ namespace UnityEngine
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)Placeholder(typeof(T), path);
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
             => PlayerLoop.FindAll(typeof(T), true).OfType<T>().Concat(loaded.Values.OfType<T>()).Distinct().ToArray();
-        public static void UnloadAsset(Object asset) { }
 
         // Art the project does not ship: a blank object of the asked type (a prefab is an empty GameObject asset).
         static Object Placeholder(Type type, string path)

@@ -23,8 +23,6 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get; internal set; }
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
         public static int frameCount { get; internal set; }
     }
 
@@ -62,20 +60,6 @@ namespace UnityEngine
             }
         }
         public override void Reset() { until = -1; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -332,8 +316,6 @@ namespace UnityEngine
             => invokes.Add((owner, method, Time.timeAsDouble + time, repeat));
         internal static void CancelInvoke(MonoBehaviour owner, string method)
             => invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => invokes.Any(i => i.owner == (object)owner && (method == null || i.method == method));
 
         // ---- the frame ----
 

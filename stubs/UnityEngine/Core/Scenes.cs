@@ -14,7 +14,6 @@ namespace UnityEngine
         public bool isDone => doneFlag;
         public float progress => doneFlag ? 1f : progressValue;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         internal void SetProgress(float p) => progressValue = p;
         internal void SetDone()
@@ -45,17 +44,10 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData data) { this.data = data; }
         public string name => data?.name;
         public int buildIndex => data?.buildIndex ?? -1;
-        public bool isLoaded => data != null && data.isLoaded;
-        public int handle => data?.handle ?? 0;
-        public int rootCount => data?.roots.Count ?? 0;
-        public string path => data == null ? "" : "Assets/Scenes/" + data.name + ".unity";
-        public bool IsValid() => data != null;
         public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.Where(g => g).ToArray();
         public bool Equals(Scene other) => data == other.data;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => data?.handle ?? 0;
-        public static bool operator ==(Scene a, Scene b) => a.data == b.data;
-        public static bool operator !=(Scene a, Scene b) => a.data != b.data;
     }
 
     public static class SceneManager
@@ -70,21 +62,7 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static int sceneCount => loaded.Count;
-        public static int sceneCountInBuildSettings => buildScenes.Count;
         public static Scene GetActiveScene() => new Scene(ActiveData);
-        public static bool SetActiveScene(Scene scene)
-        {
-            var data = loaded.FirstOrDefault(s => s.handle == scene.handle);
-            if (data == null) return false;
-            var old = ActiveData;
-            ActiveData = data;
-            activeSceneChanged?.Invoke(new Scene(old), scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(loaded[index]);
-        public static Scene GetSceneByName(string name) => new Scene(loaded.FirstOrDefault(s => s.name == name));
 
         internal static void Reset()
         {
@@ -106,22 +84,10 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(int sceneBuildIndex) => LoadScene(NameOf(sceneBuildIndex));
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => pending.Add((sceneName, mode, null, 0));
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(NameOf(sceneBuildIndex));
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             var op = new AsyncOperation();
             pending.Add((sceneName, mode, op, 0));
-            return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
-        {
-            var op = new AsyncOperation();
-            var data = loaded.FirstOrDefault(s => s.name == sceneName);
-            if (data != null) Unload(data);
-            op.SetDone();
             return op;
         }
 
