@@ -6,7 +6,6 @@ namespace Unity.Cinemachine
     public abstract class CinemachineVirtualCameraBase : MonoBehaviour
     {
         public virtual Transform Follow { get; set; }
-        public virtual Transform LookAt { get; set; }
 
         public virtual void OnTargetObjectWarped(Transform target, Vector3 positionDelta) { }
     }

@@ -12,8 +12,6 @@ namespace PrimeTween
         readonly TweenData data;
         Tween(TweenData data) { this.data = data; }
 
-        public bool isAlive => data != null && data.alive;
-
         public static Tween Scale(Transform target, Vector3 startValue, Vector3 endValue, float duration,
             Ease ease = Ease.Default, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
         {
@@ -33,12 +31,6 @@ namespace PrimeTween
             return new Tween(data);
         }
 
-        public Tween OnComplete(Action onComplete)
-        {
-            if (data != null && data.alive) data.onComplete += onComplete;
-            return this;
-        }
-
         public Tween OnComplete<T>(T target, Action<T> onComplete) where T : class
         {
             if (data != null && data.alive) data.onComplete += () =>
@@ -47,11 +39,6 @@ namespace PrimeTween
                 onComplete(target);
             };
             return this;
-        }
-
-        public void Stop()
-        {
-            if (data != null) data.alive = false;
         }
 
         public static int StopAll(object onTarget = null) => TweenRunner.StopAll(onTarget);

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Unity.Services.Core
 {
-    public enum ServicesInitializationState { Uninitialized, Initializing, Initialized }
+    public enum ServicesInitializationState { Uninitialized, Initialized }
 
     public static class UnityServices
     {
@@ -24,7 +24,6 @@ namespace Unity.Services.Core
     public class RequestFailedException : Exception
     {
         public RequestFailedException(int errorCode, string message) : base(message) { ErrorCode = errorCode; }
-        public RequestFailedException(int errorCode, string message, Exception innerException) : base(message, innerException) { ErrorCode = errorCode; }
         public int ErrorCode { get; }
     }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public abstract AsyncOperationStatus Status { get; }
         public virtual float PercentComplete => Status == AsyncOperationStatus.None ? 0f : 1f;
         public virtual Exception Exception => null;
-        public abstract object ResultObject { get; }
         public bool IsDone => Status != AsyncOperationStatus.None;
         public virtual DownloadStatus DownloadStatus => new DownloadStatus { IsDone = IsDone };
     }
@@ -29,7 +28,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     internal abstract class ResourceOperation<T> : ResourceOperation
     {
         public abstract T Result { get; }
-        public override object ResultObject => Result;
     }
 
     // An operation that has already succeeded with its result (Addressables with nothing to fetch).
@@ -50,8 +48,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsValid() => op != null && !op.Released;
         public bool IsDone => !IsValid() || op.IsDone;
         public AsyncOperationStatus Status => Valid().Status;
-        public object Result => Valid().ResultObject;
-        public float PercentComplete => Valid().PercentComplete;
         public Exception OperationException => Valid().Exception;
         public DownloadStatus GetDownloadStatus() => Valid().DownloadStatus;
 
@@ -74,7 +70,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public TObject Result => Valid().Result;
         public float PercentComplete => Valid().PercentComplete;
         public Exception OperationException => Valid().Exception;
-        public DownloadStatus GetDownloadStatus() => Valid().DownloadStatus;
 
         ResourceOperation<TObject> Valid() => IsValid() ? op : throw new Exception("Attempting to use an invalid operation handle");
 

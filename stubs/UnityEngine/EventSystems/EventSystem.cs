@@ -35,10 +35,6 @@ namespace UnityEngine.EventSystems
 
     public struct RaycastResult
     {
-        public GameObject gameObject { get; set; }
-        public float distance;
-        public Vector2 screenPosition;
-        public bool isValid => gameObject != null;
     }
 
     public interface IEventSystemHandler { }

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's Canvas, CanvasGroup and RectTransformUtility (Unity is not available here): plain state and plain geometry, nothing is drawn.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
