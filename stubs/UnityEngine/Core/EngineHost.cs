@@ -75,10 +75,15 @@ namespace UnityEngine
             return condition();
         }
 
-        /// Ends the session as the player's exit does: OnApplicationQuit, then every object is destroyed.
+        /// Ends the session as the player's exit does: OnApplicationQuit, PlayerPrefs saved as Unity saves them when
+        /// the player quits, then every object is destroyed.
         public static void Shutdown()
         {
-            if (hooks != null) PlayerLoop.SendToAll("OnApplicationQuit", null);
+            if (hooks != null)
+            {
+                PlayerLoop.SendToAll("OnApplicationQuit", null);
+                PlayerPrefs.SaveOnQuit();
+            }
             SceneManager.Reset();
         }
 

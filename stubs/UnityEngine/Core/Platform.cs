@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine's Application, Debug, Screen, SystemInfo, PlayerPrefs, JsonUtility and Resources
-// (Unity is not available here). PlayerPrefs are kept in a file under persistentDataPath on Save; JsonUtility keeps
-// Unity's rules (public and [SerializeField] fields of [Serializable] types) and hands the work to Newtonsoft.Json;
-// Resources loads a ScriptableObject from the project's own data file under a Resources/ folder, and art that the
-// project does not ship as a blank placeholder of the asked type.
+// (Unity is not available here). PlayerPrefs are kept in a file under persistentDataPath on Save and when the
+// player quits; JsonUtility keeps Unity's rules (public and [SerializeField] fields of [Serializable] types) and
+// hands the work to Newtonsoft.Json; Resources loads a ScriptableObject from the project's own data file under a
+// Resources/ folder, and art that the project does not ship as a blank placeholder of the asked type.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -109,10 +109,17 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) { DeleteKey(key); Data.floats[key] = value; }
         public static void SetString(string key, string value) { DeleteKey(key); Data.strings[key] = value ?? ""; }
         public static void DeleteKey(string key) { Data.ints.Remove(key); Data.floats.Remove(key); Data.strings.Remove(key); }
-        public static void Save()
+        public static void Save() => Write(FilePath, Data);
+        // Quitting writes what the session set to the file it was read from; the next read loads it again.
+        internal static void SaveOnQuit()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllText(FilePath, JsonConvert.SerializeObject(Data, Formatting.Indented));
+            if (store != null) Write(loadedFrom, store);
+            Reload();
+        }
+        static void Write(string path, Store data)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, JsonConvert.SerializeObject(data, Formatting.Indented));
         }
         internal static void Reload() { store = null; loadedFrom = null; }
     }

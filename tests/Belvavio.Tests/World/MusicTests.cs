@@ -55,7 +55,7 @@ namespace Belvavio.Tests.World
             GameAudio.MusicVolume = 0.5f;
             GameAudio.SfxVolume = 0.3f;
             Assert.Equal(0.5f, music[0].volume);
-            Application.Quit();
+            // Set right before the player quits, with no PlayerPrefs.Save: quitting saves them, as Unity does.
             Play.Boot("Belvavio_Boot", null, _ => EngineHost.PersistentDataPath = dir);
             Assert.Equal((0.5f, 0.3f), (GameAudio.MusicVolume, GameAudio.SfxVolume));
             Assert.Empty(Play.Errors);
