@@ -44,6 +44,8 @@ namespace UnityEngine
     {
         RuntimeAnimatorController controller;
         [NonSerialized] Dictionary<int, float> floats = new Dictionary<int, float>();
+        [NonSerialized] Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        [NonSerialized] HashSet<int> triggers = new HashSet<int>();
         [NonSerialized] int stateHash;
 
         public RuntimeAnimatorController runtimeAnimatorController
@@ -75,9 +77,9 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => floats[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetBool(int id, bool value) { }
+        public void SetBool(int id, bool value) => bools[id] = value;
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetTrigger(int id) { }
+        public void SetTrigger(int id) => triggers.Add(id);
 
         public void Play(string stateName) => Play(StringToHash(stateName), -1, 0f);
         public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
@@ -93,15 +95,15 @@ namespace UnityEngine
         // Back to the controller's defaults: parameters reset, default state.
         public void Rebind()
         {
-            floats.Clear();
+            floats.Clear(); bools.Clear(); triggers.Clear();
             stateHash = 0;
             if (controller == null) return;
             foreach (var p in controller.declared)
                 if (p.type == AnimatorControllerParameterType.Float) floats[p.nameHash] = p.defaultFloat;
         }
 
-        // Advancing by hand: nothing is animated.
-        public void Update(float deltaTime) { }
+        // Advancing by hand: triggers are consumed as a transition would.
+        public void Update(float deltaTime) => triggers.Clear();
     }
 }
 

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value = 0, Button = 1, PassThrough = 2 }
+    public enum InputActionType { Value = 0, Button = 1 }
 
     public sealed class InputAction : IDisposable
     {

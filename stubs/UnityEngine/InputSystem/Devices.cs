@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace UnityEngine.InputSystem
 {
-    public enum TouchPhase { None = 0, Began = 1, Moved = 2, Ended = 3, Canceled = 4, Stationary = 5 }
+    public enum TouchPhase { Began = 1, Moved = 2, Ended = 3, Canceled = 4, Stationary = 5 }
 
     public abstract class InputControl
     {
@@ -56,33 +56,13 @@ namespace UnityEngine.InputSystem
         public Vector2Control(string name) : base(name) { }
     }
 
-    public class TouchPhaseControl : InputControl<TouchPhase>
-    {
-        public TouchPhaseControl(string name) : base(name) { }
-    }
-
-    public struct TouchState
-    {
-        public int touchId;
-        public Vector2 position;
-        public Vector2 delta;
-        public TouchPhase phase;
-    }
-
-    public class TouchControl : InputControl<TouchState>
+    public class TouchControl : InputControl
     {
         public TouchControl(string name) : base(name) { }
         public ButtonControl press { get; } = new ButtonControl("press");
-        public Vector2Control position { get; } = new Vector2Control("position");
-        public Vector2Control delta { get; } = new Vector2Control("delta");
-        public TouchPhaseControl phase { get; } = new TouchPhaseControl("phase");
     }
 
-    public abstract class InputDevice
-    {
-    }
-
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         public static Keyboard current { get; } = new Keyboard();
 
@@ -124,7 +104,7 @@ namespace UnityEngine.InputSystem
             => GetType().GetProperties().Select(p => p.GetValue(this)).OfType<KeyControl>().FirstOrDefault(k => k.name == name);
     }
 
-    public class Pointer : InputDevice
+    public class Pointer
     {
         public static Pointer current => Mouse.current;
 
