@@ -14,26 +14,35 @@ namespace UnityEngine.InputSystem
     public sealed class InputAction : IDisposable
     {
         static readonly List<InputAction> live = new List<InputAction>();
-        readonly List<string> bindings = new List<string>();
-        readonly List<Dictionary<string, string>> composites = new List<Dictionary<string, string>>();
+        // The keys that the bindings name, found once when bound; the composites' parts are among them.
+        readonly List<ButtonControl> keys = new List<ButtonControl>();
+        readonly List<Dictionary<string, ButtonControl>> composites = new List<Dictionary<string, ButtonControl>>();
 
         public InputAction(string name = null, InputActionType type = default, string binding = null,
             string interactions = null, string processors = null, string expectedControlType = null)
         {
-            if (!string.IsNullOrEmpty(binding)) bindings.Add(binding);
+            if (!string.IsNullOrEmpty(binding)) AddBindingPath(binding);
         }
 
         public bool enabled { get; private set; }
 
         public event Action<CallbackContext> performed;
 
-        internal void AddBindingPath(string path) => bindings.Add(path);
-
-        internal Dictionary<string, string> AddComposite()
+        internal void AddBindingPath(string path)
         {
-            var parts = new Dictionary<string, string>();
+            if (Control(path) is ButtonControl key) keys.Add(key);
+        }
+
+        internal Dictionary<string, ButtonControl> AddComposite()
+        {
+            var parts = new Dictionary<string, ButtonControl>();
             composites.Add(parts);
             return parts;
+        }
+
+        internal void AddPart(Dictionary<string, ButtonControl> composite, string part, string path)
+        {
+            if (Control(path) is ButtonControl key) { composite[part] = key; keys.Add(key); }
         }
 
         public void Enable() { if (!enabled) live.Add(this); enabled = true; }
@@ -52,8 +61,8 @@ namespace UnityEngine.InputSystem
             return value is TValue read ? read : default;
         }
 
-        static float Held(Dictionary<string, string> composite, string part)
-            => composite.TryGetValue(part, out var path) && Control(path) is ButtonControl key && key.isPressed ? 1f : 0f;
+        static float Held(Dictionary<string, ButtonControl> composite, string part)
+            => composite.TryGetValue(part, out var key) && key.isPressed ? 1f : 0f;
 
         // The control a binding path names; only the keyboard's keys answer.
         static ButtonControl Control(string path)
@@ -64,11 +73,7 @@ namespace UnityEngine.InputSystem
         internal static void Update()
         {
             foreach (var action in live.ToArray())
-            {
-                var paths = action.bindings.Concat(action.composites.SelectMany(c => c.Values));
-                if (action.enabled && paths.Any(p => Control(p) is ButtonControl key && key.wasPressedThisFrame))
-                    action.performed?.Invoke(default);
-            }
+                if (action.enabled && action.keys.Any(key => key.wasPressedThisFrame)) action.performed?.Invoke(default);
         }
 
         // A new play session starts with no action enabled.
@@ -89,7 +94,7 @@ namespace UnityEngine.InputSystem
         }
 
         public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite, string interactions = null, string processors = null)
-            => new CompositeSyntax(action.AddComposite());
+            => new CompositeSyntax(action, action.AddComposite());
 
         public struct BindingSyntax
         {
@@ -98,12 +103,13 @@ namespace UnityEngine.InputSystem
 
         public struct CompositeSyntax
         {
-            readonly Dictionary<string, string> parts;
-            internal CompositeSyntax(Dictionary<string, string> parts) { this.parts = parts; }
+            readonly InputAction action;
+            readonly Dictionary<string, ButtonControl> parts;
+            internal CompositeSyntax(InputAction action, Dictionary<string, ButtonControl> parts) { this.action = action; this.parts = parts; }
 
             public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
             {
-                parts[name] = binding;
+                action.AddPart(parts, name, binding);
                 return this;
             }
         }
