@@ -26,6 +26,8 @@ namespace Belvavio.Gameplay.Story
         private Vector3 baseScale = Vector3.one;
         private Vector3 basePosition;
         private float seed;
+        /// <summary>накопленный поворот вокруг вертикали, в градусах</summary>
+        private float spin;
 
         /// <summary>0..1, сила тряски</summary>
         private float shake;
@@ -52,6 +54,7 @@ namespace Belvavio.Gameplay.Story
             baseScale = visual.localScale;
             basePosition = visual.localPosition;
             seed = Random.value * 10f;
+            spin = seed * 22f;
             if (eggRenderer != null) material = eggRenderer.material;
             Apply();
         }
@@ -61,7 +64,11 @@ namespace Belvavio.Gameplay.Story
             if (material != null) Destroy(material);
         }
 
-        private void LateUpdate() => Apply();
+        private void LateUpdate()
+        {
+            spin += Time.deltaTime * 22f * (1f - shake);
+            Apply();
+        }
 
         /// <summary>Всё, что должно шевелиться само: лёгкое покачивание, вращение, тряска,
         /// подсветка и плавное появление. Кодом, каждый кадр</summary>
@@ -77,7 +84,7 @@ namespace Belvavio.Gameplay.Story
             visual.localPosition = bob;
 
             float twitch = shake * (Mathf.Sin(t * 38f) * 7f);
-            visual.localRotation = Quaternion.Euler(twitch * 0.6f, t * 22f * (1f - shake) + twitch, twitch * 0.5f);
+            visual.localRotation = Quaternion.Euler(twitch * 0.6f, spin + twitch, twitch * 0.5f);
 
             float pulse = 0.8f + 0.2f * Mathf.Sin(t * 2.6f);
             if (material != null)
