@@ -60,6 +60,14 @@ namespace Belvavio.Tests.World
             VfxHub.CaptureThrow(Vector3.zero);
             Assert.True(GameObject.Find("BelvavioVfx").transform.Find("Pool").childCount >= 2);
             Assert.True(fire.transform.Find("Fx/flames") && fire.transform.Find("Fx/Logs/Coals") && fire.transform.Find("~FireLight"));
+            // A thrown Gust lands and goes back to the pool; the next throw takes it out again with its slash shown.
+            Assert.True(SkillVfx.Play(null, "Gust", Vector3.zero, Vector3.forward * 4f, 1.5f, false));
+            EngineHost.Run(1.5f);
+            var head = GameObject.Find("BelvavioVfx").transform.Find("Pool/Head:gust");
+            Assert.False(head.gameObject.activeSelf);
+            Assert.True(SkillVfx.Play(null, "Gust", Vector3.zero, Vector3.forward * 4f, 1.5f, false));
+            EngineHost.Step();
+            Assert.True(head.gameObject.activeSelf && head.Find("slash").gameObject.activeSelf);
             Assert.Empty(Play.Errors);
 
             string lib = Path.Combine(System.AppContext.BaseDirectory, "Resources", "VfxLibrary.json");

@@ -419,6 +419,7 @@ namespace Belvavio.Gameplay.Vfx
         internal void Begin()
         {
             endAt = Time.time + duration;
+            foreach (FxMesh fm in meshes) fm.gameObject.SetActive(true);
             foreach (ParticleSystem ps in systems)
             {
                 ps.Clear(false);
