@@ -58,6 +58,16 @@ namespace Belvavio.Tests.World
             // Set right before the player quits, with no PlayerPrefs.Save: quitting saves them, as Unity does.
             Play.Boot("Belvavio_Boot", null, _ => EngineHost.PersistentDataPath = dir);
             Assert.Equal((0.5f, 0.3f), (GameAudio.MusicVolume, GameAudio.SfxVolume));
+
+            // Stopped in the middle of a crossfade, both themes fall silent.
+            GameAudio.PlayMusic(day, 1f);
+            EngineHost.Run(1.1f);
+            GameAudio.PlayMusic(night, 2f);
+            EngineHost.Run(1f);
+            GameAudio.StopMusic(0.5f);
+            EngineHost.Run(1f);
+            music = GameObject.Find("~GameAudio").GetComponents<AudioSource>();
+            Assert.False(music[0].isPlaying || music[1].isPlaying);
             Assert.Empty(Play.Errors);
         }
     }

@@ -130,7 +130,7 @@ namespace Belvavio.Gameplay.Audio
 
         void StartFade(AudioClip clip, float fade, bool loop)
         {
-            if (fading != null) StopCoroutine(fading);
+            if (fading != null) { StopCoroutine(fading); musicSources[1 - active].Stop(); }
             fading = StartCoroutine(Fade(clip, fade, loop));
         }
 
