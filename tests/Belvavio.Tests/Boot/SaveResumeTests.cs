@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Belvavio.Core.Save;
 using Belvavio.Gameplay.Movement;
 using Belvavio.Gameplay.Save;
@@ -32,6 +33,17 @@ namespace Belvavio.Tests.Boot
             var saved = SaveStore.Peek();
             Assert.Equal((20f, 3f, lastSeen), (saved.lastX, saved.lastZ, saved.lastSeenUtcTicks));
             Assert.Empty(Play.Errors);
+        }
+
+        [Fact]
+        public void ASaveThatCannotBeReadIsBackedUpBeforeTheFreshOneReplacesIt()
+        {
+            const string broken = "{\"characterCreated\":true,\"tamer\":{\"level\":";
+            string dir = Play.Boot("Belvavio_Capital", null, d => File.WriteAllText(Path.Combine(d, "belvavio_save.json"), broken));
+            new GameObject("SaveSession").AddComponent<SaveSession>();
+            EngineHost.Shutdown(); // the player quits: the session writes its fresh save
+            Assert.False(SaveStore.Peek().characterCreated);
+            Assert.Equal(broken, File.ReadAllText(Assert.Single(Directory.GetFiles(dir, "belvavio_save.json.bak-*"))));
         }
     }
 }

@@ -31,6 +31,15 @@ namespace Belvavio.Gameplay.Save
             catch (Exception e)
             {
                 Debug.LogWarning("[Belvavio] Could not read save, starting fresh: " + e.Message);
+                try
+                {
+                    if (File.Exists(PathOnDisk))
+                        File.Copy(PathOnDisk, PathOnDisk + ".bak-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), true);
+                }
+                catch (Exception copyError)
+                {
+                    Debug.LogWarning("[Belvavio] Could not back up the unreadable save: " + copyError.Message);
+                }
             }
             return new SaveData();
         }
