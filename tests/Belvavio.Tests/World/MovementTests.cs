@@ -60,6 +60,20 @@ namespace Belvavio.Tests.World
             zoomIn.onClick.Invoke();
             EngineHost.Step();
             Assert.Equal((75f, 75f, 14f), (Mathf.Round(mini.transform.position.x), Mathf.Round(mini.transform.position.z), mini.orthographicSize));
+
+            // A second capture's focus begins while the camera still glides back from the first: it comes back to the Tamer.
+            var follow = rig.GetComponent<CinemachineCamera>();
+            follow.Follow = motor.transform;
+            var wild = motor.transform.position + new Vector3(6f, 0f, 0f);
+            rig.BeginFocus(motor.transform.position, wild);
+            EngineHost.Run(1f);
+            rig.EndFocus();
+            EngineHost.Step();
+            rig.BeginFocus(motor.transform.position, wild);
+            EngineHost.Run(1f);
+            rig.EndFocus();
+            EngineHost.Run(3f);
+            Assert.Same(motor.transform, follow.Follow);
             Assert.Empty(Play.Errors);
         }
     }

@@ -77,19 +77,19 @@ namespace Belvavio.Gameplay.Cameras
             if (cam == null) return;
             float sep = Vector3.Distance(tamerPos, otherPos);
             focusPoint = (tamerPos + otherPos) * 0.5f + Vector3.up * 0.8f;
-            returning = false;
             if (!focusing)
             {
                 // Lock the current pitch and remember the follow target and zoom.
                 lockedPitch = lastPitch; pitchLocked = true;
-                savedFollow = cam.Follow;
+                if (!returning) savedFollow = cam.Follow;
                 savedDistanceTarget = targetDistance;
                 // Start the temporary focus at the current follow target so the view does not jump.
                 if (focusProxy == null) focusProxy = new GameObject("~CaptureFocus").transform;
-                focusProxy.position = savedFollow != null ? savedFollow.position : tamerPos;
+                if (!returning) focusProxy.position = savedFollow != null ? savedFollow.position : tamerPos;
                 cam.Follow = focusProxy;
                 focusing = true;
             }
+            returning = false;
             // Zoom out to fit the separation, never closer than the saved zoom.
             targetDistance = Mathf.Clamp(Mathf.Max(savedDistanceTarget, sep * 1.4f + 8f), minDistance, maxDistance);
 
