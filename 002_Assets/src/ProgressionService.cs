@@ -103,7 +103,7 @@ namespace Belvavio.Gameplay.Party
             // Level gap: a monster too many levels off the Tamer earns nothing.
             bool hasLevel = enemyLevel > 0;
             int enemy = hasLevel
-                ? Mathf.Clamp(enemyLevel, 1, Save.tamer.level + 10) : 0;
+                ? Mathf.Max(enemyLevel, 1) : 0;
             bool allow = !hasLevel || LevelRules.ExpAllowed(Save.tamer.level, enemy);
             if (!allow && Time.unscaledTime - lastGapNotice > 20f)
             {

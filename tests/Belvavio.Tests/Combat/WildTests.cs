@@ -30,6 +30,15 @@ namespace Belvavio.Tests.Combat
         }
 
         [Fact]
+        public void AWildMoreThanFifteenLevelsAboveTheTamerPaysNoExp()
+        {
+            using var f = new Field(wildAt: 4f, wildHp: 30,
+                dress: d => ((GameObject)d.Spawner.Get("template")).GetComponent<WildReward>().Set("level", 17));
+            Assert.True(Play.Until(() => f.Save.purse.gold > 0, 30f));
+            Assert.Equal((0, 0), (f.Save.tamer.exp, f.Save.GetOrCreate("embit").exp));
+        }
+
+        [Fact]
         public void AKillSharesExpLeadFullOthersLessWithinTheLevelCapAndRaisesBond()
         {
             using var f = new Field(save: d =>
