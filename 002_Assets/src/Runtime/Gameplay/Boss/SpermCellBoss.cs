@@ -521,6 +521,7 @@ namespace Belvavio.Gameplay.Boss
             Self.ClearStatus();
             Self.HealFull();
             Posture = 0f; Phase2 = false;
+            doomReadyAt = coverReadyAt = 0f;
             Current = State.Dormant;
             pose.Clear(); smooth.Clear(); hipsDropGoal = 0f;
             SetHairGlow(0.6f);
