@@ -54,6 +54,34 @@ namespace Belvavio.Tests.Boot
         }
 
         [Fact]
+        public void ARetryResendsOnlyItsOwnBatchAndALoginAnswersTheRequestsStillWaiting()
+        {
+            var host = Boot();
+            var sync = Login(host);
+            EngineHost.Reachability = NetworkReachability.NotReachable;
+            try
+            {
+                ServerSync.Gold(1);
+                EngineHost.Run(0.5f); // the first send fails; the retry waits a second
+                ServerSync.Gold(2);
+                EngineHost.Reachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+                Assert.True(Play.Until(() => ((IList)sync.Get("queue")).Count == 0, 10f));
+                Assert.Equal(2L, (long)sync.Get("lastBatch")); // the retried batch, then the event queued behind it
+
+                EngineHost.Reachability = NetworkReachability.NotReachable;
+                bool? claimed = null;
+                ServerSync.ClaimQuest("q1", ok => claimed = ok);
+                var capture = ServerSync.RequestCapture("wisp", 0.2f, 3);
+                EngineHost.Run(0.5f);
+                EngineHost.Reachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+                Login(host); // the player switches account while both wait
+                Assert.Equal((false, true), (claimed, capture.IsCompleted));
+                Assert.False(capture.Result);
+            }
+            finally { EngineHost.Reachability = NetworkReachability.ReachableViaLocalAreaNetwork; }
+        }
+
+        [Fact]
         public void CloudSaveTakesTheFirstSaveUpAndBringsItDownOnAnEmptyDevice()
         {
             var host = Boot();

@@ -167,6 +167,13 @@ namespace Belvavio.Gameplay.Account
                 SetStatus("ออนไลน์ · ยังไม่มีตัวละคร", "Online · No character yet");
             }
 
+            if (self.flushing) { self.StopCoroutine(self.flushRoutine); self.flushing = false; }
+            foreach (var pending in self.queue)
+            {
+                if (pending.capture != null) pending.capture.TrySetResult(false);
+                if (pending.applied != null) pending.applied(false);
+                if (pending.gacha != null) pending.gacha(null);
+            }
             self.queue.Clear();
             self.lastPrefs = null;
             self.lost = false;
@@ -372,10 +379,11 @@ namespace Belvavio.Gameplay.Account
         const int MaxEventsPerBatch = 40;
 
         bool flushing;
+        Coroutine flushRoutine;
 
         void Kick()
         {
-            if (!flushing) StartCoroutine(Flush());
+            if (!flushing) flushRoutine = StartCoroutine(Flush());
         }
 
         IEnumerator Flush()
@@ -384,14 +392,16 @@ namespace Belvavio.Gameplay.Account
             // Let events raised in the same frame join the first batch.
             yield return null;
             int failures = 0;
+            string action = null, payload = null;
+            int take = 0;
+            bool retrying = false;
             while (queue.Count > 0)
             {
                 // Kills go ahead of the other plain events waiting at the front of the queue,
                 // so the drops that follow a kill are sent after it.
-                SortLeadingEvents();
+                if (!retrying) SortLeadingEvents();
 
-                string action, payload;
-                int take = BuildBatch(out action, out payload);
+                if (!retrying) take = BuildBatch(out action, out payload);
                 long batch = lastBatch + 1;
                 int versionAtSend = localVersion;
 
@@ -404,6 +414,7 @@ namespace Belvavio.Gameplay.Account
                 if (!task.IsCompleted || task.IsFaulted || task.Result == null || !task.Result.Ok || task.Result.Response == null)
                 {
                     failures++;
+                    retrying = true;
                     SetLost(true);
                     // Back off rather than hammering a server that is asleep or restarting.
                     yield return new WaitForSecondsRealtime(Mathf.Min(failures, 8));
@@ -412,6 +423,7 @@ namespace Belvavio.Gameplay.Account
 
                 SetLost(false);
                 failures = 0;
+                retrying = false;
 
                 var resp = task.Result.Response;
                 // The batch is settled whether or not the server liked what was in it, so it
