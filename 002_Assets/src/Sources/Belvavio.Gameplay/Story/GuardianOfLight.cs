@@ -158,7 +158,8 @@ namespace Belvavio.Gameplay.Story
 
             // ---- the rigs, one at a time -------------------------------------
             float f1 = 1.5f + 2.4f * flapBoost;
-            float s1 = Mathf.Sin(t * f1), s1b = Mathf.Sin(t * f1 - .9f);
+            flapPhase = Mathf.Repeat(flapPhase + dt * f1, 2f * Mathf.PI);
+            float s1 = Mathf.Sin(flapPhase), s1b = Mathf.Sin(flapPhase - .9f);
 
             // The hanging arms ride the breathing.
             float s3 = Mathf.Sin(t * .9f), s4 = Mathf.Sin(t * .9f - .7f);
@@ -395,5 +396,6 @@ namespace Belvavio.Gameplay.Story
         public void Flourish() => flapBoost = 1f;
 
         float flapBoost;   // set by a flourish, decays back to 0
+        float flapPhase;   // wing-beat phase, advanced each frame by the current frequency
     }
 }
