@@ -97,8 +97,8 @@ namespace Belvavio.Gameplay.Vfx
                     for (int i = 0; i < lon; i++)
                     {
                         int a = j * (lon + 1) + i, b = a + lon + 1;
-                        t.Add(a); t.Add(b); t.Add(a + 1);
-                        t.Add(a + 1); t.Add(b); t.Add(b + 1);
+                        t.Add(a); t.Add(a + 1); t.Add(b);
+                        t.Add(a + 1); t.Add(b + 1); t.Add(b);
                     }
                 sphere = new Mesh { name = "VfxSphere" };
                 sphere.SetVertices(v);
