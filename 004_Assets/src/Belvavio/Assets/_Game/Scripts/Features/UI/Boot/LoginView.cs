@@ -200,7 +200,7 @@ namespace Belvavio.UI.Boot
                             {
                                 if (loginError != null)
                                     loginError.text = Loc.T("เชื่อมบัญชีไม่สำเร็จ: ", "Couldn't link account: ") +
-                                        (connect.Result != null ? connect.Result.Error : Loc.T("ข้อผิดพลาด", "Error"));
+                                        (!connect.IsFaulted && connect.Result != null ? connect.Result.Error : Loc.T("ข้อผิดพลาด", "Error"));
                             }
                             else
                             {
