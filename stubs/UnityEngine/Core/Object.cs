@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's Object and its attributes (Unity is not available here): a destroyed object
-// compares equal to null, Destroy waits for the end of the frame, Instantiate clones a GameObject with its
-// children and its components' fields.
+// compares equal to null, Destroy waits for the end of the frame (DestroyImmediate does not), Instantiate
+// clones a GameObject with its children and its components' fields.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -41,6 +41,10 @@ namespace UnityEngine
         {
             if (!Alive(obj)) return;
             PlayerLoop.ScheduleDestroy(obj, t);
+        }
+        public static void DestroyImmediate(Object obj)
+        {
+            if (Alive(obj)) PlayerLoop.DestroyNow(obj);
         }
 
         public static void DontDestroyOnLoad(Object target)

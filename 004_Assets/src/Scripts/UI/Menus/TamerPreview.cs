@@ -124,7 +124,7 @@ namespace Belvavio.UI.Menus
             copy.transform.localScale = p.localScale;
 
             // nothing in the copy may steer, react or collide - it only has to drape the mesh
-            foreach (MonoBehaviour m in copy.GetComponentsInChildren<MonoBehaviour>(true)) Destroy(m);
+            foreach (MonoBehaviour m in copy.GetComponentsInChildren<MonoBehaviour>(true)) DestroyImmediate(m);
             foreach (Collider c in copy.GetComponentsInChildren<Collider>(true)) Destroy(c);
             foreach (SkinnedMeshRenderer r in copy.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
@@ -175,7 +175,7 @@ namespace Belvavio.UI.Menus
             System.Collections.Generic.List<Vector3> verts = new System.Collections.Generic.List<Vector3>();
             foreach (SkinnedMeshRenderer smr in root.GetComponentsInChildren<SkinnedMeshRenderer>())
             {
-                smr.BakeMesh(baked, true);
+                smr.BakeMesh(baked, false);
                 baked.GetVertices(verts);
                 Matrix4x4 m = smr.transform.localToWorldMatrix;
                 for (int i = 0; i < verts.Count; i += 3)
