@@ -147,7 +147,7 @@ namespace Belvavio.Gameplay.Account
                 // This device holds a save that differs from the server's. Keep a copy of it
                 // before the server's save replaces it, so nothing is silently lost.
                 var before = SaveStore.Peek();
-                if (before != null && Summary(before) != resp.summary)
+                if (before == null ? System.IO.File.Exists(SaveStore.PathOnDisk) : Summary(before) != resp.summary)
                 {
                     try
                     {
