@@ -2,7 +2,7 @@ using System;
 
 namespace Belvavio.Core.Party
 {
-    /// <summary>โอกาสจับมอน (TestStage2) — ยิ่ง HP เหลือน้อยยิ่งจับง่าย, มอนเลเวลสูงกว่า Tamer
+    /// <summary>โอกาสจับมอน — ยิ่ง HP เหลือน้อยยิ่งจับง่าย, มอนเลเวลสูงกว่า Tamer
     /// จับยากขึ้น; ผลจำกัดอยู่ในช่วง Min..Max</summary>
     public static class CaptureRules
     {

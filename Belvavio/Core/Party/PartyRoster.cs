@@ -3,7 +3,7 @@ using System;
 namespace Belvavio.Core.Party
 {
     /// <summary>12-slot party — มี active ได้ 1 ตัวเสมอ (ถ้ามีอย่างน้อย 1 ตัว)
-    /// TestStage2: สลับมีคูลดาวน์ + ตัวที่สลบแล้วสลับกลับไม่ได้</summary>
+    /// สลับมีคูลดาวน์ + ตัวที่สลบแล้วสลับกลับไม่ได้</summary>
     public sealed class PartyRoster
     {
         public const int MaxSlots = 12;

@@ -4,7 +4,7 @@ using Belvavio.Core.Forms;
 
 namespace Belvavio.Core.Progression
 {
-    /// <summary>สูตรเลเวล/EXP/ความสนิท (TestStage2 + TestStage2A Spec v2.0)</summary>
+    /// <summary>สูตรเลเวล/EXP/ความสนิท (Spec v2.0)</summary>
     public static class LevelRules
     {
         public const int TamerMaxLevel = 300;
@@ -18,7 +18,7 @@ namespace Belvavio.Core.Progression
         /// `20 + (8 * max(1, level))`</summary>
         public static int ExpToNext(int level) => 20 + (8 * Math.Max(1, level));
 
-        /// <summary>TestStage2A: EXP ของ Tamer ต่อเลเวล — แบ่งเป็นช่วงละ 10 เลเวล:
+        /// <summary>EXP ของ Tamer ต่อเลเวล — แบ่งเป็นช่วงละ 10 เลเวล:
         /// `100 + 140 * block + 12 * block^2`</summary>
         public static int TamerExpToNext(int level)
         {
@@ -26,13 +26,13 @@ namespace Belvavio.Core.Progression
             return 100 + (140 * block) + (12 * block * block);
         }
 
-        /// <summary>TestStage2A: ได้ EXP เฉพาะเมื่อเลเวลห่างกันไม่เกิน MaxLevelGap</summary>
+        /// <summary>ได้ EXP เฉพาะเมื่อเลเวลห่างกันไม่เกิน MaxLevelGap</summary>
         public static bool ExpAllowed(int ownLevel, int enemyLevel) => Math.Abs(ownLevel - enemyLevel) <= MaxLevelGap;
 
         /// <summary>ปลด stage → เลเวลขั้นต่ำ</summary>
         public static int UnlockLevel(FormStage stage) => HatchRules.MinLevelForStage(stage);
 
-        /// <summary>TestStage2A Spec v2.0 3.6/3.8: เลเวลเพดานขึ้นกับขั้นสูงสุดที่ปลดไว้
+        /// <summary>Spec v2.0 3.6/3.8: เลเวลเพดานขึ้นกับขั้นสูงสุดที่ปลดไว้
         /// (หนึ่งเลเวลก่อนถึงเลเวลปลดขั้นถัดไป)</summary>
         public static int LevelCap(FormStage highestReleased)
         {

@@ -2,7 +2,7 @@ using System;
 
 namespace Belvavio.Core.Progression
 {
-    /// <summary>Tamer EXP/level – TestStage2A: เพดานเลเวล 1-300</summary>
+    /// <summary>Tamer EXP/level – เพดานเลเวล 1-300</summary>
     [Serializable]
     public class TamerProgress
     {

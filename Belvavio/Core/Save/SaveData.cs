@@ -24,12 +24,12 @@ namespace Belvavio.Core.Save
     {
         public string memberId;
         public int level = 1;
-        public int exp; // TestStage2: ภายในเลเวล — ล้น level up ต่อ
+        public int exp; // ภายในเลเวล — ล้น level up ต่อ
         public int bondLevel; // ความสนิท 0-10 (Spec v2.0 3.10)
-        public int bondExp; // TestStage2A: แต้มสนิทภายในเลเวล — ล้น bondLevel up ต่อ
+        public int bondExp; // แต้มสนิทภายในเลเวล — ล้น bondLevel up ต่อ
         public FormStage highestUnlocked;
 
-        /// <summary>TestStage2: เพิ่ม EXP แล้วเช็ค level up ไม่เกิน levelCap —
+        /// <summary>เพิ่ม EXP แล้วเช็ค level up ไม่เกิน levelCap —
         /// คืนจำนวน level ที่เพิ่ม; ถึงเพดานแล้ว exp ถูกล้างเป็น 0</summary>
         public int AddExp(int amount, int levelCap)
         {

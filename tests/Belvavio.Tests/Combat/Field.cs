@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Belvavio.Tests.Combat
 {
-    /// The forest field of the combat jobs as its scene holds it: the save, the Tamer, the partner bodies of the party's
+    /// The forest field the combat tests play in, as its scene holds it: the save, the Tamer, the partner bodies of the party's
     /// slots (embit, aquapup, mossling), a WildSpawner of Mosslings, the party services and the HUD that drives them.
     public sealed class Field : IDisposable
     {

@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 namespace Belvavio.Tests.Items
 {
-    /// What the base scene holds for the egg, item and money jobs: the save, the Tamer, the party
+    /// What the base scene holds for the egg, item, shop and gacha tests: the save, the Tamer, the party
     /// (embit owned; mossling and pyra not yet), the hatchery and the item service.
     static class ItemScene
     {
