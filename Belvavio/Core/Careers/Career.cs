@@ -71,9 +71,9 @@ namespace Belvavio.Core.Careers
         /// <summary>XP ที่ต้องใช้ขึ้นเลเวลถัดไปของอาชีพ</summary>
         public static int ExpToNext(int level) { return 40+25*Math.Max(1,level); }
         /// <summary>เพดานเลเวลอาชีพตามเลเวล Tamer (ทุก 4 เลเวล +1 · สูงสุด 10)</summary>
-        public static int LevelCap(int tamerLevel) { return Math.Min(10,1+Math.Max(0,tamerLevel)/4); }
+        public static int LevelCap(int tamerLevel) { return Math.Min(CareerCatalog.MaxLevel,1+Math.Max(0,tamerLevel)/4); }
         /// <summary>ค่าเรียนตามลำดับ: ใบแรกฟรี 0 · ใบที่ 2 ขึ้นไป 150 · careersAlreadyLearned=จำนวนอาชีพที่มีแล้ว</summary>
-        public static int LearnCost(int careersAlreadyLearned) { return careersAlreadyLearned>0 ? 150 : 0; }
+        public static int LearnCost(int careersAlreadyLearned) { return careersAlreadyLearned>0 ? CareerCatalog.NextCareerCost : CareerCatalog.FirstCareerCost; }
         /// <summary>สัดส่วนเวลาฟักที่ Warmth ลด: 50% · 55% @nestkeeper 1 · 65% @nestkeeper 7</summary>
         public static double WarmthFraction(int nestkeeper) { return nestkeeper>=7?0.65:(nestkeeper>=1?0.55:0.5); }
         /// <summary>ตัวคูณเวลาฟักไข่: −5% @nestkeeper 3 · −10% @nestkeeper 5</summary>

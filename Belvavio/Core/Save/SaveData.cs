@@ -60,17 +60,17 @@ namespace Belvavio.Core.Save
         /// <summary>เพิ่มแต้มสนิท (ความสนิท 0-10) — คืนจำนวน bond level-up</summary>
         public int AddBond(int points)
         {
-            if (points <= 0 || bondLevel >= 10) return 0;
+            if (points <= 0 || bondLevel >= LevelRules.MaxBondLevel) return 0;
             int gained = 0;
             bondExp += points;
-            while (bondLevel < 10 && bondExp >= LevelRules.BondPointsToNext(bondLevel))
+            while (bondLevel < LevelRules.MaxBondLevel && bondExp >= LevelRules.BondPointsToNext(bondLevel))
             {
                 bondExp -= LevelRules.BondPointsToNext(bondLevel);
                 bondLevel += 1;
                 gained += 1;
             }
 
-            if (bondLevel >= 10) bondExp = 0;
+            if (bondLevel >= LevelRules.MaxBondLevel) bondExp = 0;
             return gained;
         }
 
@@ -103,7 +103,7 @@ namespace Belvavio.Core.Save
         public bool prologueDone;
         public bool tutorialDone;
         public long lastSeenUtcTicks;
-        public int nestSlots = 2;
+        public int nestSlots = Hatchery.DefaultNestSlots;
         public List<EggRecord> eggs = new List<EggRecord>();
         public List<MonsterProgress> monsters = new List<MonsterProgress>();
         public List<ItemStack> items = new List<ItemStack>();
@@ -115,7 +115,7 @@ namespace Belvavio.Core.Save
         public List<string> storedMembers = new List<string>();
         public List<string> quickItems = new List<string>();
         public Purse purse = new Purse();
-        public int bagCapacity = 100;
+        public int bagCapacity = BagRules.DefaultCapacity;
         public List<string> equippedItems = new List<string>();
         public List<string> lockedItems = new List<string>();
         public List<QuestProgress> quests = new List<QuestProgress>();
@@ -142,14 +142,14 @@ namespace Belvavio.Core.Save
             if (monsters == null) monsters = new List<MonsterProgress>();
             if (items == null) items = new List<ItemStack>();
             if (tamer == null || tamer.level < 1) tamer = new TamerProgress();
-            if (nestSlots < 1) nestSlots = 2;
+            if (nestSlots < 1) nestSlots = Hatchery.DefaultNestSlots;
             if (ownedCostumes == null) ownedCostumes = new List<string>();
             if (equippedCostume == null) equippedCostume = "";
             if (ownedMembers == null || saveVersion < 5 ||
                 (ownedMembers.Count == 0 && (saveVersion < 7 || prologueDone)))
                 ownedMembers = new List<string> { StarterMember };
             if (purse == null) purse = new Purse();
-            if (bagCapacity < 1) bagCapacity = 100;
+            if (bagCapacity < 1) bagCapacity = BagRules.DefaultCapacity;
             if (equippedItems == null) equippedItems = new List<string>();
             if (lockedItems == null) lockedItems = new List<string>();
             if (saveVersion < 7)

@@ -828,7 +828,7 @@ namespace Belvavio.Gameplay.Boss
                 if (Screen.width != layoutW || Screen.height != layoutH) Layout();
                 if (arena.control != null)
                 {
-                    float pct = arena.control.Stamina / 100f;
+                    float pct = arena.control.Stamina / PartnerBossControl.MaxStamina;
                     staminaFill.rectTransform.sizeDelta = new Vector2(416f * pct, 12f);
                     bool flash = Time.time < arena.control.EmptyFlashUntil;
                     staminaFill.color = flash

@@ -408,7 +408,7 @@ namespace Belvavio.Gameplay.Boss
                 tg.Destroy(); live.Remove(tg);
                 fx.Remove(rim); if (rim != null) Destroy(rim);
                 fx.Remove(inward); if (inward != null) Destroy(inward);
-                Posture = 100f;
+                Posture = PostureMax;
                 BeginStagger();
                 yield break;
             }
@@ -687,8 +687,8 @@ namespace Belvavio.Gameplay.Boss
             }
             if (Current == State.Intro || Current == State.PhaseShift || Current == State.Dormant) return;
 
-            Posture += (float)damage / Self.MaxHp * 100f * 10f;
-            if (Posture >= 100f && Current != State.Staggered && Current != State.Strike)
+            Posture += (float)damage / Self.MaxHp * PostureMax * PostureScale;
+            if (Posture >= PostureMax && Current != State.Staggered && Current != State.Strike)
                 BeginStagger();
         }
 
@@ -709,7 +709,7 @@ namespace Belvavio.Gameplay.Boss
             BossFx.Play("stagger", 1f, 1f);
             BossFx.Burst(transform.position + Vector3.up * 2.2f, new Color(1f, 0.95f, 0.6f, 1f), 22, 8f, 0.8f, 0.2f, 7f, 1f);
             BossFx.Shake(0.3f, 0.35f);
-            Posture = 100f;
+            Posture = PostureMax;
             Self.ApplyStatus(new StatusPreset(StatusKind.Daze, 1, 1.5f, 0.5f, 4.5f));
             poseSpeed = 10f;
             hipsDropGoal = 0.55f;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Belvavio.Core.Combat;
+using Belvavio.Core.Items;
 using Belvavio.Core.Progression;
 
 namespace Belvavio.Gameplay.Combat
@@ -185,7 +186,7 @@ namespace Belvavio.Gameplay.Combat
             bool crit = source.CritChance > 0f &&
                         UnityEngine.Random.value < source.CritChance;
             int dmg = DamageMath.Compute(source.EffectiveAttack, defense, power,
-                                         crit ? 1.5 : 1.0, UnityEngine.Random.value);
+                                         crit ? GearRules.CritDamage : 1.0, UnityEngine.Random.value);
             if (dmg > 0)
                 dmg = Mathf.Max(1, Mathf.RoundToInt(dmg * DamageTakenMultiplier * GearDamageTakenMultiplier));
 

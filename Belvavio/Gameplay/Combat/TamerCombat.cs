@@ -192,7 +192,7 @@ namespace Belvavio.Gameplay.Combat
             {
                 case TamerSkill.Cheer:
                     partner.ApplyStatus(TamerSupportRules.Cheer);
-                    partner.Heal(Mathf.CeilToInt(partner.MaxHp * 0.12f));
+                    partner.Heal(Mathf.CeilToInt(partner.MaxHp * (float)TamerSupportRules.CheerHealFraction));
                     MonsterForms forms = partner.GetComponent<MonsterForms>();
                     if (forms != null && forms.Energy != null)
                         forms.Energy.Gain(cheerEnergy * (float)CareerService.CheerEnergyFactor);

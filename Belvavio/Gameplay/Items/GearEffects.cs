@@ -256,7 +256,7 @@ namespace Belvavio.Gameplay.Items
             double critChance = GearRules.CritChance(both[GearStat.Crit], both[GearStat.Luck]);
             if (critChance > 0d)
             {
-                lines.Add(Line(partnerWho, Loc.T("โอกาสคริติคอล", "Critical chance"), Num(critChance * 100d) + "%  (×" + Num(1.5) + ")"));
+                lines.Add(Line(partnerWho, Loc.T("โอกาสคริติคอล", "Critical chance"), Num(critChance * 100d) + "%  (×" + Num(GearRules.CritDamage) + ")"));
             }
             Pct(lines, partnerWho, Loc.T("ความเร็วโจมตี", "Attack speed"), GearRules.AttackRate(both[GearStat.AttackSpeed]) - 1d, true);
             Body(lines, partnerWho, p);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Belvavio.Core.Eggs;
 using Belvavio.Core.Forms;
+using Belvavio.Core.Party;
 using Belvavio.Core.Save;
 using Belvavio.Gameplay.Combat;
 using Belvavio.Gameplay.Save;
@@ -281,7 +282,7 @@ namespace Belvavio.Gameplay.Party
         private void RestTeam()
         {
             tamer.HealFull();
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < PartyRoster.MaxSlots; i++)
             {
                 if (party.Roster.IsFainted(i)) continue; // a carried egg fainted, not resting
                 var body = party.GetBody(i);

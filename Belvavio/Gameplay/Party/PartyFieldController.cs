@@ -27,7 +27,7 @@ namespace Belvavio.Gameplay.Party
         [SerializeField] Transform tamer;
         [SerializeField] float swapCooldownSeconds = 2f;
         [SerializeField] float swapDurationSeconds = 0.5f;
-        [SerializeField] FieldMember[] members = new FieldMember[12];
+        [SerializeField] FieldMember[] members = new FieldMember[PartyRoster.MaxSlots];
         /// Glow point on the Tamer's chest that swap bodies dive into and rise
         /// out of, so the bond-return reads coming from a "gate"
         [SerializeField, Tooltip("Glow on the Tamer's chest that monsters return into")]
@@ -43,7 +43,7 @@ namespace Belvavio.Gameplay.Party
         public const int TeamLimit = 4;
 
         public PartyRoster Roster { get; private set; }
-        public int SlotCount => 12;
+        public int SlotCount => PartyRoster.MaxSlots;
         public bool IsSwapping => swapRoutine != null;
 
         /// Fires after the roster actually changes (swap, bond, defeat, revive)

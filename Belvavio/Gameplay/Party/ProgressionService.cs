@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using Belvavio.Core.Combat;
 using Belvavio.Core.Forms;
+using Belvavio.Core.Party;
 using Belvavio.Core.Progression;
 using Belvavio.Core.Save;
 using Belvavio.Gameplay.Account;
@@ -76,7 +77,7 @@ namespace Belvavio.Gameplay.Party
 
         public int LevelCapFor(string memberId)
             => Mathf.Min(LevelRules.LevelCap(ReleasedStage(memberId)),
-                (Tamer != null ? Tamer.level : 1) + 5);
+                (Tamer != null ? Tamer.level : 1) + LevelRules.MonsterAboveTamer);
 
         // ------------------------------------------------------------------
         // Grant
@@ -121,7 +122,7 @@ namespace Belvavio.Gameplay.Party
             }
 
             int active = party.Roster.ActiveIndex;
-            for (int s = 0; s < 12; s++)
+            for (int s = 0; s < PartyRoster.MaxSlots; s++)
             {
                 if (!party.Roster.CanFight(s)) continue;
                 var p = ProgressOfSlot(s);
@@ -185,7 +186,7 @@ namespace Belvavio.Gameplay.Party
         {
             if (Save == null || party == null) return;
             ApplyTamerLevel();
-            for (int s = 0; s < 12; s++)
+            for (int s = 0; s < PartyRoster.MaxSlots; s++)
             {
                 var p = ProgressOfSlot(s);
                 if (p != null) ApplyMember(s, p);

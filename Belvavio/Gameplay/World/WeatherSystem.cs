@@ -88,7 +88,7 @@ namespace Belvavio.Gameplay.World
                 if (lastHours >= 0f)
                 {
                     float step = clock.Hours - lastHours;
-                    if (step < -12f) step += 24f; // day wrap
+                    if (step < -12f) step += WorldTime.HoursPerDay; // day wrap
                     if (step > 0f) hoursLeft -= step;
                 }
                 lastHours = clock.Hours;

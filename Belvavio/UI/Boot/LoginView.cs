@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Belvavio.Core.Boot;
 using Belvavio.Gameplay.Account;
 using Belvavio.Gameplay.Boot;
 using Belvavio.Network;
@@ -65,7 +66,7 @@ namespace Belvavio.UI.Boot
             if (privacyLink != null) privacyLink.onClick.AddListener(() => Legal(false));
             if (termsToggle != null)
                 termsToggle.onValueChanged.AddListener(v => { AccountService.AcceptTerms(v); if (loginError != null) loginError.text = ""; });
-            if (nameInput != null) nameInput.characterLimit = 12;
+            if (nameInput != null) nameInput.characterLimit = NameRules.MaxLength;
             if (logo != null) logoBase = logo.anchoredPosition;
             Loc.Changed += OnLanguageChanged;
         }

@@ -28,7 +28,7 @@ namespace Belvavio.UI.HUD
         {
             if (party == null || party.Roster == null) return;
             int owned = party.OwnedCount;
-            bool visible = owned < 4;
+            bool visible = owned < PartyFieldController.TeamLimit;
             // Ease into the next free row position so each capture reads as the glyph walking in.
             var rt = (RectTransform)transform;
             var target = rowOrigin + new Vector2(owned * rowSpacing, 0f);

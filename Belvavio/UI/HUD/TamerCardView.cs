@@ -66,7 +66,7 @@ namespace Belvavio.UI.HUD
             if (p == null || p.Tamer == null) return;
 
             int toNext = LevelRules.TamerExpToNext(p.Tamer.level);
-            float exp  = p.Tamer.level >= 300 ? 1f : (toNext > 0 ? (float)p.Tamer.exp / toNext : 0f);
+            float exp  = p.Tamer.level >= LevelRules.TamerMaxLevel ? 1f : (toNext > 0 ? (float)p.Tamer.exp / toNext : 0f);
             if (expFill != null) expFill.fillAmount = Mathf.MoveTowards(expFill.fillAmount, exp, Time.unscaledDeltaTime * 2f);
             if (expText != null) expText.text = $"{Mathf.RoundToInt(exp * 100f)}%";
             if (levelText != null) levelText.text = $"Lv {p.Tamer.level}";

@@ -687,12 +687,12 @@ namespace Belvavio.UI.Menus
                   .Append(eachCharm.ToString("0.##")).Append("%\n");
             sb.Append(GachaService.ItemName("hatch_catalyst")).Append("  ").Append(P("catalyst")).Append('\n');
             sb.Append(GachaService.ItemName("incubator_warmth")).Append(" x2  ").Append(P("warmth")).Append('\n');
-            sb.Append(500).Append(Loc.T(" เหรียญ  ", " coins  ")).Append(P("coins")).Append("\n\n");
+            sb.Append(GachaRules.CoinsPrize).Append(Loc.T(" เหรียญ  ", " coins  ")).Append(P("coins")).Append("\n\n");
             sb.Append(Loc.T("· หมุนครบ " + b.pity + " ครั้งโดยยังไม่ได้ชุด ครั้งที่ " + b.pity + " ได้ชุดแน่นอน (นับใหม่เมื่อได้ชุด)\n",
                 "· If " + b.pity + " pulls pass without an outfit, pull " + b.pity + " is an outfit (the count restarts when you get one)\n"));
-            sb.Append(Loc.T("· ไม่ได้ชุดซ้ำ ถ้ามีครบแล้วได้เพชร " + (2 * 25) + " แทน\n", "· No duplicate outfits; with all of them owned you get " + 2 * 25 + " gems instead\n"));
-            if (!Hero) sb.Append(Loc.T("· เครื่องประดับที่มีแล้วเปลี่ยนเป็น " + 1000.ToString("N0") + " เหรียญ", "· An accessory you already have becomes " + 1000.ToString("N0") + " coins"));
-            else sb.Append(Loc.T("· อุปกรณ์ที่มีแล้วเปลี่ยนเป็น " + 1000.ToString("N0") + " เหรียญ", "· Gear you already have becomes " + 1000.ToString("N0") + " coins"));
+            sb.Append(Loc.T("· ไม่ได้ชุดซ้ำ ถ้ามีครบแล้วได้เพชร " + GachaRules.AllOwnedGems + " แทน\n", "· No duplicate outfits; with all of them owned you get " + GachaRules.AllOwnedGems + " gems instead\n"));
+            if (!Hero) sb.Append(Loc.T("· เครื่องประดับที่มีแล้วเปลี่ยนเป็น " + GachaRules.DuplicateAccessoryGold.ToString("N0") + " เหรียญ", "· An accessory you already have becomes " + GachaRules.DuplicateAccessoryGold.ToString("N0") + " coins"));
+            else sb.Append(Loc.T("· อุปกรณ์ที่มีแล้วเปลี่ยนเป็น " + GachaRules.DuplicateAccessoryGold.ToString("N0") + " เหรียญ", "· Gear you already have becomes " + GachaRules.DuplicateAccessoryGold.ToString("N0") + " coins"));
             ratesText.text = sb.ToString();
         }
     }

@@ -327,7 +327,7 @@ namespace Belvavio.UI.Menus
             {
                 lastLevel = tamer.level; lastExp = tamer.exp;
                 if (levelText != null) levelText.text = "Lv. " + tamer.level;
-                bool max = tamer.level >= 300;
+                bool max = tamer.level >= LevelRules.TamerMaxLevel;
                 int toNext = LevelRules.TamerExpToNext(tamer.level);
                 if (expFill != null)
                     expFill.fillAmount = max ? 1f : (toNext > 0 ? Mathf.Clamp01(tamer.exp / (float)toNext) : 0f);
@@ -412,7 +412,7 @@ namespace Belvavio.UI.Menus
             // shows at least minRows rows. The total is rounded up to whole rows.
             int columns = grid != null ? grid.constraintCount : normalColumns;
             bool unfiltered = category == ItemCategory.All && query.Length == 0 && rarityFloor == 0;
-            int capacity = session != null ? session.Data.bagCapacity : 100; // live, after an unlock
+            int capacity = session != null ? session.Data.bagCapacity : BagRules.DefaultCapacity; // live, after an unlock
             int total = Mathf.Max(entries.Count, unfiltered ? capacity : columns * minRows);
             total = Mathf.CeilToInt(total / (float)columns) * columns;
             if (unfiltered) total += columns; // one unusable row ends the grid like a top wall
