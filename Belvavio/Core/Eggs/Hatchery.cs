@@ -47,7 +47,7 @@ namespace Belvavio.Core.Eggs
             switch (stage)
             {
                 case FormStage.Bloom: return 15;
-                case FormStage.Apex: return CaptureHatchMinutes;
+                case FormStage.Apex: return 30;
                 case FormStage.Resonance: return 45;
                 case FormStage.Ascended: return 60;
                 default: return 1;

@@ -103,7 +103,7 @@ namespace Belvavio.Core.Items
         public static double AttackMultiplier(double rating) => 1 + Math.Max(0, rating) / AttackRatingPerDouble;
 
         /// <summary>Fraction of incoming damage taken after Defense (≥ 0).</summary>
-        public static double DefenseDamageTaken(double rating) => AttackRatingPerDouble / (AttackRatingPerDouble + Math.Max(0, rating));
+        public static double DefenseDamageTaken(double rating) => DefenseRatingPerHalf / (DefenseRatingPerHalf + Math.Max(0, rating));
 
         /// <summary>Fraction taken after capped, untyped Resist and Magic Resist. Ratings are percents.</summary>
         public static double ResistDamageTaken(double resistPercent, double magicResistPercent) =>

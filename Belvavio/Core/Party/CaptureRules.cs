@@ -14,7 +14,7 @@ namespace Belvavio.Core.Party
             float low = 1f - Clamp01(hp01);
             float chance = 0.15f + 0.75f * (float)Math.Pow(low, 1.2);
             int overLevel = wildLevel - tamerLevel;
-            if (overLevel > 0) chance -= Min * overLevel; // มอนเลเวลสูงกว่า = ยากขึ้น
+            if (overLevel > 0) chance -= 0.05f * overLevel; // มอนเลเวลสูงกว่า = ยากขึ้น
             return chance < Min ? Min : (chance > Max ? Max : chance);
         }
 

@@ -22,7 +22,7 @@ namespace Belvavio.Core.Progression
         /// `100 + 140 * block + 12 * block^2`</summary>
         public static int TamerExpToNext(int level)
         {
-            int block = (Math.Max(1, level) - 1) / MaxBondLevel; // ช่วงละ 10 เลเวล
+            int block = (Math.Max(1, level) - 1) / 10; // ช่วงละ 10 เลเวล
             return 100 + (140 * block) + (12 * block * block);
         }
 
@@ -47,7 +47,7 @@ namespace Belvavio.Core.Progression
         }
 
         /// <summary>แต้มสนิทที่ต้องใช้ไปความสนิทระดับถัดไป (Spec v2.0 3.10)</summary>
-        public static int BondPointsToNext(int bondLevel) => 30 + (MaxLevelGap * Math.Max(0, bondLevel));
+        public static int BondPointsToNext(int bondLevel) => 30 + (15 * Math.Max(0, bondLevel));
 
         /// <summary>ตัวคูณ stat ตามเลเวล: `1 + (0.06 * (level - 1))`</summary>
         public static float StatMultiplier(int level) => 1f + 0.06f * (Math.Max(1, level) - 1);

@@ -107,7 +107,7 @@ namespace Belvavio.Gameplay.Boss
             floorMat = new Material(floorSrc);
             bandMat = new Material(bandSrc);
             crystalMat = new Material(crystalSrc);
-            crystalMat.SetColor(BaseColorId, Color.Lerp(runeCol, Color.white, 0.25f) * ShaftR1);
+            crystalMat.SetColor(BaseColorId, Color.Lerp(runeCol, Color.white, 0.25f) * 0.55f);
             // Live emission is driven from Update.
             floorMat.EnableKeyword("_EMISSION");
             bandMat.EnableKeyword("_EMISSION");

@@ -156,7 +156,7 @@ namespace Belvavio.Gameplay.Boss
             // step into the engage range
             if (gap > 1.5f && this.agent != null && this.agent.isOnNavMesh)
             {
-                this.agent.Move(delta.normalized * Mathf.Min(gap - AttackPower, 2.2f));
+                this.agent.Move(delta.normalized * Mathf.Min(gap - 1.3f, 2.2f));
             }
 
             this.StartCoroutine(this.SwingRoutine());
@@ -211,7 +211,7 @@ namespace Belvavio.Gameplay.Boss
             var basePos = this.visual != null ? this.visual.localPosition : Vector3.zero;
             if (this.visual != null)
             {
-                this.visual.localPosition = basePos + (Vector3.forward * AttackCooldown);
+                this.visual.localPosition = basePos + (Vector3.forward * 0.55f);
             }
 
             yield return new WaitForSeconds(0.09f);
