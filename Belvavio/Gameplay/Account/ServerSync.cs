@@ -321,11 +321,11 @@ namespace Belvavio.Gameplay.Account
             if (!Active || d == null) return;
             // Settings go out when they change; the position goes out at most every PositionSendSeconds.
             string light = BuildPrefs(d, false);
-            var self0 = Instance;
-            bool stale = d.hasLastPos && Time.realtimeSinceStartup - self0.lastPosSent > PositionSendSeconds;
-            if (light == self0.lastPrefs && !stale) return;
-            self0.lastPrefs = light;
-            if (d.hasLastPos) self0.lastPosSent = Time.realtimeSinceStartup;
+            var self = Instance;
+            bool stale = d.hasLastPos && Time.realtimeSinceStartup - self.lastPosSent > PositionSendSeconds;
+            if (light == self.lastPrefs && !stale) return;
+            self.lastPrefs = light;
+            if (d.hasLastPos) self.lastPosSent = Time.realtimeSinceStartup;
             Emit(BuildPrefs(d, true));
         }
 

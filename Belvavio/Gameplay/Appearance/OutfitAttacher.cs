@@ -38,9 +38,9 @@ namespace Belvavio.Gameplay.Appearance
                 }
             }
 
-            var prefab = Object.Instantiate(piecePrefab);
-            prefab.SetActive(false);
-            foreach (var piece in prefab.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            var pieceCopy = Object.Instantiate(piecePrefab);
+            pieceCopy.SetActive(false);
+            foreach (var piece in pieceCopy.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 var pieceBones = piece.bones;
                 var mapped = new Transform[pieceBones.Length];
@@ -60,9 +60,9 @@ namespace Belvavio.Gameplay.Appearance
 
                 // The piece's own skeleton is discarded: the character's bones take
                 // over, so the piece animates together with the body.
-                var decal = new GameObject(piece.name);
-                decal.transform.SetParent(body.transform.parent, false);
-                var smr = decal.AddComponent<SkinnedMeshRenderer>();
+                var pieceObject = new GameObject(piece.name);
+                pieceObject.transform.SetParent(body.transform.parent, false);
+                var smr = pieceObject.AddComponent<SkinnedMeshRenderer>();
                 smr.sharedMesh = piece.sharedMesh;
                 smr.sharedMaterials = overrideMaterial != null ? new[] { overrideMaterial } : piece.sharedMaterials;
                 smr.bones = mapped;
@@ -74,7 +74,7 @@ namespace Belvavio.Gameplay.Appearance
                 smr.gameObject.layer = body.gameObject.layer;
                 attached.Add(smr);
             }
-            Object.Destroy(prefab);
+            Object.Destroy(pieceCopy);
 
             return attached;
         }

@@ -77,15 +77,15 @@ namespace Belvavio.Gameplay.Appearance
                     Destroy(old.gameObject);
             outfit.Clear();
 
-            var catalog = OutfitCatalog.Instance;
+            var outfits = OutfitCatalog.Instance;
             var save = SaveSession.Instance;
-            if (model == null || catalog == null || save == null)
+            if (model == null || outfits == null || save == null)
                 return;
 
             string gender = Save != null ? Save.gender : "";
             foreach (string id in save.Bag.Equipped)
             {
-                var entry = catalog.Find(id, gender);
+                var entry = outfits.Find(id, gender);
                 if (entry != null)
                     outfit.AddRange(OutfitAttacher.Attach(model, entry.piece, entry.material));
             }
@@ -225,15 +225,15 @@ namespace Belvavio.Gameplay.Appearance
             feet.Clear();
 
             // The body is the skinned mesh with the most vertices.
-            SkinnedMeshRenderer ground = null;
+            SkinnedMeshRenderer body = null;
             if (model != null)
                 foreach (var smr in model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                     if (smr.sharedMesh != null
-                        && (ground == null || smr.sharedMesh.vertexCount > ground.sharedMesh.vertexCount))
-                        ground = smr;
-            if (ground == null) return;
+                        && (body == null || smr.sharedMesh.vertexCount > body.sharedMesh.vertexCount))
+                        body = smr;
+            if (body == null) return;
 
-            var mesh = ground.sharedMesh;
+            var mesh = body.sharedMesh;
             var bounds = mesh.bounds;
 
             float meshBottom = float.MaxValue;
@@ -241,11 +241,11 @@ namespace Belvavio.Gameplay.Appearance
             {
                 var corner = bounds.center + Vector3.Scale(bounds.extents,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                meshBottom = Mathf.Min(meshBottom, ground.transform.TransformPoint(corner).y);
+                meshBottom = Mathf.Min(meshBottom, body.transform.TransformPoint(corner).y);
             }
 
             var poses = mesh.bindposes;
-            var bones = ground.bones;
+            var bones = body.bones;
             foreach (var b in FootBones(bones))
             {
                 int i = b != null ? Array.IndexOf(bones, b) : -1;
@@ -257,7 +257,7 @@ namespace Belvavio.Gameplay.Appearance
                 // non-uniform scale are applied the way the renderer applies them.
                 var inv = poses[i].inverse;
                 var skin = (Vector3)inv.GetColumn(3);
-                float jointY = ground.transform.TransformPoint(skin).y;
+                float jointY = body.transform.TransformPoint(skin).y;
 
                 feet.Add(new FootRef { bone = b, sole = Mathf.Max(0f, jointY - meshBottom) });
             }

@@ -72,9 +72,9 @@ namespace Belvavio.Gameplay.Boss
             var go = new GameObject("ArenaDressing");
             go.transform.SetParent(parent, false);
             go.transform.position = center;
-            var db = go.AddComponent<BossArenaDressing>();
-            db.Init(center, cfg);
-            return db;
+            var dressing = go.AddComponent<BossArenaDressing>();
+            dressing.Init(center, cfg);
+            return dressing;
         }
 
         private void Init(Vector3 c, BossArena.Config cfg)
@@ -979,23 +979,23 @@ namespace Belvavio.Gameplay.Boss
                     mid += topv[i];
                 }
                 mid /= sides;
-                var haunch = RandUv(r);
+                var uvBase = RandUv(r);
                 float dr = 2f * r0 * Mathf.Sin(Mathf.PI / sides) * UvPerMetre;
                 for (int i = 0; i < sides; i++)
                 {
                     int j = (i + 1) % sides;
                     if (bandUv) Quad(bot[j], topv[j], topv[i], bot[i], Vector2.zero, true);
-                    else Quad(bot[j], topv[j], topv[i], bot[i], haunch + new Vector2(dr * i, 0f));
+                    else Quad(bot[j], topv[j], topv[i], bot[i], uvBase + new Vector2(dr * i, 0f));
                 }
                 if (topCap && !bandUv)
                 {
                     if (jag != null) mid += q * Vector3.down * 0.15f;
-                    for (int i = 0; i < sides; i++) TriUv(mid, topv[i], topv[(i + 1) % sides], haunch);
+                    for (int i = 0; i < sides; i++) TriUv(mid, topv[i], topv[(i + 1) % sides], uvBase);
                 }
                 if (bottomCap && !bandUv)
                 {
                     var low = basePos;
-                    for (int i = 0; i < sides; i++) TriUv(low, bot[(i + 1) % sides], bot[i], haunch);
+                    for (int i = 0; i < sides; i++) TriUv(low, bot[(i + 1) % sides], bot[i], uvBase);
                 }
             }
 

@@ -1269,10 +1269,10 @@ namespace Belvavio.Gameplay.Boss
             }
             float stagger = 0.22f;
             float runTotal = wind + stagger * (Blasts - 1) + 0.1f;
-            float epos = 0f;
-            for (; epos < runTotal; epos += Time.deltaTime)
+            float elapsed = 0f;
+            for (; elapsed < runTotal; elapsed += Time.deltaTime)
             {
-                float k = epos / wind;
+                float k = elapsed / wind;
                 poseSpeed = 8f; pose.Clear();
                 Pose("Pivot_ArmUpper_L", -120f * Mathf.Clamp01(k), 0, 25f);
                 Pose("Pivot_ArmUpper_R", -120f * Mathf.Clamp01(k), 0, -25f);
@@ -1281,7 +1281,7 @@ namespace Belvavio.Gameplay.Boss
                 SetHairGlow(Mathf.Lerp(1.6f, 3.2f, k));
                 for (int i = 0; i < Blasts; i++)
                 {
-                    float ti = epos - i * stagger;
+                    float ti = elapsed - i * stagger;
                     if (ti < 0f) continue;
                     if (marks[i] == null)
                     {
@@ -1396,11 +1396,11 @@ namespace Belvavio.Gameplay.Boss
         // are never killed by the boss.
         void HurtPlayerSide(Combatant c, float fraction)
         {
-            bool pvp = c.GetComponent<TamerCombat>() != null;
-            float frac = (pvp ? fraction * 0.5f : fraction) * DamageScale;
+            bool isTamer = c.GetComponent<TamerCombat>() != null;
+            float frac = (isTamer ? fraction * 0.5f : fraction) * DamageScale;
             int dmg = Mathf.Max(1, Mathf.RoundToInt(c.MaxHp * frac * c.DamageTakenMultiplier));
 
-            if (pvp) dmg = Mathf.Min(dmg, Mathf.Max(0, c.Hp - 1));
+            if (isTamer) dmg = Mathf.Min(dmg, Mathf.Max(0, c.Hp - 1));
 
             if (dmg > 0) c.ApplyDamage(Self, dmg);
         }

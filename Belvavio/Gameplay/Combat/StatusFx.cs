@@ -124,7 +124,7 @@ namespace Belvavio.Gameplay.Combat
             var uvs = new List<Vector2>();
             var tris = new List<int>();
             float[] radii = { 0.36f, 0.45f, 0.50f };
-            float[] innerAlpha = { 0f, 1f, 0f };   // [0]=inner fade, [1]=solid, [2]=outer fade
+            float[] ringAlpha = { 0f, 1f, 0f };   // [0]=inner fade, [1]=solid, [2]=outer fade
             for (int r = 0; r < radii.Length; r++)
                 for (int i = 0; i <= segs; i++)
                 {
@@ -132,7 +132,7 @@ namespace Belvavio.Gameplay.Combat
                     verts.Add(new Vector3(Mathf.Sin(ang) * radii[r], 0f, Mathf.Cos(ang) * radii[r]));
                     // Slight 4-fold shimmer on the band's alpha.
                     float beads = 0.55f + 0.45f * Mathf.Pow(Mathf.Abs(Mathf.Cos(ang * 2f)), 8f);
-                    cols.Add(new Color(1f, 1f, 1f, innerAlpha[r] * beads));
+                    cols.Add(new Color(1f, 1f, 1f, ringAlpha[r] * beads));
                     uvs.Add(new Vector2(0.5f, 0.5f));
                 }
             int stride = segs + 1;

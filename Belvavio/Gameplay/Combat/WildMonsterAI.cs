@@ -89,9 +89,9 @@ namespace Belvavio.Gameplay.Combat
                     return;
                 }
 
-                Vector3 synth = target.transform.position - transform.position;
-                synth.y = 0f;
-                float dist = synth.magnitude;
+                Vector3 toTarget = target.transform.position - transform.position;
+                toTarget.y = 0f;
+                float dist = toTarget.magnitude;
                 if (dist > attackRange)
                 {
                     agent.speed = chaseSpeed * self.SpeedMultiplier;
@@ -100,9 +100,9 @@ namespace Belvavio.Gameplay.Combat
                 else
                 {
                     if (agent.hasPath) agent.ResetPath();
-                    if (synth.sqrMagnitude > 0.001f)
+                    if (toTarget.sqrMagnitude > 0.001f)
                         transform.rotation = Quaternion.RotateTowards(transform.rotation,
-                            Quaternion.LookRotation(synth.normalized, Vector3.up), 540f * Time.deltaTime);
+                            Quaternion.LookRotation(toTarget.normalized, Vector3.up), 540f * Time.deltaTime);
                     if (Time.time >= nextAttackTime)
                     {
                         nextAttackTime = Time.time + attackInterval;

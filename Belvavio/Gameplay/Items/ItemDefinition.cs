@@ -126,8 +126,8 @@ namespace Belvavio.Gameplay.Items
         /// unknown or already-English label always shows.</summary>
         public static string English(string thai)
         {
-            string out_;
-            return thai != null && En.TryGetValue(thai.Trim(), out out_) ? out_ : thai;
+            string english;
+            return thai != null && En.TryGetValue(thai.Trim(), out english) ? english : thai;
         }
     }
 

@@ -121,11 +121,11 @@ namespace Belvavio.Gameplay.Party
             }
 
             Roster.SetMember(slot, memberId);
-            var data = SaveSession.Instance;
-            if (data != null)
+            var saveSession = SaveSession.Instance;
+            if (saveSession != null)
             {
-                if (!data.Data.ownedMembers.Contains(memberId)) data.Data.ownedMembers.Add(memberId);
-                data.Persist();
+                if (!saveSession.Data.ownedMembers.Contains(memberId)) saveSession.Data.ownedMembers.Add(memberId);
+                saveSession.Persist();
             }
             ServerSync.Joined(memberId);
             if (Roster.ActiveIndex < 0) Roster.SummonFirstAvailable();

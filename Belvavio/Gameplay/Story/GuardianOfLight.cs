@@ -190,23 +190,23 @@ namespace Belvavio.Gameplay.Story
             foreach (var skin in skins)
                 if (skin != null) skin.enabled = visible;
 
-            float lp = .85f + .15f * Mathf.Sin(t * 2.3f);   // the pulse lives here, not in the clip
+            float pulse = .85f + .15f * Mathf.Sin(t * 2.3f);   // the pulse lives here, not in the clip
 
             if (glow != null)
             {
                 glow.enabled = visible;
-                glow.intensity = glowIntensity * appear * lp * (1f + .8f * flapBoost + pillarLevel);
+                glow.intensity = glowIntensity * appear * pulse * (1f + .8f * flapBoost + pillarLevel);
             }
 
             // Emission on top of the base colour: brighter while the figure is still
             // forming and during a flourish.
-            Color baked = new Color(1f, .82f, .45f)
-                * (tintBase + .9f * (1f - appear) + .25f * flapBoost) * lp;
+            Color emission = new Color(1f, .82f, .45f)
+                * (tintBase + .9f * (1f - appear) + .25f * flapBoost) * pulse;
             if (materials != null)
                 foreach (var m in materials)
-                    if (m != null) m.SetColor(EmissionId, baked);
+                    if (m != null) m.SetColor(EmissionId, emission);
 
-            Effects(dt, t, lp, visible);
+            Effects(dt, t, pulse, visible);
         }
 
         void Bone(Transform b, int index, Quaternion r)

@@ -103,7 +103,7 @@ namespace Belvavio.Gameplay.Story
             }
 
             Vector3 home = wakePoint.position;           // on the ground already (sampled in TakeOver)
-            Vector3 eldKeep = guardianPoint.position;
+            Vector3 guardianSpot = guardianPoint.position;
             guardian.Hide();
 
             // the eggs stay hidden until they rise from the earth
@@ -177,22 +177,22 @@ namespace Belvavio.Gameplay.Story
             ui.HideDialogue();
 
             // ---- the Guardian appears, far up, and drifts down to you before she speaks ----
-            guardian.transform.position = eldKeep + new Vector3(0, 17f, 15f);
+            guardian.transform.position = guardianSpot + new Vector3(0, 17f, 15f);
             guardian.transform.rotation = Quaternion.LookRotation(Vector3.back);
-            CamGo(home + new Vector3(3.8f, 1.9f, -1.8f), eldKeep + new Vector3(0, 10f, 5f), 52f, 1.5f);
+            CamGo(home + new Vector3(3.8f, 1.9f, -1.8f), guardianSpot + new Vector3(0, 10f, 5f), 52f, 1.5f);
             yield return CamWait();
             PlayChime(chimeSoft, 0.9f);
             StartCoroutine(guardian.Appear(Dur(3.2f)));
             guardian.SetGesture(GuardianGesture.Welcome);
-            Vector3 eldStart = guardian.transform.position;
+            Vector3 guardianStart = guardian.transform.position;
             for (float fall = 0f, fallTime = Dur(5.2f); fall < fallTime; fall += Time.deltaTime)
             {
                 float kf = 1f - Mathf.Pow(1f - fall / fallTime, 2.2f);
-                guardian.transform.position = Vector3.Lerp(eldStart, eldKeep, kf);
+                guardian.transform.position = Vector3.Lerp(guardianStart, guardianSpot, kf);
                 camLook = Vector3.Lerp(camLook, guardian.transform.position + Vector3.up * 2.4f, 4f * Time.deltaTime);
                 yield return null;
             }
-            guardian.transform.position = eldKeep;
+            guardian.transform.position = guardianSpot;
             List<PrologueScript.Beat> meeting = PrologueScript.Meeting(male);
             for (int i = 0; i < meeting.Count; i++)
             {
@@ -639,9 +639,9 @@ namespace Belvavio.Gameplay.Story
                 Bounds b = m.bounds;
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector3 core = b.center + Vector3.Scale(b.extents,
+                    Vector3 corner = b.center + Vector3.Scale(b.extents,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    pts.Add(visual.InverseTransformPoint(r.transform.TransformPoint(core)));
+                    pts.Add(visual.InverseTransformPoint(r.transform.TransformPoint(corner)));
                 }
             }
             corners = pts.ToArray();

@@ -363,9 +363,9 @@ namespace Belvavio.Gameplay.Vfx
             foreach (string[] row in skills)
             {
                 Element el = (Element)Enum.Parse(typeof(Element), row[1]);
-                Vector3 from = center + new Vector3(0f, 0f, 3f);
-                Vector3 to = center + new Vector3(-6f, 0f, -3f);
-                SkillVfx.Preview(row[0], el, to, from,
+                Vector3 target = center + new Vector3(0f, 0f, 3f);
+                Vector3 caster = center + new Vector3(-6f, 0f, -3f);
+                SkillVfx.Preview(row[0], el, caster, target,
                     float.Parse(row[2], CultureInfo.InvariantCulture), row[3] == "1");
                 yield return new WaitForSeconds(1.9f);
             }

@@ -63,17 +63,17 @@ namespace Belvavio.Gameplay.World
                     if (forward.sqrMagnitude > 0.01f)
                         motor.transform.rotation = Quaternion.LookRotation(forward.normalized, Vector3.up);
 
-                    var companion = FindAnyObjectByType<PartyFieldController>();
-                    if (companion != null && companion.ActiveBody != null)
+                    var party = FindAnyObjectByType<PartyFieldController>();
+                    if (party != null && party.ActiveBody != null)
                     {
-                        var follower = companion.ActiveBody.GetComponent<CompanionFollower>();
+                        var follower = party.ActiveBody.GetComponent<CompanionFollower>();
                         if (follower != null)
                             follower.AppearBesideLeader();
                     }
 
-                    var brain = FindAnyObjectByType<CinemachineCamera>();
-                    if (brain != null)
-                        brain.OnTargetObjectWarped(motor.transform, target - prev);
+                    var followCamera = FindAnyObjectByType<CinemachineCamera>();
+                    if (followCamera != null)
+                        followCamera.OnTargetObjectWarped(motor.transform, target - prev);
 
                     if (!string.IsNullOrEmpty(dest.title))
                         GameMessages.Post(dest.title);

@@ -181,16 +181,16 @@ namespace Belvavio.Gameplay.World
             // Touch devices: tapping the bar opens the shop — the same as pressing R.
             root.GetComponent<Button>().onClick.AddListener(Enter);
 
-            var old = new GameObject("Label", typeof(RectTransform), typeof(Text));
-            old.transform.SetParent(root.transform, false);
-            label = old.GetComponent<Text>();
+            var labelObject = new GameObject("Label", typeof(RectTransform), typeof(Text));
+            labelObject.transform.SetParent(root.transform, false);
+            label = labelObject.GetComponent<Text>();
             label.font = FindFont();
             label.fontSize = 42;
             label.alignment = TextAnchor.MiddleCenter;
             label.color = new Color(1f, 0.92f, 0.55f, 1f);
             label.raycastTarget = false;
             label.horizontalOverflow = HorizontalWrapMode.Overflow;
-            var lt = (RectTransform)old.transform;
+            var lt = (RectTransform)labelObject.transform;
             lt.anchorMin = Vector2.zero;
             lt.anchorMax = Vector2.one;
             lt.offsetMin = lt.offsetMax = Vector2.zero;

@@ -79,9 +79,9 @@ namespace Belvavio.Gameplay.World
                 }
             }
 
-            const float Speed = 4f;
+            const float SpeedBlendRate = 4f;
             float target = agent.velocity.magnitude;
-            smoothSpeed = Mathf.MoveTowards(smoothSpeed, target, Time.deltaTime * Speed);
+            smoothSpeed = Mathf.MoveTowards(smoothSpeed, target, Time.deltaTime * SpeedBlendRate);
             if (animator != null)
             {
                 animator.SetFloat(SpeedHash, smoothSpeed);

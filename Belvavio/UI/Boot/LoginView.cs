@@ -268,9 +268,9 @@ namespace Belvavio.UI.Boot
 
         private void RefreshWelcome()
         {
-            bool has = AccountService.IsLoggedIn;
-            if (welcome != null) welcome.text = has ? Loc.T("ยินดีต้อนรับกลับ, " + AccountService.PlayerName, "Welcome back, " + AccountService.PlayerName) : "";
-            if (switchAccount != null) switchAccount.gameObject.SetActive(has);
+            bool loggedIn = AccountService.IsLoggedIn;
+            if (welcome != null) welcome.text = loggedIn ? Loc.T("ยินดีต้อนรับกลับ, " + AccountService.PlayerName, "Welcome back, " + AccountService.PlayerName) : "";
+            if (switchAccount != null) switchAccount.gameObject.SetActive(loggedIn);
         }
 
         /// <summary>Open the configured web document, else show an explanatory panel.</summary>

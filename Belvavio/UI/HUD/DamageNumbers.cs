@@ -175,8 +175,8 @@ namespace Belvavio.UI.HUD
                     rect, sp, canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null, out Vector2 anchored);
 
                 // Ease-out rise so the number arrives, then lingers.
-                float rt = 1f - (1f - t) * (1f - t);
-                ((RectTransform)p.text.transform).anchoredPosition = anchored + p.jitter + Vector2.up * rise * rt;
+                float eased = 1f - (1f - t) * (1f - t);
+                ((RectTransform)p.text.transform).anchoredPosition = anchored + p.jitter + Vector2.up * rise * eased;
 
                 // Pop on arrival: small → large, then steady.
                 float scale = t < 0.15f ? Mathf.Lerp(1.6f, 1f, t / 0.15f) : 1f;

@@ -51,13 +51,13 @@ namespace Belvavio.UI.HUD
 
             GameObject win = new GameObject("LivePortrait",
                 typeof(RectTransform), typeof(Image), typeof(Mask));
-            var rt = (RectTransform)win.transform;
-            rt.SetParent(transform.parent, false);
-            rt.SetSiblingIndex(transform.GetSiblingIndex() + 1);   // on the paper, under the overlay
-            rt.anchorMin = host.anchorMin; rt.anchorMax = host.anchorMax;
-            rt.pivot = host.pivot;
-            rt.anchoredPosition = paper != null ? paper.anchoredPosition : host.anchoredPosition;
-            rt.sizeDelta = paper != null ? paper.sizeDelta : host.sizeDelta * 0.92f;
+            var winRect = (RectTransform)win.transform;
+            winRect.SetParent(transform.parent, false);
+            winRect.SetSiblingIndex(transform.GetSiblingIndex() + 1);   // on the paper, under the overlay
+            winRect.anchorMin = host.anchorMin; winRect.anchorMax = host.anchorMax;
+            winRect.pivot = host.pivot;
+            winRect.anchoredPosition = paper != null ? paper.anchoredPosition : host.anchoredPosition;
+            winRect.sizeDelta = paper != null ? paper.sizeDelta : host.sizeDelta * 0.92f;
 
             Image img = win.GetComponent<Image>();
             img.sprite = paper != null ? paper.GetComponent<Image>().sprite : null;
@@ -66,7 +66,7 @@ namespace Belvavio.UI.HUD
 
             GameObject face = new GameObject("Face", typeof(RectTransform), typeof(RawImage));
             var ft = (RectTransform)face.transform;
-            ft.SetParent(rt, false);
+            ft.SetParent(winRect, false);
             ft.anchorMin = Vector2.zero; ft.anchorMax = Vector2.one;
             ft.offsetMin = ft.offsetMax = Vector2.zero;
             live = face.GetComponent<RawImage>();

@@ -337,8 +337,8 @@ namespace Belvavio.UI.HUD
                 if (!string.IsNullOrEmpty(id) && IconOf(id) != null)
                 {
                     var icon = NewRect("Icon", row);
-                    var ii = icon.gameObject.AddComponent<UnityEngine.UI.Image>();
-                    ii.sprite = IconOf(id); ii.raycastTarget = false;
+                    var iconImage = icon.gameObject.AddComponent<UnityEngine.UI.Image>();
+                    iconImage.sprite = IconOf(id); iconImage.raycastTarget = false;
                     icon.anchorMin = icon.anchorMax = new Vector2(0, 0.5f);
                     icon.pivot = new Vector2(0, 0.5f);
                     icon.sizeDelta = new Vector2(60, 60);

@@ -47,7 +47,7 @@ namespace Belvavio.UI.Menus
 
         // The wardrobe's own page kit, plus one reserved colour (the pity fill),
         // so the picked-out colour lives in one place instead of a loose literal.
-        static readonly Color HudThemeGold = new Color(0.98f, 0.76f, 0.25f, 1f);
+        static readonly Color PityFillColor = new Color(0.98f, 0.76f, 0.25f, 1f);
 
         Font font;
         GameObject root;
@@ -123,7 +123,7 @@ namespace Belvavio.UI.Menus
             return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         }
 
-        static Sprite G(string name) { return Resources.Load<Sprite>("UI/Gacha/" + name); }
+        static Sprite GachaSprite(string name) { return Resources.Load<Sprite>("UI/Gacha/" + name); }
 
         RectTransform Node(string name, Transform parent, Vector2 anchor, Vector2 pivot,
                            Vector2 pos, Vector2 size)
@@ -266,7 +266,7 @@ namespace Belvavio.UI.Menus
             page.raycastTarget = true;
 
             // Banner hero art.
-            var art = Pic("Art", page.transform, G("banner_" + banner.id), top, top,
+            var art = Pic("Art", page.transform, GachaSprite("banner_" + banner.id), top, top,
                 new Vector2(0f, -46f), new Vector2(970f, 420f), 1f);
             art.preserveAspect = true;
             bannerArt = art;
@@ -317,7 +317,7 @@ namespace Belvavio.UI.Menus
                 new Vector2(0f, -172f), new Vector2(500f, 40f), capScale: 0.6f);
             var fill = Pic("Fill", bar.transform, null, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
                 new Vector2(8f, 0f), new Vector2(0f, 24f));
-            fill.color = HudThemeGold;
+            fill.color = PityFillColor;
             pityFill = fill.rectTransform;
             pitySmall = Label("Pulls", pull.transform, 22, BagTheme.TextDim, TextAnchor.MiddleCenter,
                 top, top, new Vector2(0f, -224f), new Vector2(540f, 40f));
@@ -404,7 +404,7 @@ namespace Belvavio.UI.Menus
         {
             if (root == null) return;
             title.text = Hero ? Loc.T("ตู้ชุดวีรบุรุษ", "Heroes' Wardrobe") : Loc.T("ตู้ชุดในฝัน", "Dreamy Wardrobe");
-            var art = G("banner_" + banner.id);
+            var art = GachaSprite("banner_" + banner.id);
             if (art != null && bannerArt.sprite != art) { bannerArt.sprite = art; bannerArt.color = Color.white; }
 
             // Show as many cards as the banner has costumes, centred on the page.
@@ -421,9 +421,9 @@ namespace Belvavio.UI.Menus
                 var nm = costumeNames[i].rectTransform;
                 nm.anchoredPosition = new Vector2(x, nm.anchoredPosition.y);
 
-                var art2 = G("costume_" + banner.costumes[i]);
-                outfitIcons[i].sprite = art2;
-                outfitIcons[i].color = art2 != null ? Color.white : new Color(0f, 0f, 0f, 0f);
+                var costumeArt = GachaSprite("costume_" + banner.costumes[i]);
+                outfitIcons[i].sprite = costumeArt;
+                outfitIcons[i].color = costumeArt != null ? Color.white : new Color(0f, 0f, 0f, 0f);
             }
 
             gemsText.text = GachaService.Gems.ToString("N0");
@@ -622,12 +622,12 @@ namespace Belvavio.UI.Menus
 
         static Sprite IconFor(GachaReward g)
         {
-            var icon = G(IconOf(g));
+            var icon = GachaSprite(IconOf(g));
             // Items without gacha art fall back to their inventory icon.
             if (icon != null || g.kind != "item") return icon;
             var bag = Object.FindAnyObjectByType<InventoryPanel>(FindObjectsInactive.Include);
             var def = bag != null && bag.Catalog != null ? bag.Catalog.Get(g.id) : null;
-            return def != null && def.icon != null ? def.icon : G("ic_egg");
+            return def != null && def.icon != null ? def.icon : GachaSprite("ic_egg");
         }
 
         static string IconOf(GachaReward g)

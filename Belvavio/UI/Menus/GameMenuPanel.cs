@@ -29,11 +29,11 @@ namespace Belvavio.UI.Menus
                     string id = party.GetMemberId(i);
                     if (id == null) continue;
                     int slot = i;
-                    Btn(Line(0, party.SpeciesName(id)), Loc.T("เก็บเข้าตู้", "To Box"), () => Did(party.MoveToBox(slot, out string why), why));
+                    Btn(Line(0, party.SpeciesName(id)), Loc.T("เก็บเข้าตู้", "To Box"), () => ShowMoveResult(party.MoveToBox(slot, out string why), why));
                 }
                 foreach (string id in party.StoredMembers)
                     Btn(Line(0, party.SpeciesName(id) + Loc.T("  (ในตู้)", "  (in the Box)")), Loc.T("เข้าทีม", "To Team"),
-                        () => Did(party.MoveToTeam(id, out string why), why));
+                        () => ShowMoveResult(party.MoveToTeam(id, out string why), why));
             }
             var session = SaveSession.Instance;
             if (session != null)
@@ -63,7 +63,7 @@ namespace Belvavio.UI.Menus
             });
         }
 
-        void Did(bool ok, string why)
+        void ShowMoveResult(bool ok, string why)
         {
             Refresh();
             Say(ok ? "" : why);

@@ -552,7 +552,7 @@ namespace Belvavio.UI.Menus
 
             def.displayName = Loc.T("ไข่ของ ", "Egg: ") + (egg.captured ? hc.SpeciesNameOf(egg.memberId) : hc.DisplayNameOf(egg.memberId));
             def.icon = eggIcon;
-            int itemUses = ItemUseService.Instance != null ? ItemUseService.Instance.Count("incubator_warmth") : 0;
+            int warmthCount = ItemUseService.Instance != null ? ItemUseService.Instance.Count("incubator_warmth") : 0;
             if (egg.captured)
             {
                 bool ready = hc.IsHatchable(egg);
@@ -562,7 +562,7 @@ namespace Belvavio.UI.Menus
                         "A captured monster (Lv " + egg.level + "). It can only hatch in the incubator at your base, or use a Hatch Catalyst to hatch it anywhere right away.") + "\n" +
                     (ready ? Loc.T("พร้อมฟักแล้ว", "Ready to hatch") : Loc.T("เหลือเวลาฟัก  ", "Hatches in  ") + HatcheryController.Format(hc.Hatchery.Remaining(egg, hc.Now))) +
                     Loc.T("\nค่าฟัก  " + hc.FeeOf(egg) + " เหรียญ", "\nHatch fee  " + hc.FeeOf(egg) + " coins") +
-                    Loc.T("\nกด \"ใช้\" เพื่อใช้ Incubator Warmth ลดเวลาลงครึ่งหนึ่ง (มี " + itemUses + " ชิ้น)", "\nTap \"Use\" to use an Incubator Warmth and halve the time (you have " + itemUses + ")");
+                    Loc.T("\nกด \"ใช้\" เพื่อใช้ Incubator Warmth ลดเวลาลงครึ่งหนึ่ง (มี " + warmthCount + " ชิ้น)", "\nTap \"Use\" to use an Incubator Warmth and halve the time (you have " + warmthCount + ")");
             }
             else
             {
@@ -570,7 +570,7 @@ namespace Belvavio.UI.Menus
                 def.description =
                     Loc.T("คู่หูตัวนี้ล้มแล้วกลายเป็นไข่ เก็บไว้ในกระเป๋าและฟักเองได้ทุกที่", "This partner fainted and turned into an egg. It stays in your bag and hatches on its own anywhere.") +
                     Loc.T("\nเหลือเวลาฟัก  ", "\nHatches in  ") + HatcheryController.Format(hc.Hatchery.Remaining(egg, hc.Now)) +
-                    Loc.T("\nกด \"ใช้\" เพื่อใช้ Incubator Warmth ลดเวลาลงครึ่งหนึ่ง (มี " + itemUses + " ชิ้น)", "\nTap \"Use\" to use an Incubator Warmth and halve the time (you have " + itemUses + ")");
+                    Loc.T("\nกด \"ใช้\" เพื่อใช้ Incubator Warmth ลดเวลาลงครึ่งหนึ่ง (มี " + warmthCount + " ชิ้น)", "\nTap \"Use\" to use an Incubator Warmth and halve the time (you have " + warmthCount + ")");
             }
             return def;
         }

@@ -155,11 +155,11 @@ namespace Belvavio.UI.Menus
             if (!MeshBounds(holder, out Bounds b)) return;
             // aim past the feet, not into them: what's framed is what's on the tamer, and a little
             // more of the floor than that
-            float center = Mathf.Max(0.5f, b.size.y) / Mathf.Max(0.3f, 1f - feetMargin - headMargin);
+            float frameHeight = Mathf.Max(0.5f, b.size.y) / Mathf.Max(0.3f, 1f - feetMargin - headMargin);
             float halfH = Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float dist = center * 0.5f / halfH + b.extents.z;
-            float captureUp = b.min.y - feetMargin * center + center * 0.5f;
-            Vector3 target = new Vector3(RigPosition.x, captureUp, RigPosition.z);
+            float dist = frameHeight * 0.5f / halfH + b.extents.z;
+            float frameCenterY = b.min.y - feetMargin * frameHeight + frameHeight * 0.5f;
+            Vector3 target = new Vector3(RigPosition.x, frameCenterY, RigPosition.z);
             cam.transform.position = target + new Vector3(0, 0, dist);
             cam.transform.rotation = Quaternion.LookRotation(Vector3.back);
         }
