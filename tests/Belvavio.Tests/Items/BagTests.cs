@@ -21,7 +21,7 @@ namespace Belvavio.Tests.Items
         static Text equipLabel, sellLabel, gold;
         static InventoryPanel.CategoryTab[] tabs;
 
-        static Button B(string name) => new GameObject(name, typeof(RectTransform)).AddComponent<Button>();
+        static Button NewButton(string name) => new GameObject(name, typeof(RectTransform)).AddComponent<Button>();
 
         static void OpenBag(params string[] items)
         {
@@ -32,11 +32,11 @@ namespace Belvavio.Tests.Items
                 grid = Ui<GridLayoutGroup>("Grid");
                 search = Ui<InputField>("Search");
                 tabs = new[] { ItemCategory.All, ItemCategory.Equipment, ItemCategory.Consumable }
-                    .Select(c => new InventoryPanel.CategoryTab { category = c, button = B(c + "Tab") }).ToArray();
+                    .Select(c => new InventoryPanel.CategoryTab { category = c, button = NewButton(c + "Tab") }).ToArray();
                 bag = Make<InventoryPanel>("Bag", "window", new GameObject("Window"), "catalog", Resources.Load<ItemCatalog>("ItemCatalog"),
                     "slotTemplate", template, "grid", grid, "searchInput", search, "tabs", tabs, "goldText", gold = Ui<Text>("Gold"),
-                    "equipButton", equip = B("Equip"), "equipLabel", equipLabel = Ui<Text>("EquipLabel"), "lockButton", lockButton = B("Lock"),
-                    "useButton", use = B("Use"), "sellButton", sell = B("Sell"), "sellLabel", sellLabel = Ui<Text>("SellLabel"));
+                    "equipButton", equip = NewButton("Equip"), "equipLabel", equipLabel = Ui<Text>("EquipLabel"), "lockButton", lockButton = NewButton("Lock"),
+                    "useButton", use = NewButton("Use"), "sellButton", sell = NewButton("Sell"), "sellLabel", sellLabel = Ui<Text>("SellLabel"));
             });
             bag.Toggle();
         }
