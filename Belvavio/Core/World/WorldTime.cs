@@ -46,7 +46,7 @@ namespace Belvavio.Core.World
         public static float GoldenHour(float hours)
         {
             float h = SunHeight(hours);
-            return Clamp01(1f - (float)Math.Abs(h - 0.12f) / 0.32f);
+            return Clamp01(1f - Math.Abs(h - 0.12f) / 0.32f);
         }
 
         /// <summary>เดิน dayLengthMinutes นาทีจริง = 1 วันในเกม</summary>

@@ -263,7 +263,6 @@ namespace Belvavio.Gameplay.Boss
         private void BuildColumns(MeshBuild stone, MeshBuild band)
         {
             var rng = new System.Random(77);
-            var crystalMaterial = crystalMat;
             var crystalMesh = CrystalMesh();
             for (int i = 0; i < 14; i++)
             {
@@ -308,7 +307,7 @@ namespace Belvavio.Gameplay.Boss
                     cgo.transform.localScale = new Vector3(ShaftR1, 1.25f, ShaftR1);
                     cgo.AddComponent<MeshFilter>().sharedMesh = crystalMesh;
                     var cr = cgo.AddComponent<MeshRenderer>();
-                    cr.sharedMaterial = crystalMaterial;
+                    cr.sharedMaterial = crystalMat;
                     cr.shadowCastingMode = ShadowCastingMode.Off;
                     cr.lightProbeUsage = LightProbeUsage.Off;
                     crystals.Add(cgo.transform);

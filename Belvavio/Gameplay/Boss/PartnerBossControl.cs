@@ -37,8 +37,7 @@ namespace Belvavio.Gameplay.Boss
         {
             this.self = this.GetComponent<Combatant>();
             this.agent = this.GetComponent<NavMeshAgent>();
-            var v = this.transform.Find("Visual");
-            this.visual = v;
+            this.visual = this.transform.Find("Visual");
             this.forms = this.GetComponent<MonsterForms>();
             this.lastPos = this.transform.position;
         }

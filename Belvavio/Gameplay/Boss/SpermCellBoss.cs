@@ -1188,13 +1188,12 @@ namespace Belvavio.Gameplay.Boss
                     BossFx.Burst(transform.position + beamDir * Random.Range(4f, 15f) + Vector3.up * 0.2f,
                         new Color(0.25f, 0.1f, 0.05f, 0.8f), 1, 2f, 0.7f, 0.6f, 0f, 0.5f);
                 var origin = transform.position;
-                var beam = beamDir;
                 // each victim is hit once per breath
                 ForEachVictim(c =>
                 {
                     var to = Flat(c.transform.position - origin);
                     if (to.magnitude > 15f) return false;
-                    return to.magnitude < 1.5f || Vector3.Angle(beam, to) <= 13f;
+                    return to.magnitude < 1.5f || Vector3.Angle(beamDir, to) <= 13f;
                 }, 0.3f, hit);
                 yield return null;
                 t += Time.deltaTime;

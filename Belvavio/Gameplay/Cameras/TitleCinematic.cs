@@ -56,10 +56,9 @@ namespace Belvavio.Gameplay.Cameras
             Key a = keys[i];
             Key b = keys[Mathf.Min(i + 1, keys.Length - 1)];
             float span = Mathf.Max(0.0001f, b.time - a.time);
-            float rawT = Mathf.Clamp01((clamped - a.time) / span);
+            float t = Mathf.Clamp01((clamped - a.time) / span);
             // The first segment eases in and the last one eases out;
             // middle segments use plain Catmull-Rom interpolation.
-            float t = rawT;
             if (i == 0) t = EaseIn(t);
             if (i == keys.Length - 2) t = EaseOut(t);
             Key p0 = keys[Mathf.Max(0, i - 1)];

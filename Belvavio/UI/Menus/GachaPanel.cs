@@ -339,11 +339,9 @@ namespace Belvavio.UI.Menus
             notice = Label("Notice", pull.transform, 23, new Color(0.62f, 0.16f, 0.1f),
                 TextAnchor.MiddleCenter, top, top, new Vector2(0f, -656f), new Vector2(540f, 56f));
 
-            Text rLabel;
             var rBtn = WoodButton("Rates", pull.transform, "bag_btn_brown", bottom, bottom,
-                new Vector2(0f, 64f), new Vector2(340f, 78f), 0.7f, out rLabel, 26);
+                new Vector2(0f, 64f), new Vector2(340f, 78f), 0.7f, out rateLabel, 26);
             rBtn.onClick.AddListener(ShowRates);
-            rateLabel = rLabel;
 
             BuildResults(frame);
             BuildRates(frame);
@@ -364,10 +362,8 @@ namespace Belvavio.UI.Menus
                 new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -40f), new Vector2(900f, 60f));
             resultGrid = Node("Grid", page.transform, centre, centre, new Vector2(0f, 10f), new Vector2(1400f, 540f));
 
-            Text closeLabel;
             var close = WoodButton("Ok", page.transform, "bag_btn_green", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-                new Vector2(0f, 44f), new Vector2(360f, 92f), 0.8f, out closeLabel, 30);
-            resultsOk = closeLabel;
+                new Vector2(0f, 44f), new Vector2(360f, 92f), 0.8f, out resultsOk, 30);
             close.onClick.AddListener(() => results.SetActive(false));
             results.SetActive(false);
         }
@@ -390,10 +386,8 @@ namespace Belvavio.UI.Menus
             ratesText.resizeTextForBestFit = false;
             ratesText.lineSpacing = 1.05f;
 
-            Text closeLabel;
             var close = WoodButton("Ok", page.transform, "bag_btn_brown", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-                new Vector2(0f, 40f), new Vector2(300f, 76f), 0.7f, out closeLabel, 26);
-            ratesOk = closeLabel;
+                new Vector2(0f, 40f), new Vector2(300f, 76f), 0.7f, out ratesOk, 26);
             close.onClick.AddListener(() => rates.SetActive(false));
             rates.SetActive(false);
         }

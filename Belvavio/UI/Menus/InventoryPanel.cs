@@ -190,8 +190,7 @@ namespace Belvavio.UI.Menus
 
             foreach (var tab in tabs)
             {
-                var t = tab;
-                Hook(t.button, () => SetCategory(t.category));
+                Hook(tab.button, () => SetCategory(tab.category));
             }
 
             if (searchInput != null)

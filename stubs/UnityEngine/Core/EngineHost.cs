@@ -43,7 +43,7 @@ namespace UnityEngine
             RunHooks(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             RunHooks(RuntimeInitializeLoadType.BeforeSplashScreen);
             RunHooks(RuntimeInitializeLoadType.BeforeSceneLoad);
-            var scene = SceneManager.Load(firstScene, LoadSceneMode.Single);
+            SceneManager.Load(firstScene, LoadSceneMode.Single);
             buildScene?.Invoke();
             RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
         }
