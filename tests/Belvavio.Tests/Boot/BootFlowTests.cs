@@ -19,8 +19,7 @@ namespace Belvavio.Tests.Boot
 
         static void SaveWith(bool prologueDone, string lastScene)
         {
-            var data = new SaveData { prologueDone = prologueDone, lastScene = lastScene };
-            SaveStore.Save(data);
+            SaveStore.Save(new SaveData { prologueDone = prologueDone, lastScene = lastScene });
         }
 
         [Fact]

@@ -25,7 +25,7 @@ namespace Belvavio.Tests.Items
         [Fact]
         public void PullsArePaidInGemsOnceApplyTheirResultsKeepThePityAndAWonCostumeIsWorn()
         {
-            var look = (TamerAppearance)null;
+            TamerAppearance look = null;
             Open(d =>
             {
                 d.gender = "female";

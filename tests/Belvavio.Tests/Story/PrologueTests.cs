@@ -77,7 +77,7 @@ namespace Belvavio.Tests.Story
             next.onClick.Invoke();
             Assert.True(Play.Until(() => narration.text == oldWorld[1], 2f));
 
-            Transform tags = ((RectTransform)story.Get("tagRoot"));
+            var tags = (Transform)story.Get("tagRoot");
             Assert.True(Play.Until(() => { next.onClick.Invoke(); return tags.Find("Tag_1") != null && tags.Find("Tag_1").gameObject.activeSelf; }, 200f));
             Assert.Equal("ไข่ leafy", tags.Find("Tag_1").GetComponentInChildren<Text>().text);
             tags.Find("Tag_1").GetComponent<Button>().onClick.Invoke();
