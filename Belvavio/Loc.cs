@@ -10,8 +10,8 @@ namespace Belvavio
         public static Language Current { get; private set; } = Language.Thai;
         public static bool English => Current == Language.English;
 
-        /// <summary>ยิงเมื่อเปลี่ยนภาษา — view ที่สร้าง text แบบ static (ไม่ได้ extend
-        /// PixelScreenBase ที่มี self-refresh อยู่แล้ว) จะ subscribe เพื่อ RefreshTexts()</summary>
+        /// <summary>ยิงเมื่อเปลี่ยนภาษา — view ที่สร้าง text แบบ static จะ subscribe
+        /// เพื่อเขียนข้อความใหม่</summary>
         public static event Action Changed;
 
         public static void Set(Language language)

@@ -91,7 +91,7 @@ namespace Belvavio.Gameplay.Appearance
 
         void OnEvolved()
         {
-            // เกิด = ไม่มีต้นแบบ (Stage.None)
+            // เกิด = ไม่มีต้นแบบ (FormStage.Sprout)
             if (watchedForms != null && watchedForms.Stage != FormStage.Sprout) Show(FaceExpression.Surprised, 1.4f);
         }
 

@@ -42,7 +42,7 @@ namespace Belvavio.Gameplay.Combat
             Vector3 s = fill.localScale;
             s.x = Mathf.Max(0.0001f, fullWidth * frac);
             fill.localScale = s;
-            // Shrink toward the right end relative to the background: the
+            // Shrink from the right end relative to the background: the
             // center moves left by half the lost width.
             fill.localPosition = new Vector3(-(fullWidth - s.x) * 0.5f, fill.localPosition.y, fill.localPosition.z);
 

@@ -263,7 +263,7 @@ namespace Belvavio.Gameplay.Combat
         public float CaptureCooldownSeconds => captureCooldownSeconds;
         public bool IsCapturing => capturing;
 
-        /// <summary>The capturable monster to aim the バイン at: the card-locked target if it can be bonded, else the nearest one in range.</summary>
+        /// <summary>The capturable monster to aim the capture at: the locked target if it can be bonded, else the nearest one in range.</summary>
         public Capturable FindCaptureTarget()
         {
             if (target != null && target.IsTargetable)

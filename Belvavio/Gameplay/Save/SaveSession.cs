@@ -19,7 +19,7 @@ namespace Belvavio.Gameplay.Save
 
         public SaveData Data { get; private set; }
         public DeviceClock Clock { get; private set; }
-        /// <summary>Every card the tamer carries, saved and shown.</summary>
+        /// <summary>Every item the tamer carries, saved and shown.</summary>
         public Inventory Inventory { get; private set; }
         /// <summary>The equipped and locked items.</summary>
         public BagState Bag { get; private set; }

@@ -34,7 +34,6 @@ namespace Belvavio.Gameplay.Story
         /// <summary>Пробуждение в лесу</summary>
         public static string[] Waking(bool male)
         {
-            Me(male);
             return new[]
             {
                 Loc.T("...อืม...? พื้นหญ้า...?",

@@ -68,7 +68,7 @@ namespace Belvavio.Gameplay.World
             Ensure().StartCoroutine(PrefetchRoutine(scene));
         }
 
-        /// <summary>Warm up the maps most likely to be visited next (大陸/ป่าปริศนา).</summary>
+        /// <summary>Warm up the maps most likely to be visited next (เมืองหลวง/ป่าปริศนา).</summary>
         public static void PrefetchNeighbours(string currentScene)
         {
             foreach (var s in new[] { "Belvavio_Capital", "Belvavio_SecretForest" })

@@ -58,7 +58,7 @@ namespace Belvavio.Gameplay.World
             PendingArrival = null;
             if (runner != null)
                 runner.StartCoroutine(Reveal(0.7f));
-            // warm the map the player is most likely to walk into (大陸/ป่าปริศนา)
+            // warm the map the player is most likely to walk into (เมืองหลวง/ป่าปริศนา)
             // while they're exploring, so flying there feels instant after
             SceneLoader.PrefetchNeighbours(SceneManager.GetActiveScene().name);
         }

@@ -16,7 +16,7 @@ namespace Belvavio.UI.HUD
     ///   Skill1 (Z) — monster skill 1, element-tinted + its own cooldown ring.
     ///   Skill2 (X) — monster skill 2, locked while the form doesn't allow it.
     ///   Attack (Space) — Tamer melee.
-    ///   Support (C) / Guard (V) / Hex (B) — Tamer skills.
+    ///   Cheer (C) / Guard (V) / Hex (B) — Tamer skills.
     ///   Form (F) — the Form-Switch badge: ring = Evolve Energy filling toward the next bloom.
     ///   Auto (T) — cycles the Tamer's auto-battle policy.
     /// </summary>

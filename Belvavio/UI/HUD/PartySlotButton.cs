@@ -100,7 +100,7 @@ namespace Belvavio.UI.HUD
             var chipTextColor = Color.white;
             if (fainted)
             {
-                // Exhausted companion: the egg incubates. Ring = hatch progress (blue = energy),
+                // Fainted companion: the egg incubates. Ring = hatch progress (blue = energy),
                 // chip = remaining to hatch / ready / needs a nest.
                 var hatch = HatcheryController.Instance;
                 string memberId = roster.GetMemberId(slotIndex);
@@ -136,7 +136,7 @@ namespace Belvavio.UI.HUD
                     chip = Loc.T($"ช่วย! {guard.TimeLeft:0}s", $"Help! {guard.TimeLeft:0}s");
                     chipColor = new Color(1f, 0.45f, 0.45f); chipTextColor = Color.white;
                 }
-                else if (!active && occupied && cd > 0f) chip = $"{cd:0.0}";
+                else if (cooldown) chip = $"{cd:0.0}";
             }
             // Chips ride OUTSIDE the ring (set in the prefab as right-edge pills) and drop
             // entirely when there's nothing to say — no empty placeholder pill.
