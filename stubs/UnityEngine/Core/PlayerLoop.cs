@@ -145,7 +145,7 @@ namespace UnityEngine
             if (c is Behaviour b)
             {
                 Wake(b);
-                if (b.enabled && b.isActiveAndEnabled && !b.enabledCalled) { b.enabledCalled = true; CallMagic(b, "OnEnable"); }
+                if (b.isActiveAndEnabled && !b.enabledCalled) { b.enabledCalled = true; CallMagic(b, "OnEnable"); }
             }
         }
 
@@ -230,8 +230,9 @@ namespace UnityEngine
             foreach (Transform child in go.transform) DestroyTree(child.gameObject);
             foreach (var c in go.components.ToArray())
             {
-                if (c is Behaviour b && b.awoken && !b.destroyed) CallMagic(b, "OnDestroy");
-                if (c is Behaviour bb) behaviours.Remove(bb);
+                if (c is not Behaviour b) continue;
+                if (b.awoken && !b.destroyed) CallMagic(b, "OnDestroy");
+                behaviours.Remove(b);
             }
             go.OnEngineDestroy();
         }

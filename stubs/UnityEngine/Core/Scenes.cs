@@ -34,7 +34,6 @@ namespace UnityEngine.SceneManagement
         internal readonly int handle = ++nextHandle;
         internal string name;
         internal int buildIndex = -1;
-        internal bool isLoaded = true;
         internal readonly List<GameObject> roots = new List<GameObject>();
     }
 
@@ -129,7 +128,6 @@ namespace UnityEngine.SceneManagement
         static void Unload(SceneData data)
         {
             foreach (var root in data.roots.ToArray()) if (root) PlayerLoop.DestroyNow(root);
-            data.isLoaded = false;
             loaded.Remove(data);
             if (ActiveData == data) ActiveData = loaded.FirstOrDefault();
             sceneUnloaded?.Invoke(new Scene(data));

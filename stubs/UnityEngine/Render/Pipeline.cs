@@ -123,7 +123,3 @@ namespace UnityEngine.Rendering.Universal
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
     }
 }
-
-namespace UnityEngine.Rendering
-{
-}
