@@ -40,7 +40,8 @@ namespace Belvavio.Tests.Combat
             Assert.Contains("Not enough SP for Guard", f.Messages);
             Assert.True(Play.Errors.Count == 0, string.Join("\n", Play.Errors));
         }
-            [Fact]
+
+        [Fact]
         public void AutoButtonCyclesModesAndFullAutoEngagesEvolvesAndCastsAlone()
         {
             using var f = new Field(wildAt: 8f, wildHp: 3000);
